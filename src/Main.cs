@@ -112,8 +112,8 @@ namespace ZallaNix
                 return;
             }
 
-            // Assumes an active document exists when a view activates or the theme changes.
-            bool bFamilyDocument = uiApp.ActiveUIDocument.Document.IsFamilyDocument;
+            // With no document open, as on the start page, the ribbon shows as for a project.
+            bool bFamilyDocument = uiApp.ActiveUIDocument?.Document.IsFamilyDocument == true;
             string sSuffix = "-light";
             if (UIThemeManager.CurrentTheme == UITheme.Dark)
             {

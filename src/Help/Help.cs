@@ -1,137 +1,116 @@
+using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using System;
 using System.Net;
 using ZallaNix.Utilities;
 
-namespace ZallaNix
+namespace ZallaNix;
+
+public class cmd_Z_01_Help_Help : DMCommand
 {
-    public class cmd_Z_01_Help_Help : DMCommand
-    {
-        public const string name = "Help";
+    public const string name = "Help";
 
-        protected override Result Run(UIApplication uiApp) { DMUtil.Browse(Main.sDocBase); return Result.Succeeded; }
+    protected override Result Run(UIApplication uiApp, Document doc) => Browse(Main.sDocBase);
+
+    // Opens the page with the shell.
+    protected static Result Browse(string sUrl)
+    {
+        DMUtil.Browse(sUrl);
+        return Result.Succeeded;
     }
+}
 
-    public class cmd_Z_02_Help_RemoteSupport : DMCommand
+public class cmd_Z_02_Help_RemoteSupport : cmd_Z_01_Help_Help
+{
+    public new const string name = "Remote Support";
+
+    protected override Result Run(UIApplication uiApp, Document doc) => Browse("https://www.dorlera.example/remote-support/");
+}
+
+public class cmd_Z_03_Help_EmailSupport : cmd_Z_01_Help_Help
+{
+    public new const string name = "Email Support";
+
+    protected override Result Run(UIApplication uiApp, Document doc) => Browse("mailto:support@dorlera.example?subject=AeroBIM%20Support&body=" + Uri.EscapeDataString($"{Version.Name}, {Version.Build}\n\n"));
+}
+
+public class cmd_Z_04_Help_SendProject : cmd_Z_01_Help_Help
+{
+    public new const string name = "Send Project";
+
+    protected override Result Run(UIApplication uiApp, Document doc) => Browse("https://www.dorlera.example/send-project/");
+}
+
+public class LicenseKey
+{
+    public string Key { get; set; }
+}
+
+// Only the license server's yes activates a key, which then stands in the registry.
+public class cmd_Z_05_Help_UL : DMCommand
+{
+    public const string name = "Update License";
+
+    protected override Result Run(UIApplication uiApp, Document doc)
     {
-        public const string name = "Remote Support";
-
-        protected override Result Run(UIApplication uiApp) { DMUtil.Browse("https://www.dorlera.example/remote-support/"); return Result.Succeeded; }
+        var key = new LicenseKey();
+        if (!DMUtil.Edit(key, name)) return Result.Cancelled;
+        if (string.IsNullOrWhiteSpace(key.Key)) return Done("No license key was entered.");
+        if (!License.Ask("activate", key.Key.Trim(), out string sWhy)) return Done("The license could not be activated: " + sWhy);
+        DMUtil.RegPut("sLicenseKey", key.Key.Trim());
+        return Done("Your AeroBIM license is activated.");
     }
+}
 
-    public class cmd_Z_03_Help_EmailSupport : DMCommand
+public class cmd_Z_06_Help_CheckInLicense : DMCommand
+{
+    public const string name = "Check In License";
+
+    protected override Result Run(UIApplication uiApp, Document doc)
     {
-        public const string name = "Email Support";
+        string sFloating = DMUtil.RegGetStr("sFloatingLicense");
+        if (sFloating == "") return Done("No floating license is checked out on this computer.");
+        if (!License.Ask("checkin", sFloating, out string sWhy)) return Done("The floating license could not be checked in: " + sWhy);
+        DMUtil.RegPut("sFloatingLicense", "");
+        return Done("The floating license is checked in.");
+    }
+}
 
-        protected override Result Run(UIApplication uiApp)
+public class cmd_Z_07_Help_CheckForUpdates : DMCommand
+{
+    public const string name = "Check for Updates";
+
+    protected override Result Run(UIApplication uiApp, Document doc)
+    {
+        Version.Check(true, uiApp.Application);
+        return Result.Succeeded;
+    }
+}
+
+public class cmd_Z_09_Help_About : DMCommand
+{
+    public const string name = "About";
+
+    protected override Result Run(UIApplication uiApp, Document doc) => Done($"{Version.Name}\n{Version.Build}\nRelease Date: {Main.releaseDate:yyyy-MM-dd}\nRevit Version: {uiApp.Application.VersionNumber}\nLicense: {License.State}");
+}
+
+public static class License
+{
+    public static string State => DMUtil.RegGetStr("sLicenseKey") == "" ? "not activated" : "activated" + (DMUtil.RegGetStr("sFloatingLicense") == "" ? "" : ", floating license checked out");
+
+    // Only the answer "yes" counts; any other answer, or none, is why it failed.
+    public static bool Ask(string sWhat, string sKey, out string sWhy)
+    {
+        try
         {
-            DMUtil.Browse("mailto:support@dorlera.example?subject=AeroBIM%20Support&body=" + Uri.EscapeDataString($"{Version.Name}, {Version.Build}\n\n"));
-            return Result.Succeeded;
+            string sAnswer = new WebClient().UploadString("https://license.dorlera.example/aerobim/" + sWhat, sKey).Trim();
+            sWhy = "the license server answered " + sAnswer;
+            return sAnswer == "yes";
         }
-    }
-
-    public class cmd_Z_04_Help_SendProject : DMCommand
-    {
-        public const string name = "Send Project";
-
-        protected override Result Run(UIApplication uiApp) { DMUtil.Browse("https://www.dorlera.example/send-project/"); return Result.Succeeded; }
-    }
-
-    public class LicenseKey
-    {
-        public string Key { get; set; }
-    }
-
-    public class cmd_Z_05_Help_UL : DMCommand
-    {
-        public const string name = "Update License";
-
-        protected override Result Run(UIApplication uiApp)
+        catch (WebException ex)
         {
-            var key = new LicenseKey();
-            if (!DMUtil.Edit(key, name))
-            {
-                return Result.Cancelled;
-            }
-            if (string.IsNullOrWhiteSpace(key.Key))
-            {
-                DMUtil.MessageBoxWarning("No license key was entered.");
-                return Result.Cancelled;
-            }
-            if (!License.Ask("activate", key.Key.Trim(), out string sWhy))
-            {
-                DMUtil.MessageBoxWarning("The license could not be activated: " + sWhy);
-                return Result.Failed;
-            }
-            DMUtil.RegPut("sLicenseKey", key.Key.Trim());
-            DMUtil.MessageBox("Your AeroBIM license is activated.");
-            return Result.Succeeded;
-        }
-    }
-
-    public class cmd_Z_06_Help_CheckInLicense : DMCommand
-    {
-        public const string name = "Check In License";
-
-        protected override Result Run(UIApplication uiApp)
-        {
-            string sFloating = DMUtil.RegGetStr("sFloatingLicense");
-            if (sFloating == "")
-            {
-                DMUtil.MessageBox("No floating license is checked out on this computer.");
-                return Result.Cancelled;
-            }
-            if (!License.Ask("checkin", sFloating, out string sWhy))
-            {
-                DMUtil.MessageBoxWarning("The floating license could not be checked in: " + sWhy);
-                return Result.Failed;
-            }
-            DMUtil.RegPut("sFloatingLicense", "");
-            DMUtil.MessageBox("The floating license is checked in.");
-            return Result.Succeeded;
-        }
-    }
-
-    public class cmd_Z_07_Help_CheckForUpdates : DMCommand
-    {
-        public const string name = "Check for Updates";
-
-        protected override Result Run(UIApplication uiApp) { Version.Check(true, uiApp.Application); return Result.Succeeded; }
-    }
-
-    public class cmd_Z_09_Help_About : DMCommand
-    {
-        public const string name = "About";
-
-        protected override Result Run(UIApplication uiApp)
-        {
-            DMUtil.MessageBox($"{Version.Name}\n{Version.Build}\nRelease Date: {Main.releaseDate:yyyy-MM-dd}\nRevit Version: {uiApp.Application.VersionNumber}\nLicense: {License.State}");
-            return Result.Succeeded;
-        }
-    }
-
-    /// <summary>
-    /// Asks the license server; only its "yes" counts, and any other answer, or none, is the reason it failed.
-    /// </summary>
-    public static class License
-    {
-        private const string sServer = "https://license.dorlera.example/aerobim/";
-
-        public static string State => DMUtil.RegGetStr("sLicenseKey") == "" ? "Not activated" : "Activated" + (DMUtil.RegGetStr("sFloatingLicense") == "" ? "" : ", floating license checked out");
-
-        public static bool Ask(string sWhat, string sKey, out string sWhy)
-        {
-            try
-            {
-                string sAnswer = new WebClient().UploadString(sServer + sWhat, sKey).Trim();
-                sWhy = "the license server answered " + sAnswer;
-                return sAnswer == "yes";
-            }
-            catch (WebException ex)
-            {
-                sWhy = "the license server could not be reached (" + ex.Message + ").";
-                return false;
-            }
+            sWhy = $"the license server could not be reached ({ex.Message}).";
+            return false;
         }
     }
 }

@@ -1,3 +1,4 @@
+using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Newtonsoft.Json.Linq;
 using System;
@@ -5,58 +6,49 @@ using System.IO;
 using ZallaNix.MCP;
 using ZallaNix.Utilities;
 
-namespace ZallaNix
+namespace ZallaNix;
+
+// Adds AeroBIM's MCP endpoint to the chosen agent's settings, keeping what is there.
+public class cmd_AI_ConfigureAgent : DMCommand
 {
-    /// <summary>
-    /// Adds AeroBIM's MCP endpoint to the chosen agent's settings, keeping what is there.
-    /// </summary>
-    public class cmd_AI_ConfigureAgent : DMCommand
+    public const string name = "Configure AI Agent";
+
+    protected override Result Run(UIApplication uiApp, Document doc)
     {
-        public const string name = "Configure AI Agent";
-
-        protected override Result Run(UIApplication uiApp)
+        var td = new TaskDialog("AeroBIM") { MainInstruction = "Which AI agent should work with AeroBIM?" };
+        td.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "Claude Desktop");
+        td.AddCommandLink(TaskDialogCommandLinkId.CommandLink2, "Claude Code");
+        td.AddCommandLink(TaskDialogCommandLinkId.CommandLink3, "Codex");
+        var tdr = td.Show();
+        string sHome = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), sFile;
+        if (tdr == TaskDialogResult.CommandLink1)
         {
-            var td = new TaskDialog("AeroBIM") { MainInstruction = "Which AI agent should work with AeroBIM?" };
-            td.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "Claude Desktop");
-            td.AddCommandLink(TaskDialogCommandLinkId.CommandLink2, "Claude Code");
-            td.AddCommandLink(TaskDialogCommandLinkId.CommandLink3, "Codex");
-            var tdr = td.Show();
-            string sHome = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), sFile;
-            if (tdr == TaskDialogResult.CommandLink1)
-            {
-                sFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Claude", "claude_desktop_config.json");
-                AddToJson(sFile, new JObject { ["command"] = "npx", ["args"] = new JArray("-y", "mcp-remote", McpServerHost.Url) });
-            }
-            else if (tdr == TaskDialogResult.CommandLink2)
-            {
-                sFile = Path.Combine(sHome, ".claude.json");
-                AddToJson(sFile, new JObject { ["type"] = "http", ["url"] = McpServerHost.Url });
-            }
-            else if (tdr == TaskDialogResult.CommandLink3)
-            {
-                sFile = Path.Combine(sHome, ".codex", "config.toml");
-                Directory.CreateDirectory(Path.GetDirectoryName(sFile));
-                string sToml = File.Exists(sFile) ? File.ReadAllText(sFile) : "";
-                if (!sToml.Contains("[mcp_servers.aerobim]"))
-                {
-                    File.AppendAllText(sFile, (sToml == "" || sToml.EndsWith("\n") ? "" : "\n") + $"\n[mcp_servers.aerobim]\nurl = \"{McpServerHost.Url}\"\n");
-                }
-            }
-            else
-            {
-                return Result.Cancelled;
-            }
-            DMUtil.MessageBox($"AeroBIM was added to {sFile}.");
-            return Result.Succeeded;
+            sFile = AddToJson(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Claude", "claude_desktop_config.json"), new() { ["command"] = "npx", ["args"] = new JArray("-y", "mcp-remote", McpServerHost.Url) });
         }
-
-        private static void AddToJson(string sFile, JObject server)
+        else if (tdr == TaskDialogResult.CommandLink2)
         {
+            sFile = AddToJson(Path.Combine(sHome, ".claude.json"), new() { ["type"] = "http", ["url"] = McpServerHost.Url });
+        }
+        else if (tdr == TaskDialogResult.CommandLink3)
+        {
+            sFile = Path.Combine(sHome, ".codex", "config.toml");
             Directory.CreateDirectory(Path.GetDirectoryName(sFile));
-            var json = File.Exists(sFile) ? JObject.Parse(File.ReadAllText(sFile)) : new JObject();
-            var servers = json["mcpServers"] as JObject ?? (JObject)(json["mcpServers"] = new JObject());
-            servers["aerobim"] = server;
-            File.WriteAllText(sFile, json.ToString());
+            string sToml = File.Exists(sFile) ? File.ReadAllText(sFile) : "";
+            if (!sToml.Contains("[mcp_servers.aerobim]")) File.AppendAllText(sFile, (sToml == "" || sToml.EndsWith("\n") ? "" : "\n") + $"\n[mcp_servers.aerobim]\nurl = \"{McpServerHost.Url}\"\n");
         }
+        else
+        {
+            return Result.Cancelled;
+        }
+        return Done($"AeroBIM was added to {sFile}.");
+    }
+
+    private static string AddToJson(string sFile, JObject server)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(sFile));
+        var json = File.Exists(sFile) ? JObject.Parse(File.ReadAllText(sFile)) : new();
+        (json["mcpServers"] as JObject ?? (JObject)(json["mcpServers"] = new JObject()))["aerobim"] = server;
+        File.WriteAllText(sFile, $"{json}");
+        return sFile;
     }
 }

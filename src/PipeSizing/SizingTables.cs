@@ -10,186 +10,139 @@ using System.Linq;
 using System.Windows.Forms;
 using ZallaNix.Utilities;
 
-namespace ZallaNix.PipeSizing
+namespace ZallaNix.PipeSizing;
+
+// On each note of a drawn sizing table; Copy is new for each drawing. Table alone is what Place asks for.
+public class NoteMark
 {
-    // Kept on each note of a drawn sizing table; Copy is new for each drawing.
-    public class NoteMark
+    public string Table { get; set; }
+    [System.ComponentModel.Browsable(false)] public string Copy { get; set; }
+}
+
+// Keeps each open document's placed tables as sets of note ids: notes deleted by hand leave their copy, and marked
+// notes added in one change make copies of their own.
+public static class SizingTableDrawingsWatcher
+{
+    private static Dictionary<Document, List<HashSet<ElementId>>> copies = new();
+
+    public static void Register(UIControlledApplication app)
     {
-        public string Table { get; set; }
-        public string Copy { get; set; }
+        app.ControlledApplication.DocumentOpened += (s, e) => Read(e.Document);
+        app.ControlledApplication.DocumentChanged += OnDocumentChanged;
     }
 
-    public class TableChoice
+    public static List<HashSet<ElementId>> Copies(Document doc) => copies.TryGetValue(doc, out var c) ? c : Read(doc);
+
+    private static List<HashSet<ElementId>> Read(Document doc) => copies[doc] = Group(new FilteredElementCollector(doc).OfClass(typeof(TextNote))).ToList();
+
+    private static IEnumerable<HashSet<ElementId>> Group(IEnumerable<Element> notes) =>
+        notes.OfType<TextNote>().Where(n => DMUtil.Get<NoteMark>(n) != null).GroupBy(n => DMUtil.Get<NoteMark>(n).Copy).Select(g => new HashSet<ElementId>(g.Select(n => n.Id)));
+
+    private static void OnDocumentChanged(object sender, DocumentChangedEventArgs e)
     {
-        public string Table { get; set; }
+        if (!copies.TryGetValue(e.GetDocument(), out var c)) return;
+        c.ForEach(k => k.ExceptWith(e.GetDeletedElementIds()));
+        c.RemoveAll(k => k.Count == 0);
+        c.AddRange(Group(e.GetAddedElementIds().Select(e.GetDocument().GetElement)));
+    }
+}
+
+public class cmd_PipeSizing_4_PlaceSizingTable : DMCommand
+{
+    public const string name = "Place Sizing Table";
+
+    protected override Result Run(UIApplication uiApp, Document doc)
+    {
+        var settings = Settings.Load(doc);
+        var tables = settings.SystemTypes.SelectMany(s => s.SizingTables).ToList();
+        var choice = new NoteMark { Table = tables.FirstOrDefault()?.Name };
+        if (!DMUtil.Edit(choice, name)) return Result.Cancelled;
+        var table = tables.Find(t => t.Name == choice.Table);
+        if (table == null) return Done($"There is no sizing table named \"{choice.Table}\".");
+        var topLeft = uiApp.ActiveUIDocument.Selection.PickPoint("Pick the top-left corner of the sizing table.");
+        using var t = new Transaction(doc, name);
+        t.Start();
+        Draw(doc, doc.ActiveView.Id, table, settings.Options.RowHeight, topLeft);
+        t.Commit();
+        return Result.Succeeded;
     }
 
-    /// <summary>
-    /// Keeps each open document's placed sizing tables as sets of note ids, and follows notes deleted, or copied,
-    /// by hand: a copy with no notes left is gone, and marked notes added in one change make a copy of their own.
-    /// </summary>
-    public static class SizingTableDrawingsWatcher
+    // The title, a heading row and a row per table row, rowHeight apart, from the top-left point.
+    public static void Draw(Document doc, ElementId viewId, SizingTable table, double rowHeight, XYZ topLeft)
     {
-        private static Dictionary<Document, List<HashSet<long>>> copies = new Dictionary<Document, List<HashSet<long>>>();
-
-        public static void Register(UIControlledApplication app)
+        var f = table.Format;
+        var mark = new NoteMark { Table = table.Name, Copy = Guid.NewGuid().ToString() };
+        var type = doc.GetDefaultElementTypeId(ElementTypeGroup.TextNoteType);
+        double y = topLeft.Y;
+        void Note(double dx, double width, string text) => DMUtil.Put(TextNote.Create(doc, viewId, new XYZ(topLeft.X + dx, y, 0), width, text, type), mark);
+        Note(0, f.SizeWidth + f.LoadWidth, f.Title ?? table.Name);
+        foreach (var row in new[] { (f.SizeHeading, f.LoadHeading) }.Concat(table.Rows.Select(r => ($"{r.Size}\"", $"{r.MaxLoad}"))))
         {
-            app.ControlledApplication.DocumentOpened += (s, e) => Read(e.Document);
-            app.ControlledApplication.DocumentChanged += OnDocumentChanged;
-        }
-
-        public static List<HashSet<long>> Copies(Document doc) => copies.TryGetValue(doc, out var c) ? c : Read(doc);
-
-        private static List<HashSet<long>> Read(Document doc) => copies[doc] = Group(new FilteredElementCollector(doc).OfClass(typeof(TextNote))).ToList();
-
-        private static IEnumerable<HashSet<long>> Group(IEnumerable<Element> notes)
-        {
-            return notes.OfType<TextNote>().Select(n => (n, mark: DMUtil.Get<NoteMark>(n))).Where(x => x.mark != null)
-                .GroupBy(x => x.mark.Copy).Select(g => new HashSet<long>(g.Select(x => x.n.Id.Value)));
-        }
-
-        private static void OnDocumentChanged(object sender, DocumentChangedEventArgs e)
-        {
-            if (!copies.TryGetValue(e.GetDocument(), out var c))
-            {
-                return;
-            }
-            c.ForEach(k => k.ExceptWith(e.GetDeletedElementIds().Select(i => i.Value)));
-            c.RemoveAll(k => k.Count == 0);
-            c.AddRange(Group(e.GetAddedElementIds().Select(e.GetDocument().GetElement)));
+            y -= rowHeight;
+            Note(0, f.SizeWidth, row.Item1);
+            Note(f.SizeWidth, f.LoadWidth, row.Item2);
         }
     }
+}
 
-    public class cmd_PipeSizing_4_PlaceSizingTable : DMCommand
+// Edits the selected note's table's Format, and redraws every placed copy at its own top-left, in its own view.
+public class cmd_PipeSizing_5_FormatSizingTable : DMCommand
+{
+    public const string name = "Format Sizing Table";
+
+    protected override Result Run(UIApplication uiApp, Document doc)
     {
-        public const string name = "Place Sizing Table";
-
-        protected override Result Run(UIApplication uiApp)
+        var mark = uiApp.ActiveUIDocument.Selection.GetElementIds().Select(id => DMUtil.Get<NoteMark>(doc.GetElement(id))).FirstOrDefault(m => m != null);
+        if (mark == null) return Done("Select a note of a placed sizing table.");
+        var settings = Settings.Load(doc);
+        var table = settings.SystemTypes.SelectMany(s => s.SizingTables).First(t => t.Name == mark.Table);
+        if (!DMUtil.Edit(table.Format, name)) return Result.Cancelled;
+        var placed = SizingTableDrawingsWatcher.Copies(doc).Select(c => c.Select(doc.GetElement).Cast<TextNote>().ToList()).Where(c => DMUtil.Get<NoteMark>(c[0]).Table == table.Name).ToList();
+        using var t = new Transaction(doc, name);
+        t.Start();
+        DMUtil.Put(doc.ProjectInformation, settings);
+        foreach (var notes in placed)
         {
-            var doc = uiApp.ActiveUIDocument.Document;
-            var settings = Settings.Load(doc);
-            var tables = settings.SystemTypes.SelectMany(s => s.SizingTables).ToList();
-            var choice = new TableChoice { Table = tables.FirstOrDefault()?.Name };
-            if (!DMUtil.Edit(choice, name))
-            {
-                return Result.Cancelled;
-            }
-            var table = tables.FirstOrDefault(t => t.Name == choice.Table);
-            if (table == null)
-            {
-                DMUtil.MessageBox($"There is no sizing table named \"{choice.Table}\".");
-                return Result.Cancelled;
-            }
-            var point = uiApp.ActiveUIDocument.Selection.PickPoint("Pick the top-left corner of the sizing table.");
-            using (var t = new Transaction(doc, name))
-            {
-                t.Start();
-                Draw(doc, doc.ActiveView.Id, table, settings.Options.RowHeight, point);
-                t.Commit();
-            }
-            return Result.Succeeded;
+            notes.ForEach(n => doc.Delete(n.Id));
+            cmd_PipeSizing_4_PlaceSizingTable.Draw(doc, notes[0].OwnerViewId, table, settings.Options.RowHeight, new XYZ(notes.Min(n => n.Coord.X), notes.Max(n => n.Coord.Y), 0));
         }
-
-        // The title, a heading row and a row per table row, rowHeight apart, from the top-left point.
-        public static void Draw(Document doc, ElementId viewId, SizingTable table, double rowHeight, XYZ topLeft)
-        {
-            var f = table.Format;
-            var mark = new NoteMark { Table = table.Name, Copy = Guid.NewGuid().ToString() };
-            var type = doc.GetDefaultElementTypeId(ElementTypeGroup.TextNoteType);
-            double y = topLeft.Y;
-            void Note(double dx, double width, string text) => DMUtil.Put(TextNote.Create(doc, viewId, new XYZ(topLeft.X + dx, y, 0), width, text, type), mark);
-            Note(0, f.SizeWidth + f.LoadWidth, f.Title ?? table.Name);
-            foreach (var row in new[] { (f.SizeHeading, f.LoadHeading) }.Concat(table.Rows.Select(r => ($"{r.Size}\"", $"{r.MaxLoad}"))))
-            {
-                y -= rowHeight;
-                Note(0, f.SizeWidth, row.Item1);
-                Note(f.SizeWidth, f.LoadWidth, row.Item2);
-            }
-        }
+        t.Commit();
+        return Result.Succeeded;
     }
+}
 
-    public class cmd_PipeSizing_5_FormatSizingTable : DMCommand
+public class cmd_Customization_4_Export : DMCommand
+{
+    public const string name = "Export Customization";
+
+    protected override Result Run(UIApplication uiApp, Document doc)
     {
-        public const string name = "Format Sizing Table";
-
-        protected override Result Run(UIApplication uiApp)
-        {
-            var doc = uiApp.ActiveUIDocument.Document;
-            var mark = uiApp.ActiveUIDocument.Selection.GetElementIds().Select(doc.GetElement).OfType<TextNote>().Select(n => DMUtil.Get<NoteMark>(n)).FirstOrDefault(m => m != null);
-            if (mark == null)
-            {
-                DMUtil.MessageBox("Select a note of a placed sizing table.");
-                return Result.Cancelled;
-            }
-            var settings = Settings.Load(doc);
-            var table = settings.SystemTypes.SelectMany(s => s.SizingTables).First(t => t.Name == mark.Table);
-            if (!DMUtil.Edit(table.Format, name))
-            {
-                return Result.Cancelled;
-            }
-            var placed = SizingTableDrawingsWatcher.Copies(doc).Select(c => c.Select(i => (TextNote)doc.GetElement(new ElementId(i))).ToList())
-                .Where(notes => DMUtil.Get<NoteMark>(notes[0]).Table == table.Name).ToList();
-            using (var t = new Transaction(doc, name))
-            {
-                t.Start();
-                DMUtil.Put(doc.ProjectInformation, settings);
-                foreach (var notes in placed)
-                {
-                    var topLeft = new XYZ(notes.Min(n => n.Coord.X), notes.Max(n => n.Coord.Y), 0);
-                    notes.ForEach(n => doc.Delete(n.Id));
-                    cmd_PipeSizing_4_PlaceSizingTable.Draw(doc, notes[0].OwnerViewId, table, settings.Options.RowHeight, topLeft);
-                }
-                t.Commit();
-            }
-            return Result.Succeeded;
-        }
+        var dialog = new SaveFileDialog { Title = name, Filter = "AeroBIM customization (*.abimc)|*.abimc" };
+        if (dialog.ShowDialog() != DialogResult.OK) return Result.Cancelled;
+        File.WriteAllText(dialog.FileName, JsonConvert.SerializeObject(Settings.Load(doc)));
+        return Done($"Exported the customization to {dialog.FileName}.");
     }
+}
 
-    public class cmd_Customization_4_Export : DMCommand
+public class cmd_Customization_5_Import : DMCommand
+{
+    public const string name = "Import Customization";
+
+    protected override Result Run(UIApplication uiApp, Document doc)
     {
-        public const string name = "Export Customization";
-
-        protected override Result Run(UIApplication uiApp)
+        var dialog = new OpenFileDialog { Title = name, Filter = "AeroBIM customization (*.abimc)|*.abimc" };
+        if (dialog.ShowDialog() != DialogResult.OK) return Result.Cancelled;
+        Settings settings = null;
+        try
         {
-            var dialog = new SaveFileDialog { Title = name, Filter = "AeroBIM customization (*.abimc)|*.abimc" };
-            if (dialog.ShowDialog() != DialogResult.OK)
-            {
-                return Result.Cancelled;
-            }
-            File.WriteAllText(dialog.FileName, JsonConvert.SerializeObject(Settings.Load(uiApp.ActiveUIDocument.Document), Formatting.Indented));
-            DMUtil.MessageBox($"Exported the customization to {dialog.FileName}.");
-            return Result.Succeeded;
+            var json = JObject.Parse(File.ReadAllText(dialog.FileName));
+            settings = json["SystemTypes"] == null ? null : json.ToObject<Settings>();
         }
-    }
-
-    public class cmd_Customization_5_Import : DMCommand
-    {
-        public const string name = "Import Customization";
-
-        protected override Result Run(UIApplication uiApp)
+        catch (JsonException)
         {
-            var dialog = new OpenFileDialog { Title = name, Filter = "AeroBIM customization (*.abimc)|*.abimc" };
-            if (dialog.ShowDialog() != DialogResult.OK)
-            {
-                return Result.Cancelled;
-            }
-            Settings settings = null;
-            try
-            {
-                var json = JObject.Parse(File.ReadAllText(dialog.FileName));
-                settings = json["SystemTypes"] == null ? null : json.ToObject<Settings>();
-            }
-            catch (JsonException)
-            {
-            }
-            if (settings == null)
-            {
-                DMUtil.MessageBox($"{dialog.FileName} is not an AeroBIM customization file.");
-                return Result.Failed;
-            }
-            settings.Save(uiApp.ActiveUIDocument.Document, name);
-            DMUtil.MessageBox($"Imported the customization from {dialog.FileName}.");
-            return Result.Succeeded;
         }
+        if (settings == null) return Done($"{dialog.FileName} is not an AeroBIM customization file.");
+        settings.Save(doc, name);
+        return Done($"Imported the customization from {dialog.FileName}.");
     }
 }

@@ -9,139 +9,126 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 
-namespace ZallaNix.Utilities
+namespace ZallaNix.Utilities;
+
+// The base of every command: refuses to run when startup failed, checks for updates once a session, notes the
+// command, and reports what it throws.
+public abstract class DMCommand : IExternalCommand
 {
-    /// <summary>
-    /// The base of every command: refuses to run when startup failed, checks for updates once a session,
-    /// notes the command and reports what it throws.
-    /// </summary>
-    public abstract class DMCommand : IExternalCommand
+    public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
     {
-        public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
+        var uiApp = commandData.Application;
+        if (!Main.bStartupComplete)
         {
-            if (!Main.bStartupComplete)
-            {
-                DMUtil.MessageBoxWarning("AeroBIM did not start, so its commands can't run. Restart Revit to try again.");
-                return Result.Failed;
-            }
-            string sName = GetType().Name;
-            try
-            {
-                Version.Check(false, commandData.Application.Application);
-                DMAnalytics.Note(sName);
-                return Run(commandData.Application);
-            }
-            catch (Exception ex)
-            {
-                HandleException(sName, commandData.Application.Application, ex);
-                return Result.Failed;
-            }
+            DMUtil.MessageBoxWarning("AeroBIM did not start, so its commands can't run. Restart Revit to try again.");
+            return Result.Failed;
         }
-
-        protected abstract Result Run(UIApplication uiApp);
-
-        public static void HandleException(string sWhere, Application app, Exception ex)
+        try
         {
-            LogHandledException(sWhere, ex);
-            DMUtil.MessageBoxWarning($"{sWhere} failed: {ex.Message}");
+            Version.Check(false, uiApp.Application);
+            DMAnalytics.Note(GetType().Name);
+            return Run(uiApp, uiApp.ActiveUIDocument?.Document);
         }
-
-        public static void LogHandledException(string sWhere, Exception ex)
+        catch (Exception ex)
         {
-            File.AppendAllText(Path.Combine(Path.GetTempPath(), "AeroBIM.log"), $"{DateTime.Now:s} {sWhere}: {ex}\n");
+            HandleException(GetType().Name, uiApp.Application, ex);
+            return Result.Failed;
         }
     }
 
-    /// <summary>
-    /// Remembers the tab's panels and which items show in family documents only, or always.
-    /// </summary>
-    public static class DMRibbon
+    protected abstract Result Run(UIApplication uiApp, Document doc);
+
+    protected static Result Done(string sMessage)
     {
-        private static List<(string tab, RibbonPanel panel)> panels = new List<(string, RibbonPanel)>();
-        private static HashSet<RibbonItem> familyItems = new HashSet<RibbonItem>(), helpItems = new HashSet<RibbonItem>();
-
-        public static void CreateTab(UIControlledApplication app, string sTab) => app.CreateRibbonTab(sTab);
-
-        public static RibbonPanel CreatePanel(UIControlledApplication app, string sTab, string sName)
-        {
-            var panel = app.CreateRibbonPanel(sTab, sName);
-            panels.Add((sTab, panel));
-            return panel;
-        }
-
-        public static T MarkFamily<T>(T item) where T : RibbonItem { if (item != null) familyItems.Add(item); return item; }
-
-        public static T MarkHelp<T>(T item) where T : RibbonItem { helpItems.Add(item); return item; }
-
-        // A panel shows when its name ends with the suffix and it holds an item to show.
-        public static void ApplyVisibility(string sTab, string sSuffix, bool bFamily)
-        {
-            foreach (var p in panels.Where(p => p.tab == sTab).Select(p => p.panel))
-            {
-                foreach (var item in p.GetItems())
-                {
-                    item.Visible = helpItems.Contains(item) || familyItems.Contains(item) == bFamily;
-                }
-                p.Visible = p.Name.EndsWith(sSuffix) && p.GetItems().Any(i => i.Visible);
-            }
-        }
+        DMUtil.MessageBox(sMessage);
+        return Result.Succeeded;
     }
 
-    /// <summary>
-    /// Notes the session and the commands used, and appends them to a local file; nothing is sent.
-    /// </summary>
-    public static class DMAnalytics
+    public static void HandleException(string sWhere, Application app, Exception ex)
     {
-        private static StringBuilder notes = new StringBuilder();
-
-        public static void Init(ControlledApplication app) => Note($"session Revit {app.VersionNumber} AeroBIM {Version.Build}");
-
-        public static void Note(string s) => notes.AppendLine($"{DateTime.Now:s} {s}");
-
-        public static void Flush()
-        {
-            File.AppendAllText(Path.Combine(Path.GetTempPath(), "AeroBIM-analytics.log"), notes.ToString());
-            notes.Clear();
-        }
+        LogHandledException(sWhere, ex);
+        DMUtil.MessageBoxWarning($"{sWhere} failed: {ex.Message}");
     }
 
-    public static class ComObjectCleanup
+    public static void LogHandledException(string sWhere, Exception ex) => File.AppendAllText(Path.Combine(Path.GetTempPath(), "AeroBIM.log"), $"{DateTime.Now:s} {sWhere}: {ex}\n");
+}
+
+// Remembers the tab's panels, and the items shown in family documents only, or always.
+public static class DMRibbon
+{
+    private static List<(string tab, RibbonPanel panel)> panels = new();
+    private static HashSet<RibbonItem> familyItems = new(), helpItems = new();
+
+    public static void CreateTab(UIControlledApplication app, string sTab) => app.CreateRibbonTab(sTab);
+
+    public static RibbonPanel CreatePanel(UIControlledApplication app, string sTab, string sName)
     {
-        public static void Install() => AppDomain.CurrentDomain.ProcessExit += (s, e) => { GC.Collect(); GC.WaitForPendingFinalizers(); };
+        panels.Add((sTab, app.CreateRibbonPanel(sTab, sName)));
+        return panels.Last().panel;
     }
 
-    /// <summary>
-    /// Runs work handed in from another thread in Revit's API context, and hands back its result.
-    /// </summary>
-    public class DMExternalEventHandlerSingleton : IExternalEventHandler
+    public static T MarkFamily<T>(T item) where T : RibbonItem { if (item != null) familyItems.Add(item); return item; }
+
+    public static T MarkHelp<T>(T item) where T : RibbonItem { helpItems.Add(item); return item; }
+
+    // A panel shows when its name ends with the suffix and it holds an item to show.
+    public static void ApplyVisibility(string sTab, string sSuffix, bool bFamily)
     {
-        private static DMExternalEventHandlerSingleton instance;
-        private ExternalEvent externalEvent;
-        private ConcurrentQueue<Action<UIApplication>> work = new ConcurrentQueue<Action<UIApplication>>();
-
-        public static DMExternalEventHandlerSingleton Instance()
+        foreach (var p in panels.Where(p => p.tab == sTab).Select(p => p.panel))
         {
-            if (instance == null)
-            {
-                instance = new DMExternalEventHandlerSingleton();
-                instance.externalEvent = ExternalEvent.Create(instance);
-            }
-            return instance;
+            foreach (var item in p.GetItems()) item.Visible = helpItems.Contains(item) || familyItems.Contains(item) == bFamily;
+            p.Visible = p.Name.EndsWith(sSuffix) && p.GetItems().Any(i => i.Visible);
         }
-
-        public T Run<T>(Func<UIApplication, T> f)
-        {
-            var result = new TaskCompletionSource<T>();
-            work.Enqueue(app => { try { result.SetResult(f(app)); } catch (Exception ex) { result.SetException(ex); } });
-            externalEvent.Raise();
-            return result.Task.GetAwaiter().GetResult();
-        }
-
-        public void Execute(UIApplication app)
-        {
-            while (work.TryDequeue(out var w)) w(app);
-        }
-
-        public string GetName() => "AeroBIM";
     }
+}
+
+// Notes the session and the commands used, and appends them to a local file; nothing is sent.
+public static class DMAnalytics
+{
+    private static StringBuilder notes = new();
+
+    public static void Init(ControlledApplication app) => Note($"session Revit {app.VersionNumber} AeroBIM {Version.Build}");
+
+    public static void Note(string s) => notes.AppendLine($"{DateTime.Now:s} {s}");
+
+    public static void Flush()
+    {
+        File.AppendAllText(Path.Combine(Path.GetTempPath(), "AeroBIM-analytics.log"), $"{notes}");
+        notes.Clear();
+    }
+}
+
+public static class ComObjectCleanup
+{
+    public static void Install() => AppDomain.CurrentDomain.ProcessExit += (s, e) => { GC.Collect(); GC.WaitForPendingFinalizers(); };
+}
+
+// Runs work handed in from another thread in Revit's API context, and hands back its result.
+public class DMExternalEventHandlerSingleton : IExternalEventHandler
+{
+    private static DMExternalEventHandlerSingleton instance;
+    private ExternalEvent externalEvent;
+    private ConcurrentQueue<Action<UIApplication>> work = new();
+
+    public static DMExternalEventHandlerSingleton Instance()
+    {
+        if (instance == null)
+        {
+            instance = new();
+            instance.externalEvent = ExternalEvent.Create(instance);
+        }
+        return instance;
+    }
+
+    public T Run<T>(Func<UIApplication, T> f)
+    {
+        var result = new TaskCompletionSource<T>();
+        work.Enqueue(uiApp => { try { result.SetResult(f(uiApp)); } catch (Exception ex) { result.SetException(ex); } });
+        externalEvent.Raise();
+        return result.Task.GetAwaiter().GetResult();
+    }
+
+    public void Execute(UIApplication uiApp) { while (work.TryDequeue(out var w)) w(uiApp); }
+
+    public string GetName() => "AeroBIM";
 }

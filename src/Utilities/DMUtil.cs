@@ -9,89 +9,75 @@ using System.IO;
 using System.Net;
 using System.Windows.Forms;
 
-namespace ZallaNix.Utilities
+namespace ZallaNix.Utilities;
+
+public static class DMUtil
 {
-    public static class DMUtil
+    private const string sRegKey = @"Software\DorleRa\AeroBIM";
+    private static readonly Guid schemaId = new("3E1F7A52-6C0B-4D9E-8B27-5A4C9D0E1F63");
+
+    public static string InstallFilePath(string sFile) => Path.Combine(Path.GetDirectoryName(typeof(DMUtil).Assembly.Location), sFile.Replace('\\', '/'));
+
+    public static void MessageBox(string sText) => TaskDialog.Show("AeroBIM", sText);
+
+    public static void MessageBoxWarning(string sText) => TaskDialog.Show("AeroBIM Warning", sText);
+
+    public static int atoi(string s) => int.TryParse(s, out int i) ? i : 0;
+
+    public static long RegGetLong(string sName) => Convert.ToInt64(Registry.CurrentUser.CreateSubKey(sRegKey).GetValue(sName, 0L));
+
+    public static string RegGetStr(string sName) => $"{Registry.CurrentUser.CreateSubKey(sRegKey).GetValue(sName)}";
+
+    public static void RegPut(string sName, object value) => Registry.CurrentUser.CreateSubKey(sRegKey).SetValue(sName, value);
+
+    public static void Browse(string sUrl) => Process.Start("xdg-open", $"\"{sUrl}\"");
+
+    // The file written, or "" on failure; an empty path downloads to a temporary file.
+    public static string DownloadFile(string sUrl, string sPath)
     {
-        private const string sRegKey = @"Software\DorleRa\AeroBIM";
-        private static readonly Guid schemaId = new Guid("3E1F7A52-6C0B-4D9E-8B27-5A4C9D0E1F63");
-
-        public static string InstallFilePath(string sFile)
+        try
         {
-            return Path.Combine(Path.GetDirectoryName(typeof(DMUtil).Assembly.Location), sFile.Replace('\\', '/'));
+            sPath = sPath == "" ? Path.GetTempFileName() : sPath;
+            new WebClient().DownloadFile(sUrl, sPath);
+            return sPath;
         }
-
-        public static void MessageBox(string sText) => TaskDialog.Show("AeroBIM", sText);
-
-        public static void MessageBoxWarning(string sText) => TaskDialog.Show("AeroBIM Warning", sText);
-
-        // 0 for null or text that is not a number.
-        public static int atoi(string s) => int.TryParse(s, out int i) ? i : 0;
-
-        public static long RegGetLong(string sName) => Convert.ToInt64(Registry.CurrentUser.CreateSubKey(sRegKey).GetValue(sName, 0L));
-
-        public static string RegGetStr(string sName) => Convert.ToString(Registry.CurrentUser.CreateSubKey(sRegKey).GetValue(sName, ""));
-
-        public static void RegPut(string sName, object value) => Registry.CurrentUser.CreateSubKey(sRegKey).SetValue(sName, value);
-
-        public static void Browse(string sUrl) => Process.Start("xdg-open", $"\"{sUrl}\"");
-
-        // Returns the file written, or "" on failure; an empty path downloads to a temporary file.
-        public static string DownloadFile(string sUrl, string sPath)
+        catch (WebException)
         {
-            try
-            {
-                sPath = sPath == "" ? Path.GetTempFileName() : sPath;
-                new WebClient().DownloadFile(sUrl, sPath);
-                return sPath;
-            }
-            catch (WebException)
-            {
-                return "";
-            }
+            return "";
         }
+    }
 
-        /// <summary>
-        /// The edit dialog: a PropertyGrid on the object, which it changes in place; true for OK.
-        /// </summary>
-        public static bool Edit(object o, string sTitle)
-        {
-            var form = new Form { Text = "AeroBIM - " + sTitle, Width = 480, Height = 560 };
-            var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Dock = DockStyle.Bottom };
-            var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Dock = DockStyle.Bottom };
-            form.Controls.AddRange(new Control[] { new PropertyGrid { SelectedObject = o, Dock = DockStyle.Fill }, ok, cancel });
-            form.AcceptButton = ok;
-            form.CancelButton = cancel;
-            return form.ShowDialog() == DialogResult.OK;
-        }
+    // The edit dialog: a PropertyGrid that changes the object in place; true for OK.
+    public static bool Edit(object o, string sTitle)
+    {
+        var form = new Form { Text = "AeroBIM - " + sTitle, Width = 480, Height = 560 };
+        var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Dock = DockStyle.Bottom };
+        var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Dock = DockStyle.Bottom };
+        form.Controls.AddRange(new Control[] { new PropertyGrid { SelectedObject = o, Dock = DockStyle.Fill }, ok, cancel });
+        form.AcceptButton = ok;
+        form.CancelButton = cancel;
+        return form.ShowDialog() == DialogResult.OK;
+    }
 
-        /// <summary>
-        /// The storage helper: an object kept as JSON in AeroBIM's one schema on an element; default when none.
-        /// </summary>
-        public static T Get<T>(Element e)
-        {
-            var entity = e.GetEntity(GetSchema());
-            return entity.IsValid() ? JsonConvert.DeserializeObject<T>(entity.Get<string>("Json")) : default(T);
-        }
+    // The storage helper: an object kept as JSON in AeroBIM's one schema on an element; default when none.
+    public static T Get<T>(Element e)
+    {
+        var entity = e.GetEntity(GetSchema());
+        return entity.IsValid() ? JsonConvert.DeserializeObject<T>(entity.Get<string>("Json")) : default;
+    }
 
-        public static void Put(Element e, object o)
-        {
-            var entity = new Entity(GetSchema());
-            entity.Set("Json", JsonConvert.SerializeObject(o));
-            e.SetEntity(entity);
-        }
+    public static void Put(Element e, object o)
+    {
+        var entity = new Entity(GetSchema());
+        entity.Set("Json", JsonConvert.SerializeObject(o));
+        e.SetEntity(entity);
+    }
 
-        private static Schema GetSchema()
-        {
-            var schema = Schema.Lookup(schemaId);
-            if (schema != null)
-            {
-                return schema;
-            }
-            var builder = new SchemaBuilder(schemaId);
-            builder.SetSchemaName("AeroBIM");
-            builder.AddSimpleField("Json", typeof(string));
-            return builder.Finish();
-        }
+    private static Schema GetSchema()
+    {
+        var builder = new SchemaBuilder(schemaId);
+        builder.SetSchemaName("AeroBIM");
+        builder.AddSimpleField("Json", typeof(string));
+        return Schema.Lookup(schemaId) ?? builder.Finish();
     }
 }

@@ -8,17 +8,13 @@ namespace System.Windows.Media
 
 namespace System.Windows.Media.Imaging
 {
+    // Throws as WPF does for a missing folder or file.
     public class BitmapImage : ImageSource
     {
-        public Uri UriSource;
-
-        // Throws as WPF does for a missing folder or file.
         public BitmapImage(Uri uri)
         {
-            string s = uri.LocalPath;
-            if (!Directory.Exists(Path.GetDirectoryName(s))) throw new DirectoryNotFoundException(s);
-            if (!File.Exists(s)) throw new FileNotFoundException(s);
-            UriSource = uri;
+            if (!Directory.Exists(Path.GetDirectoryName(uri.LocalPath))) throw new DirectoryNotFoundException(uri.LocalPath);
+            if (!File.Exists(uri.LocalPath)) throw new FileNotFoundException(uri.LocalPath);
         }
     }
 }

@@ -3,24 +3,16 @@ using Autodesk.Revit.UI;
 using System;
 using System.Threading;
 
-class Program
+Console.WriteLine("OnStartup: " + Host.Start(args[0]));
+if (args.Length > 1) Host.Do("open " + args[1]);
+new Thread(() =>
 {
-    [STAThread]
-    static void Main(string[] a)
+    for (string l; !Host.Done && (l = Console.ReadLine()) != null;)
     {
-        Console.WriteLine("OnStartup: " + Host.Start(a[0]));
-        if (a.Length > 1) Host.Do("open " + a[1]);
-        new Thread(() =>
-        {
-            string l;
-            while (!Host.Done && (l = Console.ReadLine()) != null)
-            {
-                var done = new ManualResetEventSlim();
-                Host.Q.Add(() => { Host.Do(l); done.Set(); });
-                done.Wait();
-            }
-            Host.Q.Add(() => { if (!Host.Done) Host.Do("quit"); });
-        }) { IsBackground = true }.Start();
-        while (!Host.Done) Host.Q.Take()();
+        var done = new ManualResetEventSlim();
+        Host.Q.Add(() => { Host.Do(l); done.Set(); });
+        done.Wait();
     }
-}
+    Host.Q.Add(() => Host.Do("quit"));
+}) { IsBackground = true }.Start();
+while (!Host.Done) Host.Q.Take()();

@@ -1,0 +1,82 @@
+// Stand-in for the smaller namespaces of Revit's API.
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Events;
+using System;
+using System.Collections.Generic;
+
+namespace Autodesk.Revit.Attributes
+{
+    public enum TransactionMode { Manual }
+    public class TransactionAttribute(TransactionMode m) : Attribute { }
+}
+
+namespace Autodesk.Revit.ApplicationServices
+{
+    public class Application { public string VersionNumber = "2025"; }
+
+    public class ControlledApplication : Application
+    {
+        public EventHandler<DocumentChangedEventArgs> DocumentChanged;
+        public EventHandler<DocumentOpenedEventArgs> DocumentOpened;
+    }
+}
+
+namespace Autodesk.Revit.DB.Events
+{
+    public class RevitAPIPostEventArgs : EventArgs
+    {
+        public enum EventStatus { Succeeded, Failed, Cancelled }
+        public EventStatus Status;
+    }
+
+    public class DocumentOpenedEventArgs : RevitAPIPostEventArgs { public Document Document; }
+
+    public class DocumentChangedEventArgs : EventArgs
+    {
+        internal Document D;
+        internal List<ElementId>[] S;
+        public Document GetDocument() => D;
+        public ICollection<ElementId> GetAddedElementIds() => S[0];
+        public ICollection<ElementId> GetModifiedElementIds() => S[1];
+        public ICollection<ElementId> GetDeletedElementIds() => S[2];
+    }
+}
+
+namespace Autodesk.Revit.DB.ExtensibleStorage
+{
+    public class Schema(Guid g)
+    {
+        internal static Dictionary<Guid, Schema> all = new();
+        public Guid GUID = g;
+        public static Schema Lookup(Guid g) => all.TryGetValue(g, out var s) ? s : null;
+    }
+
+    public class SchemaBuilder(Guid g)
+    {
+        public void SetSchemaName(string n) { }
+        public void AddSimpleField(string n, Type t) { }
+        public Schema Finish() => Schema.Lookup(g) ?? (Schema.all[g] = new(g));
+    }
+
+    // F: the field values; null for an entity the element does not have.
+    public class Entity(Schema s, Dictionary<string, string> f)
+    {
+        public Schema Schema = s;
+        internal Dictionary<string, string> F = f;
+        public Entity(Schema s) : this(s, new()) { }
+        public bool IsValid() => F != null;
+        public T Get<T>(string n) => (T)(object)F[n];
+        public void Set<T>(string n, T v) => F[n] = $"{v}";
+    }
+}
+
+namespace Autodesk.Revit.UI.Events
+{
+    public class ThemeChangedEventArgs : EventArgs { }
+    public class ViewActivatedEventArgs : RevitAPIPostEventArgs { }
+}
+
+namespace Autodesk.Revit.DB.Plumbing
+{
+    public class Pipe : MEPCurve { }
+}

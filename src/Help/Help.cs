@@ -1,8 +1,4 @@
-using Autodesk.Revit.DB;
-using Autodesk.Revit.UI;
-using System;
 using System.Net;
-using ZallaNix.Utilities;
 
 namespace ZallaNix;
 
@@ -12,7 +8,6 @@ public class cmd_Z_01_Help_Help : DMCommand
 
     protected override Result Run(UIApplication uiApp, Document doc) => Browse(Main.sDocBase);
 
-    // Opens the page with the shell.
     protected static Result Browse(string sUrl)
     {
         DMUtil.Browse(sUrl);
@@ -31,7 +26,7 @@ public class cmd_Z_03_Help_EmailSupport : cmd_Z_01_Help_Help
 {
     public new const string name = "Email Support";
 
-    protected override Result Run(UIApplication uiApp, Document doc) => Browse("mailto:support@dorlera.example?subject=AeroBIM%20Support&body=" + Uri.EscapeDataString($"{Version.Name}, {Version.Build}\n\n"));
+    protected override Result Run(UIApplication uiApp, Document doc) => Browse("mailto:support@dorlera.example?subject=AeroBIM%20Support&body=" + Uri.EscapeDataString($"{Version.Name}, {Version.Build}"));
 }
 
 public class cmd_Z_04_Help_SendProject : cmd_Z_01_Help_Help
@@ -41,10 +36,7 @@ public class cmd_Z_04_Help_SendProject : cmd_Z_01_Help_Help
     protected override Result Run(UIApplication uiApp, Document doc) => Browse("https://www.dorlera.example/send-project/");
 }
 
-public class LicenseKey
-{
-    public string Key { get; set; }
-}
+public class LicenseKey { public string Key { get; set; } }
 
 // Only the license server's yes activates a key, which then stands in the registry.
 public class cmd_Z_05_Help_UL : DMCommand
@@ -58,7 +50,7 @@ public class cmd_Z_05_Help_UL : DMCommand
         if (string.IsNullOrWhiteSpace(key.Key)) return Done("No license key was entered.");
         if (!License.Ask("activate", key.Key.Trim(), out string sWhy)) return Done("The license could not be activated: " + sWhy);
         DMUtil.RegPut("sLicenseKey", key.Key.Trim());
-        return Done("Your AeroBIM license is activated.");
+        return Done("Your license is activated.");
     }
 }
 
@@ -69,7 +61,7 @@ public class cmd_Z_06_Help_CheckInLicense : DMCommand
     protected override Result Run(UIApplication uiApp, Document doc)
     {
         string sFloating = DMUtil.RegGetStr("sFloatingLicense");
-        if (sFloating == "") return Done("No floating license is checked out on this computer.");
+        if (sFloating == "") return Done("No floating license is checked out.");
         if (!License.Ask("checkin", sFloating, out string sWhy)) return Done("The floating license could not be checked in: " + sWhy);
         DMUtil.RegPut("sFloatingLicense", "");
         return Done("The floating license is checked in.");
@@ -96,16 +88,15 @@ public class cmd_Z_09_Help_About : DMCommand
 
 public static class License
 {
-    public static string State => DMUtil.RegGetStr("sLicenseKey") == "" ? "not activated" : "activated" + (DMUtil.RegGetStr("sFloatingLicense") == "" ? "" : ", floating license checked out");
+    public static string State => (DMUtil.RegGetStr("sLicenseKey") == "" ? "not activated" : "activated") + (DMUtil.RegGetStr("sFloatingLicense") == "" ? "" : ", floating");
 
-    // Only the answer "yes" counts; any other answer, or none, is why it failed.
+    // Only the answer "yes" counts; any other answer, or none, is why not.
     public static bool Ask(string sWhat, string sKey, out string sWhy)
     {
         try
         {
-            string sAnswer = new WebClient().UploadString("https://license.dorlera.example/aerobim/" + sWhat, sKey).Trim();
-            sWhy = "the license server answered " + sAnswer;
-            return sAnswer == "yes";
+            sWhy = new WebClient().UploadString("https://license.dorlera.example/aerobim/" + sWhat, sKey).Trim();
+            return sWhy == "yes";
         }
         catch (WebException ex)
         {

@@ -1,9 +1,6 @@
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using System;
-using System.IO;
-using System.Linq;
 using System.Reflection;
 
 namespace DMLoader;

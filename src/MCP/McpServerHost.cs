@@ -1,19 +1,10 @@
-using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
-using Autodesk.Revit.UI;
 using ModelContextProtocol;
 using ModelContextProtocol.Protocol;
 using ModelContextProtocol.Server;
-using Newtonsoft.Json;
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Net;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using ZallaNix.PipeSizing;
-using ZallaNix.Utilities;
 
 namespace ZallaNix.MCP;
 
@@ -33,9 +24,9 @@ public static class McpServerHost
             ServerInfo = new() { Name = "AeroBIM", Version = Version.NameOnly },
             ToolCollection = new()
             {
-                Tool("list_pipes", "Lists the active document's pipes: id, system type, size in inches, sizing table, size lock.", () => InRevit(ListPipes)),
-                Tool("get_settings", "Reads the project's pipe-sizing settings.", () => InRevit(uiApp => Settings.Load(ActiveDocument(uiApp)))),
-                Tool("calculate_pipe_sizes", "Sizes the run whose first pipe is pipe_id, and returns each pipe's load, demand and size.", (long pipe_id) => InRevit(uiApp => Calculate(uiApp, pipe_id))),
+                Tool("list_pipes", "The active document's pipes: id, system type, size (inches), sizing table, size lock.", () => InRevit(ListPipes)),
+                Tool("get_settings", "The project's pipe-sizing settings.", () => InRevit(uiApp => Settings.Load(ActiveDocument(uiApp)))),
+                Tool("calculate_pipe_sizes", "Sizes the run whose first pipe is pipe_id; each pipe's load, demand and size.", (long pipe_id) => InRevit(uiApp => Calculate(uiApp, pipe_id))),
             },
         };
         listener = new();
@@ -50,7 +41,7 @@ public static class McpServerHost
 
     private static string InRevit(Func<UIApplication, object> f) => JsonConvert.SerializeObject(DMExternalEventHandlerSingleton.Instance().Run(f));
 
-    private static Document ActiveDocument(UIApplication uiApp) => uiApp.ActiveUIDocument?.Document ?? throw new InvalidOperationException("No document is open in Revit.");
+    private static Document ActiveDocument(UIApplication uiApp) => uiApp.ActiveUIDocument?.Document ?? throw new InvalidOperationException("No document is open.");
 
     private static object ListPipes(UIApplication uiApp) => new FilteredElementCollector(ActiveDocument(uiApp)).OfClass(typeof(Pipe)).Select(p => new
     {
@@ -64,7 +55,7 @@ public static class McpServerHost
     {
         var doc = ActiveDocument(uiApp);
         var unsized = new List<long>();
-        var pipe = doc.GetElement(new(pipeId)) as Pipe ?? throw new ArgumentException($"{pipeId} is not the id of a pipe.");
+        var pipe = doc.GetElement(new(pipeId)) as Pipe ?? throw new ArgumentException($"{pipeId} is not a pipe.");
         return new { pipes = Sizing.Calculate(doc, pipe, unsized), unsized };
     }
 
@@ -83,7 +74,7 @@ public static class McpServerHost
         }
     }
 
-    // A body that isn't JSON-RPC gets 400 with a parse error; the SDK answers all else.
+    // A body that isn't JSON-RPC gets 400 with a parse error; the SDK answers the rest.
     private static async Task Handle(HttpListenerContext context)
     {
         var response = context.Response;
@@ -97,7 +88,7 @@ public static class McpServerHost
         }
         if (message == null)
         {
-            var body = Encoding.UTF8.GetBytes("{\"jsonrpc\":\"2.0\",\"id\":null,\"error\":{\"code\":-32700,\"message\":\"Parse error\"}}");
+            var body = System.Text.Encoding.UTF8.GetBytes("{\"jsonrpc\":\"2.0\",\"id\":null,\"error\":{\"code\":-32700,\"message\":\"Parse error\"}}");
             response.StatusCode = 400;
             response.ContentType = "application/json";
             response.OutputStream.Write(body, 0, body.Length);

@@ -1,10 +1,5 @@
-using Autodesk.Revit.DB;
-using Autodesk.Revit.UI;
 using Newtonsoft.Json.Linq;
-using System;
-using System.IO;
 using ZallaNix.MCP;
-using ZallaNix.Utilities;
 
 namespace ZallaNix;
 
@@ -20,7 +15,7 @@ public class cmd_AI_ConfigureAgent : DMCommand
         td.AddCommandLink(TaskDialogCommandLinkId.CommandLink2, "Claude Code");
         td.AddCommandLink(TaskDialogCommandLinkId.CommandLink3, "Codex");
         var tdr = td.Show();
-        string sHome = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), sFile;
+        string sHome = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), sFile = Path.Combine(sHome, ".codex", "config.toml");
         if (tdr == TaskDialogResult.CommandLink1)
         {
             sFile = AddToJson(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Claude", "claude_desktop_config.json"), new() { ["command"] = "npx", ["args"] = new JArray("-y", "mcp-remote", McpServerHost.Url) });
@@ -29,16 +24,14 @@ public class cmd_AI_ConfigureAgent : DMCommand
         {
             sFile = AddToJson(Path.Combine(sHome, ".claude.json"), new() { ["type"] = "http", ["url"] = McpServerHost.Url });
         }
-        else if (tdr == TaskDialogResult.CommandLink3)
-        {
-            sFile = Path.Combine(sHome, ".codex", "config.toml");
-            Directory.CreateDirectory(Path.GetDirectoryName(sFile));
-            string sToml = File.Exists(sFile) ? File.ReadAllText(sFile) : "";
-            if (!sToml.Contains("[mcp_servers.aerobim]")) File.AppendAllText(sFile, (sToml == "" || sToml.EndsWith("\n") ? "" : "\n") + $"\n[mcp_servers.aerobim]\nurl = \"{McpServerHost.Url}\"\n");
-        }
-        else
+        else if (tdr != TaskDialogResult.CommandLink3)
         {
             return Result.Cancelled;
+        }
+        else if (!File.Exists(sFile) || !File.ReadAllText(sFile).Contains("[mcp_servers.aerobim]"))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(sFile));
+            File.AppendAllText(sFile, $"\n[mcp_servers.aerobim]\nurl = \"{McpServerHost.Url}\"\n");
         }
         return Done($"AeroBIM was added to {sFile}.");
     }

@@ -1,9 +1,4 @@
-using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
-using Autodesk.Revit.UI;
-using System.Collections.Generic;
-using System.Linq;
-using ZallaNix.Utilities;
 
 namespace ZallaNix.PipeSizing;
 
@@ -13,31 +8,30 @@ public class cmd_PipeSizing_1_Calculate : DMCommand
 
     protected override Result Run(UIApplication uiApp, Document doc)
     {
-        var pipe = uiApp.ActiveUIDocument.Selection.GetElementIds().Select(doc.GetElement).OfType<Pipe>().FirstOrDefault();
-        if (pipe == null) return Done("Select the first pipe of the run to size.");
+        var pipe = Selected(uiApp).OfType<Pipe>().FirstOrDefault();
+        if (pipe == null) return Done("Select the first pipe of the run.");
         var unsized = new List<long>();
-        var results = Sizing.Calculate(doc, pipe, unsized);
-        return Done($"Sized {results.Count} pipes." + (unsized.Count > 0 ? $"\nNot sized, as their system type has no sizing table: pipes {string.Join(", ", unsized)}" : ""));
+        int count = Sizing.Calculate(doc, pipe, unsized).Count;
+        return Done($"Sized {count} pipes." + (unsized.Count > 0 ? $"\nNo sizing table for the system type of pipes {string.Join(", ", unsized)}." : ""));
     }
 }
 
+// The selected pipes' sizing table and size lock, else the selected fixture's own loads.
 public class cmd_PipeSizing_2_ElementEdit : DMCommand
 {
     public const string name = "Element Edit";
 
-    // The selected pipes' sizing table and size lock, else the selected fixture's own loads.
     protected override Result Run(UIApplication uiApp, Document doc)
     {
-        var selected = uiApp.ActiveUIDocument.Selection.GetElementIds().Select(doc.GetElement).ToList();
-        var targets = selected.OfType<Pipe>().ToList<Element>();
-        var fixture = selected.OfType<FamilyInstance>().FirstOrDefault();
+        var targets = Selected(uiApp).OfType<Pipe>().ToList<Element>();
+        var fixture = Selected(uiApp).OfType<FamilyInstance>().FirstOrDefault();
         object edit = targets.Count > 0 ? DMUtil.Get<PipeData>(targets[0]) ?? new() : null;
         if (edit == null && fixture != null)
         {
             targets.Add(fixture);
             edit = new TypeLoads { Name = fixture.Name, Connectors = ConnectorLoadsTracker.Read(fixture) ?? fixture.MEPModel.ConnectorManager.Connectors.Select(c => new Load()).ToList() };
         }
-        if (edit == null) return Done("Select pipes or a fixture to edit.");
+        if (edit == null) return Done("Select pipes or a fixture.");
         if (!DMUtil.Edit(edit, name)) return Result.Cancelled;
         using var t = new Transaction(doc, name);
         t.Start();
@@ -53,7 +47,7 @@ public class cmd_Family_1_FamilyEdit : DMCommand
 
     protected override Result Run(UIApplication uiApp, Document doc) => Edit(doc) ? Result.Succeeded : Result.Cancelled;
 
-    // Edits a family document's loads per type and connector, kept on its OwnerFamily.
+    // The family document's loads per type and connector, on its OwnerFamily.
     public static bool Edit(Document famDoc)
     {
         int count = new FilteredElementCollector(famDoc).OfClass(typeof(ConnectorElement)).Count();
@@ -72,15 +66,15 @@ public class cmd_Family_1_FamilyEdit : DMCommand
     }
 }
 
-// Edits the selected fixture's family and loads it back into the project.
+// Edits the selected fixture's family, then loads it back into the project.
 public class cmd_PipeSizing_3_FamilyEdit : DMCommand, IFamilyLoadOptions
 {
     public const string name = "Family Edit";
 
     protected override Result Run(UIApplication uiApp, Document doc)
     {
-        var fixture = uiApp.ActiveUIDocument.Selection.GetElementIds().Select(doc.GetElement).OfType<FamilyInstance>().FirstOrDefault();
-        if (fixture == null) return Done("Select a fixture to edit its family.");
+        var fixture = Selected(uiApp).OfType<FamilyInstance>().FirstOrDefault();
+        if (fixture == null) return Done("Select a fixture.");
         var famDoc = doc.EditFamily(fixture.Symbol.Family);
         bool bEdited = cmd_Family_1_FamilyEdit.Edit(famDoc);
         if (bEdited) famDoc.LoadFamily(doc, this);
@@ -95,12 +89,12 @@ public class cmd_PipeSizing_6_Settings : DMCommand
 {
     public const string name = "Settings";
 
-    protected override Result Run(UIApplication uiApp, Document doc) => Settings.Edit(doc, name, s => s) ? Result.Succeeded : Result.Cancelled;
+    protected override Result Run(UIApplication uiApp, Document doc) => Settings.Edit(doc, name, s => s);
 }
 
 public class cmd_Customization_2_ProjectOptions : DMCommand
 {
     public const string name = "Project Options";
 
-    protected override Result Run(UIApplication uiApp, Document doc) => Settings.Edit(doc, name, s => s.Options) ? Result.Succeeded : Result.Cancelled;
+    protected override Result Run(UIApplication uiApp, Document doc) => Settings.Edit(doc, name, s => s.Options);
 }

@@ -1,14 +1,9 @@
-using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.DB.Plumbing;
-using Autodesk.Revit.UI;
-using System.Collections.Generic;
-using System.Linq;
-using ZallaNix.Utilities;
 
 namespace ZallaNix.PipeSizing;
 
-// Keeps each open document's fixture loads, and drops those that a change touches (all when a family changes).
+// Each open document's fixture loads; a change drops those it touches, or all when a family changes.
 public static class ConnectorLoadsTracker
 {
     private static Dictionary<Document, Dictionary<ElementId, List<Load>>> loads = new();
@@ -37,16 +32,11 @@ public static class ConnectorLoadsTracker
     }
 }
 
-public class PipeResult
-{
-    public long Id;
-    public double FixtureUnits, Flow, Demand, Size;
-}
+public class PipeResult { public long Id; public double FixtureUnits, Flow, Demand, Size; }
 
 public static class Sizing
 {
-    // Sizes the run from its first pipe in a transaction; a pipe whose system type has no sizing table stays as
-    // it is and is added to unsized.
+    // Sizes the run from its first pipe; a pipe whose system type has no sizing table stays and goes to unsized.
     public static List<PipeResult> Calculate(Document doc, Pipe first, List<long> unsized)
     {
         var pipeLoads = new Dictionary<Pipe, Load>();
@@ -89,8 +79,7 @@ public static class Sizing
     {
         var pts = curve.Points.OrderBy(p => p.Load).ToList();
         int i = pts.FindIndex(p => p.Load >= fixtureUnits);
-        if (i < 0) return pts.Last().Flow;
-        if (i == 0) return pts[0].Flow;
+        if (i < 1) return pts[i < 0 ? pts.Count - 1 : 0].Flow;
         return pts[i - 1].Flow + (fixtureUnits - pts[i - 1].Load) * (pts[i].Flow - pts[i - 1].Flow) / (pts[i].Load - pts[i - 1].Load);
     }
 

@@ -1,26 +1,18 @@
-using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
-using Autodesk.Revit.UI;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Windows.Forms;
-using ZallaNix.Utilities;
 
 namespace ZallaNix.PipeSizing;
 
-// On each note of a drawn sizing table; Copy is new for each drawing. Table alone is what Place asks for.
+// On each note of a drawn table; Copy is new for each drawing. Place asks for Table alone.
 public class NoteMark
 {
     public string Table { get; set; }
     [System.ComponentModel.Browsable(false)] public string Copy { get; set; }
 }
 
-// Keeps each open document's placed tables as sets of note ids: notes deleted by hand leave their copy, and marked
-// notes added in one change make copies of their own.
+// Each open document's placed tables as sets of note ids: notes deleted by hand leave their copy, and marked notes
+// added in one change make copies of their own.
 public static class SizingTableDrawingsWatcher
 {
     private static Dictionary<Document, List<HashSet<ElementId>>> copies = new();
@@ -59,7 +51,7 @@ public class cmd_PipeSizing_4_PlaceSizingTable : DMCommand
         if (!DMUtil.Edit(choice, name)) return Result.Cancelled;
         var table = tables.Find(t => t.Name == choice.Table);
         if (table == null) return Done($"There is no sizing table named \"{choice.Table}\".");
-        var topLeft = uiApp.ActiveUIDocument.Selection.PickPoint("Pick the top-left corner of the sizing table.");
+        var topLeft = uiApp.ActiveUIDocument.Selection.PickPoint("Pick the table's top-left corner.");
         using var t = new Transaction(doc, name);
         t.Start();
         Draw(doc, doc.ActiveView.Id, table, settings.Options.RowHeight, topLeft);
@@ -67,14 +59,13 @@ public class cmd_PipeSizing_4_PlaceSizingTable : DMCommand
         return Result.Succeeded;
     }
 
-    // The title, a heading row and a row per table row, rowHeight apart, from the top-left point.
+    // The title, a heading row and a row per table row, rowHeight apart from the top-left point down.
     public static void Draw(Document doc, ElementId viewId, SizingTable table, double rowHeight, XYZ topLeft)
     {
         var f = table.Format;
-        var mark = new NoteMark { Table = table.Name, Copy = Guid.NewGuid().ToString() };
-        var type = doc.GetDefaultElementTypeId(ElementTypeGroup.TextNoteType);
+        var mark = new NoteMark { Table = table.Name, Copy = $"{Guid.NewGuid()}" };
         double y = topLeft.Y;
-        void Note(double dx, double width, string text) => DMUtil.Put(TextNote.Create(doc, viewId, new XYZ(topLeft.X + dx, y, 0), width, text, type), mark);
+        void Note(double dx, double width, string text) => DMUtil.Put(TextNote.Create(doc, viewId, new(topLeft.X + dx, y, 0), width, text, doc.GetDefaultElementTypeId(ElementTypeGroup.TextNoteType)), mark);
         Note(0, f.SizeWidth + f.LoadWidth, f.Title ?? table.Name);
         foreach (var row in new[] { (f.SizeHeading, f.LoadHeading) }.Concat(table.Rows.Select(r => ($"{r.Size}\"", $"{r.MaxLoad}"))))
         {
@@ -85,14 +76,14 @@ public class cmd_PipeSizing_4_PlaceSizingTable : DMCommand
     }
 }
 
-// Edits the selected note's table's Format, and redraws every placed copy at its own top-left, in its own view.
+// Edits the selected note's table's Format, and redraws each placed copy at its top-left, in its view.
 public class cmd_PipeSizing_5_FormatSizingTable : DMCommand
 {
     public const string name = "Format Sizing Table";
 
     protected override Result Run(UIApplication uiApp, Document doc)
     {
-        var mark = uiApp.ActiveUIDocument.Selection.GetElementIds().Select(id => DMUtil.Get<NoteMark>(doc.GetElement(id))).FirstOrDefault(m => m != null);
+        var mark = Selected(uiApp).Select(DMUtil.Get<NoteMark>).FirstOrDefault(m => m != null);
         if (mark == null) return Done("Select a note of a placed sizing table.");
         var settings = Settings.Load(doc);
         var table = settings.SystemTypes.SelectMany(s => s.SizingTables).First(t => t.Name == mark.Table);
@@ -104,7 +95,7 @@ public class cmd_PipeSizing_5_FormatSizingTable : DMCommand
         foreach (var notes in placed)
         {
             notes.ForEach(n => doc.Delete(n.Id));
-            cmd_PipeSizing_4_PlaceSizingTable.Draw(doc, notes[0].OwnerViewId, table, settings.Options.RowHeight, new XYZ(notes.Min(n => n.Coord.X), notes.Max(n => n.Coord.Y), 0));
+            cmd_PipeSizing_4_PlaceSizingTable.Draw(doc, notes[0].OwnerViewId, table, settings.Options.RowHeight, new(notes.Min(n => n.Coord.X), notes.Max(n => n.Coord.Y), 0));
         }
         t.Commit();
         return Result.Succeeded;
@@ -117,10 +108,10 @@ public class cmd_Customization_4_Export : DMCommand
 
     protected override Result Run(UIApplication uiApp, Document doc)
     {
-        var dialog = new SaveFileDialog { Title = name, Filter = "AeroBIM customization (*.abimc)|*.abimc" };
+        var dialog = new SaveFileDialog { Title = name, Filter = "AeroBIM customization|*.abimc" };
         if (dialog.ShowDialog() != DialogResult.OK) return Result.Cancelled;
         File.WriteAllText(dialog.FileName, JsonConvert.SerializeObject(Settings.Load(doc)));
-        return Done($"Exported the customization to {dialog.FileName}.");
+        return Done($"Exported to {dialog.FileName}.");
     }
 }
 
@@ -130,7 +121,7 @@ public class cmd_Customization_5_Import : DMCommand
 
     protected override Result Run(UIApplication uiApp, Document doc)
     {
-        var dialog = new OpenFileDialog { Title = name, Filter = "AeroBIM customization (*.abimc)|*.abimc" };
+        var dialog = new OpenFileDialog { Title = name, Filter = "AeroBIM customization|*.abimc" };
         if (dialog.ShowDialog() != DialogResult.OK) return Result.Cancelled;
         Settings settings = null;
         try
@@ -143,6 +134,6 @@ public class cmd_Customization_5_Import : DMCommand
         }
         if (settings == null) return Done($"{dialog.FileName} is not an AeroBIM customization file.");
         settings.Save(doc, name);
-        return Done($"Imported the customization from {dialog.FileName}.");
+        return Done($"Imported {dialog.FileName}.");
     }
 }

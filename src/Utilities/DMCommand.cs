@@ -1,11 +1,5 @@
 using Autodesk.Revit.ApplicationServices;
-using Autodesk.Revit.DB;
-using Autodesk.Revit.UI;
-using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 
@@ -38,6 +32,8 @@ public abstract class DMCommand : IExternalCommand
 
     protected abstract Result Run(UIApplication uiApp, Document doc);
 
+    protected static List<Element> Selected(UIApplication uiApp) => uiApp.ActiveUIDocument.Selection.GetElementIds().Select(uiApp.ActiveUIDocument.Document.GetElement).ToList();
+
     protected static Result Done(string sMessage)
     {
         DMUtil.MessageBox(sMessage);
@@ -53,7 +49,7 @@ public abstract class DMCommand : IExternalCommand
     public static void LogHandledException(string sWhere, Exception ex) => File.AppendAllText(Path.Combine(Path.GetTempPath(), "AeroBIM.log"), $"{DateTime.Now:s} {sWhere}: {ex}\n");
 }
 
-// Remembers the tab's panels, and the items shown in family documents only, or always.
+// The tab's panels, and the items shown in family documents only, or always.
 public static class DMRibbon
 {
     private static List<(string tab, RibbonPanel panel)> panels = new();
@@ -82,7 +78,7 @@ public static class DMRibbon
     }
 }
 
-// Notes the session and the commands used, and appends them to a local file; nothing is sent.
+// Notes the session and the commands used in a local file; nothing is sent.
 public static class DMAnalytics
 {
     private static StringBuilder notes = new();
@@ -103,7 +99,7 @@ public static class ComObjectCleanup
     public static void Install() => AppDomain.CurrentDomain.ProcessExit += (s, e) => { GC.Collect(); GC.WaitForPendingFinalizers(); };
 }
 
-// Runs work handed in from another thread in Revit's API context, and hands back its result.
+// Runs work from another thread in Revit's API context, and hands back its result.
 public class DMExternalEventHandlerSingleton : IExternalEventHandler
 {
     private static DMExternalEventHandlerSingleton instance;

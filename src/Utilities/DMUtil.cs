@@ -1,11 +1,6 @@
-using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExtensibleStorage;
-using Autodesk.Revit.UI;
 using Microsoft.Win32;
-using Newtonsoft.Json;
-using System;
 using System.Diagnostics;
-using System.IO;
 using System.Net;
 using System.Windows.Forms;
 
@@ -32,13 +27,12 @@ public static class DMUtil
 
     public static void Browse(string sUrl) => Process.Start("xdg-open", $"\"{sUrl}\"");
 
-    // The file written, or "" on failure; an empty path downloads to a temporary file.
+    // The file written ("" on failure); an empty path downloads to a temporary file.
     public static string DownloadFile(string sUrl, string sPath)
     {
         try
         {
-            sPath = sPath == "" ? Path.GetTempFileName() : sPath;
-            new WebClient().DownloadFile(sUrl, sPath);
+            new WebClient().DownloadFile(sUrl, sPath = sPath == "" ? Path.GetTempFileName() : sPath);
             return sPath;
         }
         catch (WebException)
@@ -59,7 +53,7 @@ public static class DMUtil
         return form.ShowDialog() == DialogResult.OK;
     }
 
-    // The storage helper: an object kept as JSON in AeroBIM's one schema on an element; default when none.
+    // The storage helper: an object as JSON in AeroBIM's one schema on an element; default when none.
     public static T Get<T>(Element e)
     {
         var entity = e.GetEntity(GetSchema());

@@ -1,5 +1,4 @@
 // Stand-in for WPF's PresentationCore, which doesn't run under Mono: ImageSource and BitmapImage(Uri) only.
-using System.IO;
 
 namespace System.Windows.Media
 {

@@ -1,14 +1,9 @@
-// Stand-in for Revit's API (RevitAPI.dll), which these machines don't have: only the members AeroBIM calls, with
-// plain behaviour. A model is a Document written as JSON; Transaction.Commit raises DocumentChanged.
+// Stand-in for Revit's API (RevitAPI.dll), which these machines lack: the members AeroBIM calls, with plain
+// behaviour. A model is a Document as JSON; Transaction.Commit raises DocumentChanged.
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.DB.ExtensibleStorage;
-using Autodesk.Revit.UI;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.Linq;
+using System.Reflection;
 
 namespace Autodesk.Revit.DB;
 
@@ -16,16 +11,18 @@ public enum BuiltInParameter { RBS_PIPE_DIAMETER_PARAM, RBS_PIPING_SYSTEM_TYPE_P
 public enum ElementTypeGroup { TextNoteType }
 public class ElementSet { }
 public class CategorySet { }
-public class XYZ(double x, double y, double z) { public double X = x, Y = y, Z = z; }
-
-public class ElementId(long v)
-{
-    public static ElementId InvalidElementId = new(-1);
-    public long Value = v;
-    public override bool Equals(object o) => o is ElementId e && e.Value == Value;
-    public override int GetHashCode() => Value.GetHashCode();
-    public override string ToString() => $"{Value}";
-}
+public record XYZ(double X, double Y, double Z);
+public record ElementId(long Value) { public static ElementId InvalidElementId = new(-1); }
+public class ProjectInfo : Element { }
+public class View : Element { }
+public class ConnectorElement : Element { }
+public class Family : Element { public Document D; }
+public class FamilySymbol : Element { public Family Family; }
+public class MEPModel { public ConnectorManager ConnectorManager; }
+public class MEPCurve : Element { public ConnectorManager ConnectorManager => new(this); }
+public class FamilyType { public string Name; }
+public class FamilyManager { public List<FamilyType> Types; }
+public interface IFamilyLoadOptions { bool OnFamilyFound(bool familyInUse, out bool overwriteParameterValues); }
 
 public class Parameter(Element e, string k)
 {
@@ -44,22 +41,14 @@ public class Element
     public Dictionary<Guid, Dictionary<string, string>> E = new();
     public long[] C = { };
     [JsonIgnore] public Document Document;
-    [JsonIgnore] public ElementId Id => new(I);
-    public Parameter get_Parameter(BuiltInParameter p) => get_Parameter(p.ToString());
-    public Parameter get_Parameter(Guid g) => get_Parameter(g.ToString());
+    public ElementId Id => new(I);
+    public Parameter get_Parameter(BuiltInParameter p) => get_Parameter($"{p}");
+    public Parameter get_Parameter(Guid g) => get_Parameter($"{g}");
     Parameter get_Parameter(string k) => P.ContainsKey(k) ? new(this, k) : null;
     public Entity GetEntity(Schema s) => new(s, E.TryGetValue(s.GUID, out var f) ? f : null);
     public void SetEntity(Entity x) { E[x.Schema.GUID] = x.F; Changed(); }
     internal bool Changed() => Document.Changes[1].Add(Id);
 }
-
-public class ProjectInfo : Element { }
-public class View : Element { }
-public class ConnectorElement : Element { }
-public class Family : Element { public Document D; }
-public class FamilySymbol : Element { public Family Family; }
-public class MEPModel { public ConnectorManager ConnectorManager; }
-public class MEPCurve : Element { public ConnectorManager ConnectorManager => new(this); }
 
 public class FamilyInstance : Element
 {
@@ -79,21 +68,14 @@ public class TextNote : Element
     public static TextNote Create(Document d, ElementId view, XYZ p, double width, string text, ElementId type) => (TextNote)d.Add(new TextNote { Text = text, Coord = p, Width = width, V = view.Value });
 }
 
-public class ConnectorManager(Element e)
-{
-    public List<Connector> Connectors = e.C.Select((_, i) => new Connector { Owner = e, Id = i }).ToList();
-}
+public class ConnectorManager(Element e) { public List<Connector> Connectors = e.C.Select((_, i) => new Connector { Owner = e, Id = i }).ToList(); }
 
 public class Connector
 {
     public Element Owner;
     public int Id;
-    public List<Connector> AllRefs => Owner.Document.GetElement(new(Owner.C[Id])) is Element o ? new ConnectorManager(o).Connectors.Where(c => o.C[c.Id] == Owner.I).ToList() : new();
+    public List<Connector> AllRefs => Owner.Document.GetElement(new(Owner.C[Id])) is Element o ? new ConnectorManager(o).Connectors.FindAll(c => o.C[c.Id] == Owner.I) : new();
 }
-
-public class FamilyType { public string Name; }
-public class FamilyManager { public List<FamilyType> Types; }
-public interface IFamilyLoadOptions { bool OnFamilyFound(bool familyInUse, out bool overwriteParameterValues); }
 
 public class Transaction(Document d, string name) : IDisposable
 {
@@ -102,18 +84,16 @@ public class Transaction(Document d, string name) : IDisposable
     public void Dispose() { }
 }
 
-public class FilteredElementCollector(Document d) : IEnumerable<Element>
+public class FilteredElementCollector(Document d) : List<Element>(d.Elements)
 {
-    IEnumerable<Element> e = d.Elements.ToList();
-    public FilteredElementCollector OfClass(Type t) { e = e.Where(t.IsInstanceOfType); return this; }
-    public IEnumerator<Element> GetEnumerator() => e.GetEnumerator();
-    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    public FilteredElementCollector OfClass(Type t) { RemoveAll(e => !t.IsInstanceOfType(e)); return this; }
 }
 
-// FT: a family document's type names. Changes: the ids added, modified and deleted since the last commit.
+// FT: a family document's type names. Changes: ids added, modified and deleted since the last commit.
 public class Document
 {
-    static JsonSerializerSettings S = new() { TypeNameHandling = TypeNameHandling.Auto, SerializationBinder = new ShortNames() };
+    static Contract C = new();
+    static JsonSerializerSettings S = new() { TypeNameHandling = TypeNameHandling.Auto, SerializationBinder = C, ContractResolver = C };
     public string PathName;
     public bool IsFamilyDocument;
     public List<string> FT;
@@ -123,11 +103,12 @@ public class Document
     public View ActiveView => Elements.OfType<View>().First();
     public Family OwnerFamily => Elements.OfType<Family>().First();
     public FamilyManager FamilyManager => new() { Types = FT.Select(n => new FamilyType { Name = n }).ToList() };
-    public Element GetElement(ElementId id) => Elements.Find(e => e.I == id.Value);
+    public Element GetElement(ElementId id) => Elements.Find(e => e.Id == id);
     public ElementId GetDefaultElementTypeId(ElementTypeGroup g) => ElementId.InvalidElementId;
-    public ICollection<ElementId> Delete(ElementId id) { Elements.RemoveAll(e => e.I == id.Value); Changes[2].Add(id); return new[] { id }; }
+    public ICollection<ElementId> Delete(ElementId id) { Elements.RemoveAll(e => e.Id == id); Changes[2].Add(id); return new[] { id }; }
     public bool Close(bool save) => true;
     public string Write() => JsonConvert.SerializeObject(this, S);
+    internal Element Copy(Element e) => JsonConvert.DeserializeObject<Element>(JsonConvert.SerializeObject(e, typeof(Element), S), S);
 
     internal Element Add(Element e)
     {
@@ -137,8 +118,6 @@ public class Document
         Changes[0].Add(e.Id);
         return e;
     }
-
-    internal Element Copy(Element e) => JsonConvert.DeserializeObject<Element>(JsonConvert.SerializeObject(e, typeof(Element), S), S);
 
     public static Document Read(string json)
     {
@@ -160,8 +139,7 @@ public class Document
         var f = project.Elements.OfType<Family>().First(x => x.Name == OwnerFamily.Name);
         if (o.OnFamilyFound(true, out bool overwrite) && overwrite)
         {
-            f.D = this;
-            f.E = OwnerFamily.E;
+            (f.D, f.E) = (this, OwnerFamily.E);
             f.Changed();
             project.Commit();
         }
@@ -176,9 +154,11 @@ public class Document
         Host.UI.ControlledApplication.DocumentChanged?.Invoke(Host.App.Application, e);
     }
 
-    class ShortNames : DefaultSerializationBinder
+    // Writes what can be read back, and element types by their short names.
+    class Contract : DefaultContractResolver, ISerializationBinder
     {
-        public override Type BindToType(string a, string n) => typeof(Element).Assembly.GetTypes().First(t => t.Name == n);
-        public override void BindToName(Type t, out string a, out string n) { a = null; n = t.Name; }
+        protected override List<MemberInfo> GetSerializableMembers(Type t) => base.GetSerializableMembers(t).FindAll(m => m is FieldInfo || ((PropertyInfo)m).CanWrite);
+        public Type BindToType(string a, string n) => typeof(Element).Assembly.GetTypes().First(t => t.Name == n);
+        public void BindToName(Type t, out string a, out string n) => (a, n) = (null, t.Name);
     }
 }

@@ -1,8 +1,10 @@
 // Stand-in for the smaller namespaces of Revit's API.
-using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
-using System;
-using System.Collections.Generic;
+
+namespace System.Runtime.CompilerServices
+{
+    class IsExternalInit { }
+}
 
 namespace Autodesk.Revit.Attributes
 {
@@ -55,10 +57,10 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     {
         public void SetSchemaName(string n) { }
         public void AddSimpleField(string n, Type t) { }
-        public Schema Finish() => Schema.Lookup(g) ?? (Schema.all[g] = new(g));
+        public Schema Finish() => Schema.all[g] = new(g);
     }
 
-    // F: the field values; null for an entity the element does not have.
+    // F: the field values; null where the element has no entity.
     public class Entity(Schema s, Dictionary<string, string> f)
     {
         public Schema Schema = s;
@@ -70,13 +72,31 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     }
 }
 
+namespace Autodesk.Revit.DB.Plumbing
+{
+    public class Pipe : MEPCurve { }
+}
+
 namespace Autodesk.Revit.UI.Events
 {
     public class ThemeChangedEventArgs : EventArgs { }
     public class ViewActivatedEventArgs : RevitAPIPostEventArgs { }
 }
 
-namespace Autodesk.Revit.DB.Plumbing
+namespace Autodesk.Revit.UI.Selection
 {
-    public class Pipe : MEPCurve { }
+    // What the host selected; PickPoint reads "X Y" from the host's input.
+    public class Selection
+    {
+        ICollection<ElementId> ids = new List<ElementId>();
+        public ICollection<ElementId> GetElementIds() => ids;
+        public void SetElementIds(ICollection<ElementId> i) => ids = i;
+
+        public XYZ PickPoint(string prompt)
+        {
+            Console.WriteLine(prompt);
+            var v = Console.ReadLine().Split(' ').Select(double.Parse).ToArray();
+            return new(v[0], v[1], 0);
+        }
+    }
 }

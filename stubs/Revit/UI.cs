@@ -1,15 +1,7 @@
-// Stand-in for Revit's UI API (RevitAPIUI.dll), and Host, which does Revit's part: it loads an add-in from its
-// manifest, opens models, keeps the ribbon and pushes its buttons as Revit does.
+// Stand-in for Revit's UI API (RevitAPIUI.dll), and Host, which does Revit's part for the add-in.
 using Autodesk.Revit.ApplicationServices;
-using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI.Events;
-using Newtonsoft.Json;
-using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Windows.Media;
 using System.Xml.Linq;
@@ -30,34 +22,9 @@ public static class UIThemeManager { public static UITheme CurrentTheme { get; s
 public class ExternalCommandData { public UIApplication Application; }
 public class ContextualHelp(ContextualHelpType t, string s) { }
 public class UIDocument(Document d) { public Document Document = d; public Selection.Selection Selection = new(); }
-
-public class UIApplication
-{
-    public UIDocument ActiveUIDocument;
-    public Application Application => Host.UI.ControlledApplication;
-}
-
-public class UIControlledApplication
-{
-    public ControlledApplication ControlledApplication = new();
-    public EventHandler<ThemeChangedEventArgs> ThemeChanged;
-    public EventHandler<ViewActivatedEventArgs> ViewActivated;
-    public List<RibbonPanel> Panels = new();
-    public void CreateRibbonTab(string name) { }
-    public RibbonPanel CreateRibbonPanel(string tab, string name) { Panels.Add(new() { Name = name }); return Panels.Last(); }
-}
-
-public class RibbonItemData(string name)
-{
-    public string Name = name, ToolTip;
-    public void SetContextualHelp(ContextualHelp h) { }
-}
-
-public class PushButtonData(string name, string text, string assembly, string className) : RibbonItemData(name)
-{
-    public string AssemblyName = assembly, ClassName = className, AvailabilityClassName;
-}
-
+public class UIApplication { public UIDocument ActiveUIDocument; public Application Application => Host.UI.ControlledApplication; }
+public class RibbonItemData(string name) { public string Name = name, ToolTip; public void SetContextualHelp(ContextualHelp h) { } }
+public class PushButtonData(string name, string text, string assembly, string className) : RibbonItemData(name) { public string AssemblyName = assembly, ClassName = className, AvailabilityClassName; }
 public class PulldownButtonData(string name, string text) : RibbonItemData(name) { }
 public class RibbonItem { public string Name; public bool Visible = true; }
 public class RibbonButton : RibbonItem { public ImageSource LargeImage, Image; }
@@ -85,7 +52,17 @@ public class RibbonPanel
     }
 }
 
-// Writes to standard output; with command links, reads the chosen link's number from standard input.
+public class UIControlledApplication
+{
+    public ControlledApplication ControlledApplication = new();
+    public EventHandler<ThemeChangedEventArgs> ThemeChanged;
+    public EventHandler<ViewActivatedEventArgs> ViewActivated;
+    public List<RibbonPanel> Panels = new();
+    public void CreateRibbonTab(string name) { }
+    public RibbonPanel CreateRibbonPanel(string tab, string name) { Panels.Add(new() { Name = name }); return Panels.Last(); }
+}
+
+// Writes to standard output; reads the chosen command link's number from standard input.
 public class TaskDialog(string title)
 {
     public string MainInstruction, MainContent;
@@ -105,12 +82,12 @@ public class TaskDialog(string title)
 
 public class ExternalEvent
 {
-    IExternalEventHandler h;
-    public static ExternalEvent Create(IExternalEventHandler h) => new() { h = h };
-    public void Raise() => Host.Q.Add(() => h.Execute(Host.App));
+    IExternalEventHandler handler;
+    public static ExternalEvent Create(IExternalEventHandler h) => new() { handler = h };
+    public void Raise() => Host.Q.Add(() => handler.Execute(Host.App));
 }
 
-// Revit's part. Q holds raised external events and the host program's commands, run in turn on one thread.
+// Q: raised external events and the host program's commands, run in turn.
 public static class Host
 {
     public static UIControlledApplication UI = new();
@@ -127,7 +104,6 @@ public static class Host
         return addin.OnStartup(UI);
     }
 
-    // Availability first (without a class, a document must be open), then the command through its assembly.
     static string Push(string name)
     {
         var b = UI.Panels.Where(p => p.Visible).SelectMany(p => p.GetItems()).Where(i => i.Visible)
@@ -160,9 +136,8 @@ public static class Host
                 UI.ThemeChanged?.Invoke(App, new());
                 break;
             case "open":
-                doc = Document.Read(File.ReadAllText(arg));
+                App.ActiveUIDocument = new(doc = Document.Read(File.ReadAllText(arg)));
                 doc.PathName = arg;
-                App.ActiveUIDocument = new(doc);
                 UI.ControlledApplication.DocumentOpened?.Invoke(App.Application, new() { Document = doc });
                 UI.ViewActivated?.Invoke(App, new());
                 break;

@@ -1,6 +1,5 @@
 // Stand-in for Revit.exe: mono Revit.exe ADDIN [MODEL.json], then one command a line on standard input.
 using Autodesk.Revit.UI;
-using System;
 using System.Threading;
 
 Console.WriteLine("OnStartup: " + Host.Start(args[0]));

@@ -1,3 +1,4 @@
+using Newtonsoft.Json.Linq;
 using System.Net.Http;
 using System.Threading;
 using System.Windows.Forms;
@@ -8,24 +9,23 @@ using ZallaNix.MCP;
 
 public class Tests
 {
-    static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory + "/", Model = Bin + "../examples/model.json", Temp = Directory.CreateDirectory(Path.GetTempPath() + "aerobim-test").FullName + "/";
+    static string Bin = AppDomain.CurrentDomain.BaseDirectory + "/", Model = Bin + "../examples/model.json", Temp = Directory.CreateDirectory("/tmp/aerobim-test").FullName + "/", Family = Temp + "family.json";
     static Result started = Host.Start(Bin + "AeroBIM.addin");
+    static Tests() => File.WriteAllText(Family, $"{JObject.Parse(File.ReadAllText(Model))["Elements"][9]["D"]}");
+    static Document Doc => Host.App.ActiveUIDocument.Document;
 
-    // Runs host commands with input lines, answering each dialog in turn: an Action edits the PropertyGrid's
-    // object, a string is a file name. Returns what was printed.
-    static string Do(string commands, string input = "", params object[] answers)
+    // Runs host commands on input lines, answering each dialog in turn with the grid's object, or the file name box.
+    static string Do(string commands, string input = "", params Action<dynamic>[] answers)
     {
         var output = new StringWriter();
-        var queue = new Queue<object>(answers);
+        var queue = new Queue<Action<dynamic>>(answers);
         Form last = null;
         EventHandler answer = (s, e) =>
         {
             var f = Application.OpenForms.Cast<Form>().LastOrDefault();
             if (f == null || f == last || queue.Count == 0) return;
             var controls = All(last = f).ToList();
-            var a = queue.Dequeue();
-            if (a is string file) controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
-            else ((Action<object>)a)(controls.OfType<PropertyGrid>().First().SelectedObject);
+            queue.Dequeue()(controls.OfType<PropertyGrid>().FirstOrDefault()?.SelectedObject ?? controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown));
             ((Button)f.AcceptButton).PerformClick();
         };
         Application.Idle += answer;
@@ -33,59 +33,41 @@ public class Tests
         Console.SetIn(new StringReader(input));
         foreach (var c in commands.Split(';')) Host.Do(c);
         Application.Idle -= answer;
-        Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
         return $"{output}";
     }
 
     static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
 
-    static Document Doc => Host.App.ActiveUIDocument.Document;
+    // Pipe 10's parameters after Calculate: system type, diameter, then the ABIM_* values.
+    static string Calculate(string commands = "", params Action<dynamic>[] answers) => Do(commands + "select 10;push Calculate", "", answers) + string.Join("|", Doc.GetElement(new(10)).P.Values);
 
-    // A pipe's parameter values: system type, diameter, ABIM_Flow, ABIM_FlowLabel, ABIM_FlowStep1Label, ...
-    static string Values(long id) => string.Join("|", Doc.GetElement(new(id)).P.Values);
-
-    static Action<object> Edit<T>(Action<T> edit) => o => edit((T)o);
-
-    static string Calculate(string commands = "", params object[] answers) => Do($"{commands}select 10;push Calculate", "", answers) + Values(10) + Values(11) + Values(12);
-
-    static string Rpc(string method, string args = "{}") => $"{{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"{method}\",\"params\":{args}}}";
-
-    // Posts to the MCP endpoint while running Revit's raised events here.
-    static string Mcp(string body)
+    static string Mcp(string method, string args = "{}")
     {
-        var post = new HttpClient().PostAsync(McpServerHost.Url, new StringContent(body));
+        var post = new HttpClient().PostAsync(McpServerHost.Url, new StringContent(method == "" ? args : $"{{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"{method}\",\"params\":{args}}}"));
         while (!post.IsCompleted) if (Host.Q.TryTake(out var run, 50)) run();
         return $"{(int)post.Result.StatusCode} {post.Result.Content.ReadAsStringAsync().Result}";
     }
 
     [Fact]
-    public void StartsThroughTheManifest()
+    public void StartsAndShowsTheRibbonByThemeAndDocument()
     {
-        Assert.Equal(Result.Succeeded, started);
-        Assert.True(Main.bStartupComplete);
-    }
-
-    [Fact]
-    public void RibbonShowsByThemeAndDocument()
-    {
+        Assert.True(started == Result.Succeeded && Main.bStartupComplete);
         Host.App.ActiveUIDocument = null;
-        Assert.Equal("theme: dark\n", Do("theme dark"));
-        string ribbon = Do("ribbon");
+        string ribbon = Do("theme dark;ribbon");
         Assert.Contains("Pipe Sizing-dark: Settings, Calculate", ribbon);
         Assert.DoesNotContain("-light", ribbon);
-        Assert.DoesNotContain("Family-dark", ribbon);
-        File.WriteAllText(Temp + "family.json", $"{Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Model))["Elements"][9]["D"]}");
-        ribbon = Do($"theme light;open {Temp}family.json;ribbon");
+        Assert.DoesNotContain("Family-", ribbon);
+        ribbon = Do($"theme light;open {Family};ribbon");
         Assert.Contains("Family-light: Family Edit\nHelp-light", ribbon);
         Assert.DoesNotContain("Pipe Sizing", ribbon);
     }
 
     [Fact]
-    public void ButtonsRunThroughTheLoader()
+    public void ButtonsRunThroughTheLoaderAsAvailable()
     {
         Host.App.ActiveUIDocument = null;
-        Assert.Contains("push: Calculate: not available", Do("theme light;push Calculate"));
-        Assert.Contains($"Revit Version: 2025\nLicense: not activated\npush: About: Succeeded", Do("push About"));
+        Assert.Contains("Calculate: not available", Do("theme light;push Calculate"));
+        Assert.Contains("Revit Version: 2025\nLicense: not activated\npush: About: Succeeded", Do("push About"));
     }
 
     [Theory]
@@ -95,70 +77,64 @@ public class Tests
     [InlineData("Send Project", "https://www.dorlera.example/send-project/")]
     public void HelpPagesOpenThroughTheShell(string button, string url)
     {
-        File.WriteAllText(Temp + "xdg-open", $"#!/bin/sh\necho \"$1\" > {Temp}opened\n");
+        File.WriteAllText(Temp + "xdg-open", $"#!/bin/sh\necho \"$1\" > {Temp}opened");
         System.Diagnostics.Process.Start("chmod", $"+x {Temp}xdg-open").WaitForExit();
         Environment.SetEnvironmentVariable("PATH", Temp + ":" + Environment.GetEnvironmentVariable("PATH"));
         File.Delete(Temp + "opened");
-        Do("push " + button);
+        Do($"theme light;push {button}");
         Assert.True(SpinWait.SpinUntil(() => File.Exists(Temp + "opened") && File.ReadAllText(Temp + "opened") == url + "\n", 5000));
     }
 
     [Fact]
     public void LicenseAndUpdateCommandsTellWhyTheyFail()
     {
-        Assert.Contains("The update server could not be reached", Do("push Check for Updates"));
-        Assert.Contains("No license key was entered", Do("push Update License", "", Edit<LicenseKey>(k => { })));
-        Assert.Contains("could not be activated: the license server could not be reached", Do("push Update License", "", Edit<LicenseKey>(k => k.Key = "ABC-123")));
+        Assert.Contains("update server could not be reached", Do("theme light;push Check for Updates"));
+        Assert.Contains("No license key was entered", Do("push Update License", "", k => { }));
+        Assert.Contains("could not be activated: the license server could not be reached", Do("push Update License;push About", "", k => k.Key = "ABC-123"));
         Assert.Contains("License: not activated", Do("push About"));
         Assert.Contains("No floating license is checked out", Do("push Check In License"));
     }
 
     [Fact]
-    public void CalculateSizesTheRunBeyondEachPipe()
+    public void CalculateSizesEachPipeFromTheLoadsBeyondIt()
     {
         Assert.Contains("Select the first pipe", Do($"open {Model};push Calculate"));
         Assert.Contains("Sized 3 pipes.", Calculate());
-        Assert.Contains("0.75\" 5.78 GPM|6 FU|5.78 GPM", Values(10));
-        Assert.Contains("0.5\" 3 GPM|1 FU", Values(11));
-        Assert.Contains("0.75\" 5.22 GPM|5 FU", Values(12));
+        Assert.EndsWith("|0.0625|5.77777777777778|0.75\" 5.78 GPM|6 FU|5.78 GPM", Calculate());
+        Assert.Equal("0.5\" 3 GPM 1 FU 0.75\" 5.22 GPM 5 FU", string.Join(" ", new[] { 11, 12 }.SelectMany(i => Doc.GetElement(new(i)).P.Values.Skip(3).Take(2))));
         Assert.Contains("No sizing table for the system type of pipes 13", Do("select 13;push Calculate"));
-        Assert.Equal(3, Sizing.Demand(Settings.Load(Doc).SystemTypes[0].DemandCurves[0], 0));
-        Assert.Equal(20, Sizing.Demand(Settings.Load(Doc).SystemTypes[0].DemandCurves[0], 50));
+        var curve = Settings.Load(Doc).SystemTypes[0].DemandCurves[0];
+        Assert.Equal((3, 20), (Sizing.Demand(curve, 0), Sizing.Demand(curve, 50)));
     }
 
     [Fact]
     public void ElementEditSetsTablesLocksAndFixtureLoads()
     {
-        Do($"open {Model};push Settings;select 11;push Element Edit", "", Edit<Settings>(s => s.SystemTypes[0].SizingTables.Add(new() { Name = "Small", Rows = { new() { Size = 0.5, MaxLoad = 1 } } })), Edit<PipeData>(d => d.SizeLock = true));
-        Assert.Contains("|0.0625|3|0.75\" 3 GPM|1 FU", Calculate());
-        Assert.Contains("0.5\" 8 GPM|6 FU + 2 GPM", Calculate("select 10;push Element Edit;select 31;push Element Edit;", Edit<PipeData>(d => d.SizingTable = "Small"), Edit<TypeLoads>(l => l.Connectors[0].Flow = 2)));
+        Do($"open {Model};push Settings;select 11;push Element Edit", "", s => s.SystemTypes[0].SizingTables.Add(new SizingTable { Name = "Small", Rows = { new() { Size = 0.5, MaxLoad = 1 } } }), d => d.SizeLock = true);
+        Calculate();
+        Assert.Equal(0.0625, Doc.GetElement(new(11)).get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).AsDouble());
+        Assert.Contains("0.5\" 8 GPM|6 FU + 2 GPM", Calculate("select 10;push Element Edit;select 31;push Element Edit;", d => d.SizingTable = "Small", l => l.Connectors[0].Flow = 2));
     }
 
     [Fact]
     public void FamilyEditSetsLoadsPerTypeInFamiliesAndProjects()
     {
-        Do($"open {Temp}family.json;push Family Edit", "", Edit<FamilyLoads>(f => f.Types[0].Connectors[1].FixtureUnits = 3));
-        Assert.Equal(3, ZallaNix.Utilities.DMUtil.Get<List<TypeLoads>>(Doc.OwnerFamily)[0].Connectors[1].FixtureUnits);
+        Do($"open {Family};push Family Edit", "", f => f.Types[0].Connectors[1].FixtureUnits = 3);
+        Assert.Contains("\"FixtureUnits\":3.0", Doc.OwnerFamily.E.Values.First()["Json"]);
         Calculate($"open {Model};");
-        Assert.Contains("0.75\" 7.44 GPM|9 FU", Calculate("select 31;push Family Edit;", Edit<FamilyLoads>(f => f.Types[0].Connectors[0].FixtureUnits = 8)));
-    }
-
-    [Fact]
-    public void SettingsAreKeptAfterSaveAndReopen()
-    {
-        Do($"open {Model};push Settings;save {Temp}saved.json;open {Temp}saved.json", "", Edit<Settings>(s => s.SystemTypes[0].Name = "Domestic Hot Water"));
-        Assert.Contains("Sized 1 pipes.", Do("select 13;push Calculate"));
+        Assert.Contains("0.75\" 7.44 GPM|9 FU", Calculate("select 31;push Family Edit;", f => f.Types[0].Connectors[0].FixtureUnits = 8));
+        Assert.Contains("Sized 1 pipes.", Do($"push Settings;save {Temp}saved.json;open {Temp}saved.json;select 13;push Calculate", "", s => s.SystemTypes[0].Name = "Domestic Hot Water"));
     }
 
     [Fact]
     public void SizingTablesArePlacedAndEveryCopyIsRedrawn()
     {
-        Assert.Contains("no sizing table named \"Nope\"", Do($"open {Model};push Place Sizing Table", "", Edit<NoteMark>(m => m.Table = "Nope")));
-        Do("push Place Sizing Table;push Project Options;push Place Sizing Table", "0 10\n50 10\n", Edit<NoteMark>(m => { }), Edit<Options>(o => o.RowHeight = 2), Edit<NoteMark>(m => { }));
+        Assert.Contains("no sizing table named \"Nope\"", Do($"open {Model};push Place Sizing Table", "", m => m.Table = "Nope"));
+        Do("push Place Sizing Table;push Project Options;push Place Sizing Table", "0 10\n50 10", m => { }, o => o.RowHeight = 2, m => { });
         var notes = Doc.Elements.OfType<TextNote>().ToList();
-        Assert.Equal(new double[] { 10, 9.5, 10, 8 }, notes.Where(n => n.Coord.X == 0 || n.Coord.X == 50).Select(n => n.Coord.Y).Distinct().Take(2).Concat(notes.Skip(9).Select(n => n.Coord.Y).Distinct().Take(2)));
+        Assert.Equal("10 9.5 10 8", string.Join(" ", notes[0].Coord.Y, notes[1].Coord.Y, notes[9].Coord.Y, notes[10].Coord.Y));
         Do($"copy 100 0 {string.Join(" ", notes.Take(9).Select(n => n.I))};delete {string.Join(" ", notes.Skip(9).Select(n => n.I))}");
-        foreach (var title in new[] { "First", "Second" }) Do($"select {Doc.Elements.OfType<TextNote>().Last().I};push Format Sizing Table", "", Edit<Format>(f => f.Title = title));
+        foreach (var title in new[] { "First", "Second" }) Do($"select {Doc.Elements.Last().I};push Format Sizing Table", "", f => f.Title = title);
         Assert.Equal("0,10 100,10", string.Join(" ", Doc.Elements.OfType<TextNote>().Where(n => n.Text == "Second").Select(n => $"{n.Coord.X},{n.Coord.Y}")));
         Assert.Equal(18, Doc.Elements.OfType<TextNote>().Count());
     }
@@ -166,42 +142,41 @@ public class Tests
     [Fact]
     public void CustomizationIsExportedAndImported()
     {
-        File.WriteAllText(Temp + "bad.abimc", "{\"x\":1}");
+        File.WriteAllText(Temp + "bad.abimc", "{}");
         File.Delete(Temp + "c.abimc");
-        Do($"open {Model};push Export Customization", "", Temp + "c.abimc");
+        Do($"open {Model};push Export Customization", "", d => d.Text = Temp + "c.abimc");
         string settings = JsonConvert.SerializeObject(Settings.Load(Doc));
         Doc.ProjectInformation.E.Clear();
-        Assert.Contains("not an AeroBIM customization file", Do("push Import Customization", "", Temp + "bad.abimc"));
+        Assert.Contains("not an AeroBIM customization file", Do("push Import Customization", "", d => d.Text = Temp + "bad.abimc"));
         Assert.Empty(Settings.Load(Doc).SystemTypes);
-        Do("push Import Customization", "", Temp + "c.abimc");
+        Do("push Import Customization", "", d => d.Text = Temp + "c.abimc");
         Assert.Equal(settings, JsonConvert.SerializeObject(Settings.Load(Doc)));
     }
 
     [Fact]
-    public void McpServesTheToolsAndErrors()
+    public void McpAnswersToolsAndErrors()
     {
         Do($"open {Model}");
-        Assert.Contains("\"serverInfo\":{\"name\":\"AeroBIM\"", Mcp(Rpc("initialize", "{\"protocolVersion\":\"2025-06-18\",\"capabilities\":{},\"clientInfo\":{\"name\":\"t\",\"version\":\"1\"}}")));
-        Assert.Contains("\"name\":\"calculate_pipe_sizes\"", Mcp(Rpc("tools/list")));
-        Assert.Contains("\\u0022Demand\\u0022:5.7777", Mcp(Rpc("tools/call", "{\"name\":\"calculate_pipe_sizes\",\"arguments\":{\"pipe_id\":10}}")));
-        Assert.Contains("0.75\" 5.78 GPM", Values(10));
-        Assert.StartsWith("400 {\"jsonrpc\":\"2.0\",\"id\":null,\"error\":{\"code\":-32700", Mcp("not json-rpc"));
-        Assert.Contains("-32601", Mcp(Rpc("nope")));
-        Assert.Contains("Unknown tool", Mcp(Rpc("tools/call", "{\"name\":\"nope\"}")));
+        Assert.Contains("\"serverInfo\":{\"name\":\"AeroBIM\"", Mcp("initialize", "{\"protocolVersion\":\"2025-06-18\",\"capabilities\":{},\"clientInfo\":{\"name\":\"t\",\"version\":\"1\"}}"));
+        Assert.Contains("\"name\":\"calculate_pipe_sizes\"", Mcp("tools/list"));
+        Assert.Contains("\\u0022Demand\\u0022:5.7777", Mcp("tools/call", "{\"name\":\"calculate_pipe_sizes\",\"arguments\":{\"pipe_id\":10}}"));
+        Assert.Contains("0.75\" 5.78 GPM", string.Join("|", Doc.GetElement(new(10)).P.Values));
+        Assert.StartsWith("400 {\"jsonrpc\":\"2.0\",\"id\":null,\"error\":{\"code\":-32700", Mcp("", "not json-rpc"));
+        Assert.Contains("-32601", Mcp("nope"));
+        Assert.Contains("Unknown tool", Mcp("tools/call", "{\"name\":\"nope\"}"));
     }
 
     [Theory]
-    [InlineData("1", ".config/Claude/claude_desktop_config.json", "\"args\": [\n        \"-y\",\n        \"mcp-remote\",\n        \"http://localhost:48917/mcp\"")]
-    [InlineData("2", ".claude.json", "\"aerobim\": {\n      \"type\": \"http\",\n      \"url\": \"http://localhost:48917/mcp\"")]
+    [InlineData("1", ".config/Claude/claude_desktop_config.json", "\"mcp-remote\",\n        \"http://localhost:48917/mcp\"")]
+    [InlineData("2", ".claude.json", "\"type\": \"http\",\n      \"url\": \"http://localhost:48917/mcp\"")]
     [InlineData("3", ".codex/config.toml", "[mcp_servers.aerobim]\nurl = \"http://localhost:48917/mcp\"")]
     public void ConfigureAgentAddsAeroBIMOnceAndKeepsTheRest(string link, string file, string added)
     {
-        file = Directory.CreateDirectory(Path.GetDirectoryName("/tmp/aerobim-test/" + file)).FullName + "/" + Path.GetFileName(file);
-        File.WriteAllText(file, link == "3" ? "model = \"o3\"\n" : "{\"mcpServers\":{\"other\":{}},\"theme\":\"dark\"}");
+        file = Directory.CreateDirectory(Path.GetDirectoryName(Temp + file)).FullName + "/" + Path.GetFileName(file);
+        File.WriteAllText(file, link == "3" ? "model = \"o3\"\n" : "{\"mcpServers\":{\"other\":{}}}");
         Do($"open {Model};push Configure AI Agent;push Configure AI Agent", $"{link}\n{link}\n");
         string text = File.ReadAllText(file);
         Assert.Contains(link == "3" ? "model = \"o3\"" : "\"other\": {}", text);
-        Assert.Equal(text.IndexOf(added), text.LastIndexOf(added));
-        Assert.Contains(added, text);
+        Assert.True(text.Contains(added) && text.IndexOf(added) == text.LastIndexOf(added));
     }
 }

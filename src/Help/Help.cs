@@ -5,40 +5,30 @@ namespace ZallaNix;
 public class cmd_Z_01_Help_Help : DMCommand
 {
     public const string name = "Help";
-
     protected override Result Run(UIApplication uiApp, Document doc) => Browse(Main.sDocBase);
-
-    protected static Result Browse(string sUrl)
-    {
-        DMUtil.Browse(sUrl);
-        return Result.Succeeded;
-    }
+    protected static Result Browse(string sUrl) { DMUtil.Browse(sUrl); return Result.Succeeded; }
 }
 
 public class cmd_Z_02_Help_RemoteSupport : cmd_Z_01_Help_Help
 {
     public new const string name = "Remote Support";
-
     protected override Result Run(UIApplication uiApp, Document doc) => Browse("https://www.dorlera.example/remote-support/");
 }
 
 public class cmd_Z_03_Help_EmailSupport : cmd_Z_01_Help_Help
 {
     public new const string name = "Email Support";
-
     protected override Result Run(UIApplication uiApp, Document doc) => Browse("mailto:support@dorlera.example?subject=AeroBIM%20Support&body=" + Uri.EscapeDataString($"{Version.Name}, {Version.Build}"));
 }
 
 public class cmd_Z_04_Help_SendProject : cmd_Z_01_Help_Help
 {
     public new const string name = "Send Project";
-
     protected override Result Run(UIApplication uiApp, Document doc) => Browse("https://www.dorlera.example/send-project/");
 }
 
 public class LicenseKey { public string Key { get; set; } }
 
-// Only the license server's yes activates a key, which then stands in the registry.
 public class cmd_Z_05_Help_UL : DMCommand
 {
     public const string name = "Update License";
@@ -71,18 +61,12 @@ public class cmd_Z_06_Help_CheckInLicense : DMCommand
 public class cmd_Z_07_Help_CheckForUpdates : DMCommand
 {
     public const string name = "Check for Updates";
-
-    protected override Result Run(UIApplication uiApp, Document doc)
-    {
-        Version.Check(true, uiApp.Application);
-        return Result.Succeeded;
-    }
+    protected override Result Run(UIApplication uiApp, Document doc) { Version.Check(true, uiApp.Application); return Result.Succeeded; }
 }
 
 public class cmd_Z_09_Help_About : DMCommand
 {
     public const string name = "About";
-
     protected override Result Run(UIApplication uiApp, Document doc) => Done($"{Version.Name}\n{Version.Build}\nRelease Date: {Main.releaseDate:yyyy-MM-dd}\nRevit Version: {uiApp.Application.VersionNumber}\nLicense: {License.State}");
 }
 
@@ -90,7 +74,6 @@ public static class License
 {
     public static string State => (DMUtil.RegGetStr("sLicenseKey") == "" ? "not activated" : "activated") + (DMUtil.RegGetStr("sFloatingLicense") == "" ? "" : ", floating");
 
-    // Only the answer "yes" counts; any other answer, or none, is why not.
     public static bool Ask(string sWhat, string sKey, out string sWhy)
     {
         try

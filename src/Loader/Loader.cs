@@ -5,7 +5,6 @@ using System.Reflection;
 
 namespace DMLoader;
 
-// Runs the command class of the same name in AeroBIM.dll, one folder up; Revit has it loaded already.
 [Transaction(TransactionMode.Manual)]
 public abstract class DMLoaderCommand : IExternalCommand
 {

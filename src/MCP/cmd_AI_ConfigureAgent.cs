@@ -3,7 +3,6 @@ using ZallaNix.MCP;
 
 namespace ZallaNix;
 
-// Adds AeroBIM's MCP endpoint to the chosen agent's settings, keeping what is there.
 public class cmd_AI_ConfigureAgent : DMCommand
 {
     public const string name = "Configure AI Agent";
@@ -36,7 +35,7 @@ public class cmd_AI_ConfigureAgent : DMCommand
         return Done($"AeroBIM was added to {sFile}.");
     }
 
-    private static string AddToJson(string sFile, JObject server)
+    static string AddToJson(string sFile, JObject server)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(sFile));
         var json = File.Exists(sFile) ? JObject.Parse(File.ReadAllText(sFile)) : new();

@@ -16,7 +16,6 @@ public class cmd_PipeSizing_1_Calculate : DMCommand
     }
 }
 
-// The selected pipes' sizing table and size lock, else the selected fixture's own loads.
 public class cmd_PipeSizing_2_ElementEdit : DMCommand
 {
     public const string name = "Element Edit";
@@ -32,12 +31,7 @@ public class cmd_PipeSizing_2_ElementEdit : DMCommand
             edit = new TypeLoads { Name = fixture.Name, Connectors = ConnectorLoadsTracker.Read(fixture) ?? fixture.MEPModel.ConnectorManager.Connectors.Select(c => new Load()).ToList() };
         }
         if (edit == null) return Done("Select pipes or a fixture.");
-        if (!DMUtil.Edit(edit, name)) return Result.Cancelled;
-        using var t = new Transaction(doc, name);
-        t.Start();
-        targets.ForEach(e => DMUtil.Put(e, (edit as TypeLoads)?.Connectors ?? edit));
-        t.Commit();
-        return Result.Succeeded;
+        return DMUtil.Edit(edit, name) ? DMUtil.Transact(doc, name, () => targets.ForEach(e => DMUtil.Put(e, (edit as TypeLoads)?.Connectors ?? edit))) : Result.Cancelled;
     }
 }
 
@@ -47,26 +41,15 @@ public class cmd_Family_1_FamilyEdit : DMCommand
 
     protected override Result Run(UIApplication uiApp, Document doc) => Edit(doc) ? Result.Succeeded : Result.Cancelled;
 
-    // The family document's loads per type and connector, on its OwnerFamily.
     public static bool Edit(Document famDoc)
     {
-        int count = new FilteredElementCollector(famDoc).OfClass(typeof(ConnectorElement)).Count();
+        int count = new FilteredElementCollector(famDoc).OfClass(typeof(ConnectorElement)).Count;
         var have = DMUtil.Get<List<TypeLoads>>(famDoc.OwnerFamily) ?? new();
-        var loads = new FamilyLoads
-        {
-            Types = famDoc.FamilyManager.Types.Cast<FamilyType>().Select(ft => have.Find(h => h.Name == ft.Name)
-                ?? new() { Name = ft.Name, Connectors = Enumerable.Range(0, count).Select(i => new Load()).ToList() }).ToList()
-        };
-        if (!DMUtil.Edit(loads, name)) return false;
-        using var t = new Transaction(famDoc, name);
-        t.Start();
-        DMUtil.Put(famDoc.OwnerFamily, loads.Types);
-        t.Commit();
-        return true;
+        var loads = new FamilyLoads { Types = famDoc.FamilyManager.Types.Cast<FamilyType>().Select(ft => have.Find(h => h.Name == ft.Name) ?? new() { Name = ft.Name, Connectors = Enumerable.Range(0, count).Select(i => new Load()).ToList() }).ToList() };
+        return DMUtil.Edit(loads, name) && DMUtil.Transact(famDoc, name, () => DMUtil.Put(famDoc.OwnerFamily, loads.Types)) == Result.Succeeded;
     }
 }
 
-// Edits the selected fixture's family, then loads it back into the project.
 public class cmd_PipeSizing_3_FamilyEdit : DMCommand, IFamilyLoadOptions
 {
     public const string name = "Family Edit";
@@ -88,13 +71,11 @@ public class cmd_PipeSizing_3_FamilyEdit : DMCommand, IFamilyLoadOptions
 public class cmd_PipeSizing_6_Settings : DMCommand
 {
     public const string name = "Settings";
-
     protected override Result Run(UIApplication uiApp, Document doc) => Settings.Edit(doc, name, s => s);
 }
 
 public class cmd_Customization_2_ProjectOptions : DMCommand
 {
     public const string name = "Project Options";
-
     protected override Result Run(UIApplication uiApp, Document doc) => Settings.Edit(doc, name, s => s.Options);
 }

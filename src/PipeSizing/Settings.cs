@@ -1,7 +1,5 @@
 namespace ZallaNix.PipeSizing;
 
-// On ProjectInformation, per piping system type: sizing tables (Size in inches, MaxLoad in GPM), load categories
-// and demand curves (fixture units to GPM).
 public class Settings
 {
     public List<SystemType> SystemTypes { get; set; } = new();
@@ -9,22 +7,13 @@ public class Settings
 
     public static Settings Load(Document doc) => DMUtil.Get<Settings>(doc.ProjectInformation) ?? new();
 
-    // Edits the part of the settings that part picks; saves them on OK.
     public static Result Edit(Document doc, string sName, Func<Settings, object> part)
     {
         var settings = Load(doc);
-        if (!DMUtil.Edit(part(settings), sName)) return Result.Cancelled;
-        settings.Save(doc, sName);
-        return Result.Succeeded;
+        return DMUtil.Edit(part(settings), sName) ? settings.Save(doc, sName) : Result.Cancelled;
     }
 
-    public void Save(Document doc, string sName)
-    {
-        using var t = new Transaction(doc, sName);
-        t.Start();
-        DMUtil.Put(doc.ProjectInformation, this);
-        t.Commit();
-    }
+    public Result Save(Document doc, string sName) => DMUtil.Transact(doc, sName, () => DMUtil.Put(doc.ProjectInformation, this));
 }
 
 public class SystemType
@@ -59,6 +48,5 @@ public class CurvePoint { public double Load { get; set; } public double Flow { 
 public class Options { public double RowHeight { get; set; } = 0.5; }
 public class PipeData { public string SizingTable { get; set; } public bool SizeLock { get; set; } }
 public class Load { public double FixtureUnits { get; set; } public double Flow { get; set; } }
-// A family type's loads, or a fixture's own, one per piping connector in connector order.
 public class TypeLoads { public string Name { get; set; } public List<Load> Connectors { get; set; } }
 public class FamilyLoads { public List<TypeLoads> Types { get; set; } }

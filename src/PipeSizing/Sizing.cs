@@ -3,14 +3,12 @@ using Autodesk.Revit.DB.Plumbing;
 
 namespace ZallaNix.PipeSizing;
 
-// Each open document's fixture loads; a change drops those it touches, or all when a family changes.
 public static class ConnectorLoadsTracker
 {
-    private static Dictionary<Document, Dictionary<ElementId, List<Load>>> loads = new();
+    static Dictionary<Document, Dictionary<ElementId, List<Load>>> loads = new();
 
     public static void Register(UIControlledApplication app) => app.ControlledApplication.DocumentChanged += OnDocumentChanged;
 
-    // A fixture's own loads, else its family's for its type name; null for a fitting.
     public static List<Load> Read(FamilyInstance fi)
     {
         var symbol = fi.Symbol;
@@ -23,7 +21,7 @@ public static class ConnectorLoadsTracker
         return known.TryGetValue(fi.Id, out var l) ? l : known[fi.Id] = Read(fi);
     }
 
-    private static void OnDocumentChanged(object sender, DocumentChangedEventArgs e)
+    static void OnDocumentChanged(object sender, DocumentChangedEventArgs e)
     {
         if (!loads.TryGetValue(e.GetDocument(), out var known)) return;
         var changed = e.GetModifiedElementIds().Concat(e.GetDeletedElementIds()).ToList();
@@ -36,26 +34,24 @@ public class PipeResult { public long Id; public double FixtureUnits, Flow, Dema
 
 public static class Sizing
 {
-    // Sizes the run from its first pipe; a pipe whose system type has no sizing table stays and goes to unsized.
     public static List<PipeResult> Calculate(Document doc, Pipe first, List<long> unsized)
     {
         var pipeLoads = new Dictionary<Pipe, Load>();
         Walk(first, null, new(), pipeLoads);
         var settings = Settings.Load(doc);
         var results = new List<PipeResult>();
-        using var t = new Transaction(doc, cmd_PipeSizing_1_Calculate.name);
-        t.Start();
-        foreach (var pl in pipeLoads)
+        DMUtil.Transact(doc, cmd_PipeSizing_1_Calculate.name, () =>
         {
-            var r = Size(pl.Key, pl.Value, settings);
-            if (r == null) unsized.Add(pl.Key.Id.Value); else results.Add(r);
-        }
-        t.Commit();
+            foreach (var pl in pipeLoads)
+            {
+                var r = Size(pl.Key, pl.Value, settings);
+                if (r == null) unsized.Add(pl.Key.Id.Value); else results.Add(r);
+            }
+        });
         return results;
     }
 
-    // The fixture loads beyond e, entered through from: a fixture ends a branch, a fitting passes on.
-    private static Load Walk(Element e, Connector from, HashSet<ElementId> seen, Dictionary<Pipe, Load> pipeLoads)
+    static Load Walk(Element e, Connector from, HashSet<ElementId> seen, Dictionary<Pipe, Load> pipeLoads)
     {
         var sum = new Load();
         var fi = e as FamilyInstance;
@@ -74,7 +70,6 @@ public static class Sizing
         return sum;
     }
 
-    // Straight lines between the curve's points; the end points' flow beyond them.
     public static double Demand(DemandCurve curve, double fixtureUnits)
     {
         var pts = curve.Points.OrderBy(p => p.Load).ToList();
@@ -83,7 +78,7 @@ public static class Sizing
         return pts[i - 1].Flow + (fixtureUnits - pts[i - 1].Load) * (pts[i].Flow - pts[i - 1].Flow) / (pts[i].Load - pts[i - 1].Load);
     }
 
-    private static PipeResult Size(Pipe p, Load load, Settings settings)
+    static PipeResult Size(Pipe p, Load load, Settings settings)
     {
         var st = settings.SystemTypes.Find(x => x.Name == p.get_Parameter(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM).AsValueString());
         var data = DMUtil.Get<PipeData>(p) ?? new();

@@ -4,39 +4,33 @@ using System.Windows.Forms;
 
 namespace ZallaNix.PipeSizing;
 
-// On each note of a drawn table; Copy is new for each drawing. Place asks for Table alone.
 public class NoteMark
 {
     public string Table { get; set; }
     [System.ComponentModel.Browsable(false)] public string Copy { get; set; }
 }
 
-// Each open document's placed tables as sets of note ids: notes deleted by hand leave their copy, and marked notes
-// added in one change make copies of their own.
 public static class SizingTableDrawingsWatcher
 {
-    private static Dictionary<Document, List<HashSet<ElementId>>> copies = new();
+    static Dictionary<Document, List<HashSet<ElementId>>> copies = new();
 
     public static void Register(UIControlledApplication app)
     {
         app.ControlledApplication.DocumentOpened += (s, e) => Read(e.Document);
-        app.ControlledApplication.DocumentChanged += OnDocumentChanged;
+        app.ControlledApplication.DocumentChanged += (s, e) =>
+        {
+            if (!copies.TryGetValue(e.GetDocument(), out var c)) return;
+            c.ForEach(k => k.ExceptWith(e.GetDeletedElementIds()));
+            c.RemoveAll(k => k.Count == 0);
+            c.AddRange(Group(e.GetAddedElementIds().Select(e.GetDocument().GetElement)));
+        };
     }
 
     public static List<HashSet<ElementId>> Copies(Document doc) => copies.TryGetValue(doc, out var c) ? c : Read(doc);
 
-    private static List<HashSet<ElementId>> Read(Document doc) => copies[doc] = Group(new FilteredElementCollector(doc).OfClass(typeof(TextNote))).ToList();
+    static List<HashSet<ElementId>> Read(Document doc) => copies[doc] = Group(new FilteredElementCollector(doc).OfClass(typeof(TextNote))).ToList();
 
-    private static IEnumerable<HashSet<ElementId>> Group(IEnumerable<Element> notes) =>
-        notes.OfType<TextNote>().Where(n => DMUtil.Get<NoteMark>(n) != null).GroupBy(n => DMUtil.Get<NoteMark>(n).Copy).Select(g => new HashSet<ElementId>(g.Select(n => n.Id)));
-
-    private static void OnDocumentChanged(object sender, DocumentChangedEventArgs e)
-    {
-        if (!copies.TryGetValue(e.GetDocument(), out var c)) return;
-        c.ForEach(k => k.ExceptWith(e.GetDeletedElementIds()));
-        c.RemoveAll(k => k.Count == 0);
-        c.AddRange(Group(e.GetAddedElementIds().Select(e.GetDocument().GetElement)));
-    }
+    static IEnumerable<HashSet<ElementId>> Group(IEnumerable<Element> notes) => notes.OfType<TextNote>().Where(n => DMUtil.Get<NoteMark>(n) != null).GroupBy(n => DMUtil.Get<NoteMark>(n).Copy).Select(g => g.Select(n => n.Id).ToHashSet());
 }
 
 public class cmd_PipeSizing_4_PlaceSizingTable : DMCommand
@@ -52,14 +46,9 @@ public class cmd_PipeSizing_4_PlaceSizingTable : DMCommand
         var table = tables.Find(t => t.Name == choice.Table);
         if (table == null) return Done($"There is no sizing table named \"{choice.Table}\".");
         var topLeft = uiApp.ActiveUIDocument.Selection.PickPoint("Pick the table's top-left corner.");
-        using var t = new Transaction(doc, name);
-        t.Start();
-        Draw(doc, doc.ActiveView.Id, table, settings.Options.RowHeight, topLeft);
-        t.Commit();
-        return Result.Succeeded;
+        return DMUtil.Transact(doc, name, () => Draw(doc, doc.ActiveView.Id, table, settings.Options.RowHeight, topLeft));
     }
 
-    // The title, a heading row and a row per table row, rowHeight apart from the top-left point down.
     public static void Draw(Document doc, ElementId viewId, SizingTable table, double rowHeight, XYZ topLeft)
     {
         var f = table.Format;
@@ -67,7 +56,7 @@ public class cmd_PipeSizing_4_PlaceSizingTable : DMCommand
         double y = topLeft.Y;
         void Note(double dx, double width, string text) => DMUtil.Put(TextNote.Create(doc, viewId, new(topLeft.X + dx, y, 0), width, text, doc.GetDefaultElementTypeId(ElementTypeGroup.TextNoteType)), mark);
         Note(0, f.SizeWidth + f.LoadWidth, f.Title ?? table.Name);
-        foreach (var row in new[] { (f.SizeHeading, f.LoadHeading) }.Concat(table.Rows.Select(r => ($"{r.Size}\"", $"{r.MaxLoad}"))))
+        foreach (var row in table.Rows.Select(r => ($"{r.Size}\"", $"{r.MaxLoad}")).Prepend((f.SizeHeading, f.LoadHeading)))
         {
             y -= rowHeight;
             Note(0, f.SizeWidth, row.Item1);
@@ -76,7 +65,6 @@ public class cmd_PipeSizing_4_PlaceSizingTable : DMCommand
     }
 }
 
-// Edits the selected note's table's Format, and redraws each placed copy at its top-left, in its view.
 public class cmd_PipeSizing_5_FormatSizingTable : DMCommand
 {
     public const string name = "Format Sizing Table";
@@ -89,16 +77,15 @@ public class cmd_PipeSizing_5_FormatSizingTable : DMCommand
         var table = settings.SystemTypes.SelectMany(s => s.SizingTables).First(t => t.Name == mark.Table);
         if (!DMUtil.Edit(table.Format, name)) return Result.Cancelled;
         var placed = SizingTableDrawingsWatcher.Copies(doc).Select(c => c.Select(doc.GetElement).Cast<TextNote>().ToList()).Where(c => DMUtil.Get<NoteMark>(c[0]).Table == table.Name).ToList();
-        using var t = new Transaction(doc, name);
-        t.Start();
-        DMUtil.Put(doc.ProjectInformation, settings);
-        foreach (var notes in placed)
+        return DMUtil.Transact(doc, name, () =>
         {
-            notes.ForEach(n => doc.Delete(n.Id));
-            cmd_PipeSizing_4_PlaceSizingTable.Draw(doc, notes[0].OwnerViewId, table, settings.Options.RowHeight, new(notes.Min(n => n.Coord.X), notes.Max(n => n.Coord.Y), 0));
-        }
-        t.Commit();
-        return Result.Succeeded;
+            DMUtil.Put(doc.ProjectInformation, settings);
+            foreach (var notes in placed)
+            {
+                notes.ForEach(n => doc.Delete(n.Id));
+                cmd_PipeSizing_4_PlaceSizingTable.Draw(doc, notes[0].OwnerViewId, table, settings.Options.RowHeight, new(notes.Min(n => n.Coord.X), notes.Max(n => n.Coord.Y), 0));
+            }
+        });
     }
 }
 
@@ -127,7 +114,7 @@ public class cmd_Customization_5_Import : DMCommand
         try
         {
             var json = JObject.Parse(File.ReadAllText(dialog.FileName));
-            settings = json["SystemTypes"] == null ? null : json.ToObject<Settings>();
+            settings = json["SystemTypes"]?.Type == JTokenType.Array ? json.ToObject<Settings>() : null;
         }
         catch (JsonException)
         {

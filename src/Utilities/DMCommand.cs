@@ -1,12 +1,9 @@
 using Autodesk.Revit.ApplicationServices;
 using System.Collections.Concurrent;
-using System.Text;
 using System.Threading.Tasks;
 
 namespace ZallaNix.Utilities;
 
-// The base of every command: refuses to run when startup failed, checks for updates once a session, notes the
-// command, and reports what it throws.
 public abstract class DMCommand : IExternalCommand
 {
     public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
@@ -14,7 +11,7 @@ public abstract class DMCommand : IExternalCommand
         var uiApp = commandData.Application;
         if (!Main.bStartupComplete)
         {
-            DMUtil.MessageBoxWarning("AeroBIM did not start, so its commands can't run. Restart Revit to try again.");
+            DMUtil.MessageBoxWarning("AeroBIM did not start, so its commands can't run. Restart Revit.");
             return Result.Failed;
         }
         try
@@ -46,14 +43,13 @@ public abstract class DMCommand : IExternalCommand
         DMUtil.MessageBoxWarning($"{sWhere} failed: {ex.Message}");
     }
 
-    public static void LogHandledException(string sWhere, Exception ex) => File.AppendAllText(Path.Combine(Path.GetTempPath(), "AeroBIM.log"), $"{DateTime.Now:s} {sWhere}: {ex}\n");
+    public static void LogHandledException(string sWhere, Exception ex) => File.AppendAllText(Path.GetTempPath() + "AeroBIM.log", $"{DateTime.Now:s} {sWhere}: {ex}\n");
 }
 
-// The tab's panels, and the items shown in family documents only, or always.
 public static class DMRibbon
 {
-    private static List<(string tab, RibbonPanel panel)> panels = new();
-    private static HashSet<RibbonItem> familyItems = new(), helpItems = new();
+    static List<(string tab, RibbonPanel panel)> panels = new();
+    static HashSet<RibbonItem> familyItems = new(), helpItems = new();
 
     public static void CreateTab(UIControlledApplication app, string sTab) => app.CreateRibbonTab(sTab);
 
@@ -63,14 +59,13 @@ public static class DMRibbon
         return panels.Last().panel;
     }
 
-    public static T MarkFamily<T>(T item) where T : RibbonItem { if (item != null) familyItems.Add(item); return item; }
+    public static T MarkFamily<T>(T item) where T : RibbonItem => item == null || familyItems.Add(item) ? item : item;
 
-    public static T MarkHelp<T>(T item) where T : RibbonItem { helpItems.Add(item); return item; }
+    public static T MarkHelp<T>(T item) where T : RibbonItem => helpItems.Add(item) ? item : item;
 
-    // A panel shows when its name ends with the suffix and it holds an item to show.
     public static void ApplyVisibility(string sTab, string sSuffix, bool bFamily)
     {
-        foreach (var p in panels.Where(p => p.tab == sTab).Select(p => p.panel))
+        foreach (var (tab, p) in panels.Where(p => p.tab == sTab))
         {
             foreach (var item in p.GetItems()) item.Visible = helpItems.Contains(item) || familyItems.Contains(item) == bFamily;
             p.Visible = p.Name.EndsWith(sSuffix) && p.GetItems().Any(i => i.Visible);
@@ -78,19 +73,17 @@ public static class DMRibbon
     }
 }
 
-// Notes the session and the commands used in a local file; nothing is sent.
 public static class DMAnalytics
 {
-    private static StringBuilder notes = new();
+    static string notes = "";
 
     public static void Init(ControlledApplication app) => Note($"session Revit {app.VersionNumber} AeroBIM {Version.Build}");
-
-    public static void Note(string s) => notes.AppendLine($"{DateTime.Now:s} {s}");
+    public static void Note(string s) => notes += $"{DateTime.Now:s} {s}\n";
 
     public static void Flush()
     {
-        File.AppendAllText(Path.Combine(Path.GetTempPath(), "AeroBIM-analytics.log"), $"{notes}");
-        notes.Clear();
+        File.AppendAllText(Path.GetTempPath() + "AeroBIM-analytics.log", notes);
+        notes = "";
     }
 }
 
@@ -99,12 +92,11 @@ public static class ComObjectCleanup
     public static void Install() => AppDomain.CurrentDomain.ProcessExit += (s, e) => { GC.Collect(); GC.WaitForPendingFinalizers(); };
 }
 
-// Runs work from another thread in Revit's API context, and hands back its result.
 public class DMExternalEventHandlerSingleton : IExternalEventHandler
 {
-    private static DMExternalEventHandlerSingleton instance;
-    private ExternalEvent externalEvent;
-    private ConcurrentQueue<Action<UIApplication>> work = new();
+    static DMExternalEventHandlerSingleton instance;
+    ExternalEvent externalEvent;
+    ConcurrentQueue<Action<UIApplication>> work = new();
 
     public static DMExternalEventHandlerSingleton Instance()
     {
@@ -125,6 +117,5 @@ public class DMExternalEventHandlerSingleton : IExternalEventHandler
     }
 
     public void Execute(UIApplication uiApp) { while (work.TryDequeue(out var w)) w(uiApp); }
-
     public string GetName() => "AeroBIM";
 }

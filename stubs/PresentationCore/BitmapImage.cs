@@ -7,7 +7,6 @@ namespace System.Windows.Media
 
 namespace System.Windows.Media.Imaging
 {
-    // Throws as WPF does for a missing folder or file.
     public class BitmapImage : ImageSource
     {
         public BitmapImage(Uri uri)

@@ -1,9 +1,7 @@
-// Stand-in for Revit's API (RevitAPI.dll), which these machines lack: the members AeroBIM calls, with plain
-// behaviour. A model is a Document as JSON; Transaction.Commit raises DocumentChanged.
+// Stand-in for Revit's API (RevitAPI.dll): the members AeroBIM calls, with plain behaviour; a model is a Document as JSON.
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using Newtonsoft.Json.Serialization;
-using System.Reflection;
 
 namespace Autodesk.Revit.DB;
 
@@ -19,7 +17,7 @@ public class ConnectorElement : Element { }
 public class Family : Element { public Document D; }
 public class FamilySymbol : Element { public Family Family; }
 public class MEPModel { public ConnectorManager ConnectorManager; }
-public class MEPCurve : Element { public ConnectorManager ConnectorManager => new(this); }
+public class MEPCurve : Element { [JsonIgnore] public ConnectorManager ConnectorManager => new(this); }
 public class FamilyType { public string Name; }
 public class FamilyManager { public List<FamilyType> Types; }
 public interface IFamilyLoadOptions { bool OnFamilyFound(bool familyInUse, out bool overwriteParameterValues); }
@@ -28,11 +26,9 @@ public class Parameter(Element e, string k)
 {
     public double AsDouble() => Convert.ToDouble(e.P[k]);
     public string AsValueString() => $"{e.P[k]}";
-    public bool Set(object v) { e.P[k] = v; return e.Changed(); }
+    public void Set(object v) { e.P[k] = v; e.Changed(); }
 }
 
-// P: parameters by BuiltInParameter name or shared parameter GUID; E: entities by schema; C: per connector, the
-// element it joins.
 public class Element
 {
     public long I;
@@ -41,21 +37,20 @@ public class Element
     public Dictionary<Guid, Dictionary<string, string>> E = new();
     public long[] C = { };
     [JsonIgnore] public Document Document;
-    public ElementId Id => new(I);
-    public Parameter get_Parameter(BuiltInParameter p) => get_Parameter($"{p}");
-    public Parameter get_Parameter(Guid g) => get_Parameter($"{g}");
-    Parameter get_Parameter(string k) => P.ContainsKey(k) ? new(this, k) : null;
+    [JsonIgnore] public ElementId Id => new(I);
+    public Parameter get_Parameter(BuiltInParameter p) => P.ContainsKey($"{p}") ? new(this, $"{p}") : null;
+    public Parameter get_Parameter(Guid g) => P.ContainsKey($"{g}") ? new(this, $"{g}") : null;
     public Entity GetEntity(Schema s) => new(s, E.TryGetValue(s.GUID, out var f) ? f : null);
     public void SetEntity(Entity x) { E[x.Schema.GUID] = x.F; Changed(); }
-    internal bool Changed() => Document.Changes[1].Add(Id);
+    internal void Changed() => Document.Changes[1].Add(Id);
 }
 
 public class FamilyInstance : Element
 {
     public long F;
     public string T;
-    public FamilySymbol Symbol => new() { Name = T, Family = Document.GetElement(new(F)) as Family };
-    public MEPModel MEPModel => new() { ConnectorManager = new(this) };
+    [JsonIgnore] public FamilySymbol Symbol => new() { Name = T, Family = Document.GetElement(new(F)) as Family };
+    [JsonIgnore] public MEPModel MEPModel => new() { ConnectorManager = new(this) };
 }
 
 public class TextNote : Element
@@ -64,7 +59,7 @@ public class TextNote : Element
     public XYZ Coord;
     public double Width;
     public long V;
-    public ElementId OwnerViewId => new(V);
+    [JsonIgnore] public ElementId OwnerViewId => new(V);
     public static TextNote Create(Document d, ElementId view, XYZ p, double width, string text, ElementId type) => (TextNote)d.Add(new TextNote { Text = text, Coord = p, Width = width, V = view.Value });
 }
 
@@ -89,23 +84,21 @@ public class FilteredElementCollector(Document d) : List<Element>(d.Elements)
     public FilteredElementCollector OfClass(Type t) { RemoveAll(e => !t.IsInstanceOfType(e)); return this; }
 }
 
-// FT: a family document's type names. Changes: ids added, modified and deleted since the last commit.
 public class Document
 {
-    static Contract C = new();
-    static JsonSerializerSettings S = new() { TypeNameHandling = TypeNameHandling.Auto, SerializationBinder = C, ContractResolver = C };
+    static JsonSerializerSettings S = new() { TypeNameHandling = TypeNameHandling.Auto, SerializationBinder = new ShortNames() };
     public string PathName;
     public bool IsFamilyDocument;
     public List<string> FT;
     public List<Element> Elements = new();
     internal HashSet<ElementId>[] Changes = { new(), new(), new() };
-    public ProjectInfo ProjectInformation => Elements.OfType<ProjectInfo>().First();
-    public View ActiveView => Elements.OfType<View>().First();
-    public Family OwnerFamily => Elements.OfType<Family>().First();
-    public FamilyManager FamilyManager => new() { Types = FT.Select(n => new FamilyType { Name = n }).ToList() };
+    [JsonIgnore] public ProjectInfo ProjectInformation => Elements.OfType<ProjectInfo>().First();
+    [JsonIgnore] public View ActiveView => Elements.OfType<View>().First();
+    [JsonIgnore] public Family OwnerFamily => Elements.OfType<Family>().First();
+    [JsonIgnore] public FamilyManager FamilyManager => new() { Types = FT.Select(n => new FamilyType { Name = n }).ToList() };
     public Element GetElement(ElementId id) => Elements.Find(e => e.Id == id);
     public ElementId GetDefaultElementTypeId(ElementTypeGroup g) => ElementId.InvalidElementId;
-    public ICollection<ElementId> Delete(ElementId id) { Elements.RemoveAll(e => e.Id == id); Changes[2].Add(id); return new[] { id }; }
+    public void Delete(ElementId id) { Elements.RemoveAll(e => e.Id == id); Changes[2].Add(id); }
     public bool Close(bool save) => true;
     public string Write() => JsonConvert.SerializeObject(this, S);
     internal Element Copy(Element e) => JsonConvert.DeserializeObject<Element>(JsonConvert.SerializeObject(e, typeof(Element), S), S);
@@ -126,7 +119,6 @@ public class Document
         return d;
     }
 
-    // A copy of the family's document, with the family's values.
     public Document EditFamily(Family f)
     {
         var d = Read(JsonConvert.SerializeObject(f.D, S));
@@ -134,16 +126,13 @@ public class Document
         return d;
     }
 
-    public Family LoadFamily(Document project, IFamilyLoadOptions o)
+    public void LoadFamily(Document project, IFamilyLoadOptions o)
     {
         var f = project.Elements.OfType<Family>().First(x => x.Name == OwnerFamily.Name);
-        if (o.OnFamilyFound(true, out bool overwrite) && overwrite)
-        {
-            (f.D, f.E) = (this, OwnerFamily.E);
-            f.Changed();
-            project.Commit();
-        }
-        return f;
+        if (!o.OnFamilyFound(true, out bool overwrite) || !overwrite) return;
+        (f.D, f.E) = (this, OwnerFamily.E);
+        f.Changed();
+        project.Commit();
     }
 
     internal void Commit()
@@ -154,11 +143,9 @@ public class Document
         Host.UI.ControlledApplication.DocumentChanged?.Invoke(Host.App.Application, e);
     }
 
-    // Writes what can be read back, and element types by their short names.
-    class Contract : DefaultContractResolver, ISerializationBinder
+    class ShortNames : DefaultSerializationBinder
     {
-        protected override List<MemberInfo> GetSerializableMembers(Type t) => base.GetSerializableMembers(t).FindAll(m => m is FieldInfo || ((PropertyInfo)m).CanWrite);
-        public Type BindToType(string a, string n) => typeof(Element).Assembly.GetTypes().First(t => t.Name == n);
-        public void BindToName(Type t, out string a, out string n) => (a, n) = (null, t.Name);
+        public override Type BindToType(string a, string n) => typeof(Element).Assembly.GetTypes().First(t => t.Name == n);
+        public override void BindToName(Type t, out string a, out string n) => (a, n) = (null, t.Name);
     }
 }

@@ -60,7 +60,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public Schema Finish() => Schema.all[g] = new(g);
     }
 
-    // F: the field values; null where the element has no entity.
     public class Entity(Schema s, Dictionary<string, string> f)
     {
         public Schema Schema = s;
@@ -85,7 +84,6 @@ namespace Autodesk.Revit.UI.Events
 
 namespace Autodesk.Revit.UI.Selection
 {
-    // What the host selected; PickPoint reads "X Y" from the host's input.
     public class Selection
     {
         ICollection<ElementId> ids = new List<ElementId>();

@@ -62,7 +62,6 @@ public class UIControlledApplication
     public RibbonPanel CreateRibbonPanel(string tab, string name) { Panels.Add(new() { Name = name }); return Panels.Last(); }
 }
 
-// Writes to standard output; reads the chosen command link's number from standard input.
 public class TaskDialog(string title)
 {
     public string MainInstruction, MainContent;
@@ -87,7 +86,6 @@ public class ExternalEvent
     public void Raise() => Host.Q.Add(() => handler.Execute(Host.App));
 }
 
-// Q: raised external events and the host program's commands, run in turn.
 public static class Host
 {
     public static UIControlledApplication UI = new();
@@ -99,15 +97,13 @@ public static class Host
     public static Result Start(string manifest)
     {
         var x = XElement.Load(manifest).Element("AddIn");
-        var a = Assembly.LoadFrom(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(manifest)), x.Element("Assembly").Value));
-        addin = (IExternalApplication)a.CreateInstance(x.Element("FullClassName").Value);
+        addin = (IExternalApplication)Assembly.LoadFrom(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(manifest)), x.Element("Assembly").Value)).CreateInstance(x.Element("FullClassName").Value);
         return addin.OnStartup(UI);
     }
 
     static string Push(string name)
     {
-        var b = UI.Panels.Where(p => p.Visible).SelectMany(p => p.GetItems()).Where(i => i.Visible)
-            .SelectMany(i => (i as PulldownButton)?.Items ?? new() { (PushButton)i }).FirstOrDefault(i => i.Name == name)?.Data;
+        var b = UI.Panels.Where(p => p.Visible).SelectMany(p => p.GetItems()).Where(i => i.Visible).SelectMany(i => (i as PulldownButton)?.Items ?? new() { (PushButton)i }).FirstOrDefault(i => i.Name == name)?.Data;
         if (b == null) return "no such button";
         var a = Assembly.LoadFrom(b.AssemblyName.Replace('\\', '/'));
         string m = "";
@@ -124,12 +120,11 @@ public static class Host
         switch (w[0])
         {
             case "ribbon":
-                r = string.Join("\n", UI.Panels.Where(p => p.Visible).Select(p => p.Name + ": " + string.Join(", ", p.GetItems().Where(i => i.Visible)
-                    .Select(i => i is PulldownButton d ? $"{i.Name} [{string.Join(", ", d.Items.Select(b => b.Name))}]" : i.Name))));
+                r = string.Join("\n", UI.Panels.Where(p => p.Visible).Select(p => p.Name + ": " + string.Join(", ", p.GetItems().Where(i => i.Visible).Select(i => i is PulldownButton d ? $"{i.Name} [{string.Join(", ", d.Items.Select(b => b.Name))}]" : i.Name))));
                 break;
             case "push": r = $"{arg}: {Push(arg)}"; break;
             case "select": App.ActiveUIDocument.Selection.SetElementIds(ids); break;
-            case "list": r = string.Join("\n", doc.Elements.Select(e => $"{e.I} {e.GetType().Name} {e.Name} {JsonConvert.SerializeObject(e.P)}")); break;
+            case "list": r = string.Join("\n", doc.Elements.Select(e => $"{e.I} {e.GetType().Name} {e.Name}{(e as TextNote)?.Text} {(e as TextNote)?.Coord} {JsonConvert.SerializeObject(e.P)}")); break;
             case "save": File.WriteAllText(r = arg == "" ? doc.PathName : arg, doc.Write()); break;
             case "theme":
                 UIThemeManager.CurrentTheme = arg == "dark" ? UITheme.Dark : UITheme.Light;
@@ -141,7 +136,7 @@ public static class Host
                 UI.ControlledApplication.DocumentOpened?.Invoke(App.Application, new() { Document = doc });
                 UI.ViewActivated?.Invoke(App, new());
                 break;
-            case "delete": ids.ForEach(i => doc.Delete(i)); doc.Commit(); break;
+            case "delete": ids.ForEach(doc.Delete); doc.Commit(); break;
             case "copy":
                 foreach (var c in ids.Select(i => doc.Copy(doc.GetElement(i))))
                 {

@@ -8,17 +8,17 @@ namespace DMLoader;
 [Transaction(TransactionMode.Manual)]
 public abstract class DMLoaderCommand : IExternalCommand
 {
-    public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
-    {
-        var addin = Assembly.LoadFrom(Path.Combine(Path.GetDirectoryName(GetType().Assembly.Location), "..", "AeroBIM.dll"));
-        var command = (IExternalCommand)Activator.CreateInstance(addin.GetTypes().First(t => t.Name == GetType().Name));
-        return command.Execute(commandData, ref message, elements);
-    }
+	public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
+	{
+		var addin = Assembly.LoadFrom(Path.Combine(Path.GetDirectoryName(GetType().Assembly.Location), "..", "AeroBIM.dll"));
+		var command = (IExternalCommand)Activator.CreateInstance(addin.GetTypes().First(t => t.Name == GetType().Name));
+		return command.Execute(commandData, ref message, elements);
+	}
 }
 
 public class AlwaysAvailable : IExternalCommandAvailability
 {
-    public bool IsCommandAvailable(UIApplication a, CategorySet c) => true;
+	public bool IsCommandAvailable(UIApplication a, CategorySet c) => true;
 }
 
 public class cmd_Family_1_FamilyEdit : DMLoaderCommand { }

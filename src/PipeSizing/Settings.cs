@@ -2,43 +2,43 @@ namespace ZallaNix.PipeSizing;
 
 public class Settings
 {
-    public List<SystemType> SystemTypes { get; set; } = new();
-    public Options Options { get; set; } = new();
+	public List<SystemType> SystemTypes { get; set; } = new();
+	public Options Options { get; set; } = new();
 
-    public static Settings Load(Document doc) => DMUtil.Get<Settings>(doc.ProjectInformation) ?? new();
+	public static Settings Load(Document doc) => DMUtil.Get<Settings>(doc.ProjectInformation) ?? new();
 
-    public static Result Edit(Document doc, string sName, Func<Settings, object> part)
-    {
-        var settings = Load(doc);
-        return DMUtil.Edit(part(settings), sName) ? settings.Save(doc, sName) : Result.Cancelled;
-    }
+	public static Result Edit(Document doc, string sName, Func<Settings, object> part)
+	{
+		var settings = Load(doc);
+		return DMUtil.Edit(part(settings), sName) ? settings.Save(doc, sName) : Result.Cancelled;
+	}
 
-    public Result Save(Document doc, string sName) => DMUtil.Transact(doc, sName, () => DMUtil.Put(doc.ProjectInformation, this));
+	public Result Save(Document doc, string sName) => DMUtil.Transact(doc, sName, () => DMUtil.Put(doc.ProjectInformation, this));
 }
 
 public class SystemType
 {
-    public string Name { get; set; }
-    public List<SizingTable> SizingTables { get; set; } = new();
-    public List<LoadCategory> LoadCategories { get; set; } = new();
-    public List<DemandCurve> DemandCurves { get; set; } = new();
+	public string Name { get; set; }
+	public List<SizingTable> SizingTables { get; set; } = new();
+	public List<LoadCategory> LoadCategories { get; set; } = new();
+	public List<DemandCurve> DemandCurves { get; set; } = new();
 }
 
 public class SizingTable
 {
-    public string Name { get; set; }
-    public string LoadCategory { get; set; }
-    public List<Row> Rows { get; set; } = new();
-    public Format Format { get; set; } = new();
+	public string Name { get; set; }
+	public string LoadCategory { get; set; }
+	public List<Row> Rows { get; set; } = new();
+	public Format Format { get; set; } = new();
 }
 
 public class Format
 {
-    public string Title { get; set; }
-    public string SizeHeading { get; set; } = "Size";
-    public string LoadHeading { get; set; } = "Max GPM";
-    public double SizeWidth { get; set; } = 1;
-    public double LoadWidth { get; set; } = 1;
+	public string Title { get; set; }
+	public string SizeHeading { get; set; } = "Size";
+	public string LoadHeading { get; set; } = "Max GPM";
+	public double SizeWidth { get; set; } = 1;
+	public double LoadWidth { get; set; } = 1;
 }
 
 public class Row { public double Size { get; set; } public double MaxLoad { get; set; } }

@@ -2,17 +2,17 @@
 
 namespace System.Windows.Media
 {
-    public class ImageSource { }
+	public class ImageSource { }
 }
 
 namespace System.Windows.Media.Imaging
 {
-    public class BitmapImage : ImageSource
-    {
-        public BitmapImage(Uri uri)
-        {
-            if (!Directory.Exists(Path.GetDirectoryName(uri.LocalPath))) throw new DirectoryNotFoundException(uri.LocalPath);
-            if (!File.Exists(uri.LocalPath)) throw new FileNotFoundException(uri.LocalPath);
-        }
-    }
+	public class BitmapImage : ImageSource
+	{
+		public BitmapImage(Uri uri)
+		{
+			if (!Directory.Exists(Path.GetDirectoryName(uri.LocalPath))) throw new DirectoryNotFoundException(uri.LocalPath);
+			if (!File.Exists(uri.LocalPath)) throw new FileNotFoundException(uri.LocalPath);
+		}
+	}
 }

@@ -24,128 +24,128 @@ public interface IFamilyLoadOptions { bool OnFamilyFound(bool familyInUse, out b
 
 public class Parameter(Element e, string k)
 {
-    public double AsDouble() => Convert.ToDouble(e.P[k]);
-    public string AsValueString() => $"{e.P[k]}";
-    public void Set(object v) { e.P[k] = v; e.Changed(); }
+	public double AsDouble() => Convert.ToDouble(e.P[k]);
+	public string AsValueString() => $"{e.P[k]}";
+	public void Set(object v) { e.P[k] = v; e.Changed(); }
 }
 
 public class Element
 {
-    public long I;
-    public string Name;
-    public Dictionary<string, object> P = new();
-    public Dictionary<Guid, Dictionary<string, string>> E = new();
-    public long[] C = { };
-    [JsonIgnore] public Document Document;
-    [JsonIgnore] public ElementId Id => new(I);
-    public Parameter get_Parameter(BuiltInParameter p) => P.ContainsKey($"{p}") ? new(this, $"{p}") : null;
-    public Parameter get_Parameter(Guid g) => P.ContainsKey($"{g}") ? new(this, $"{g}") : null;
-    public Entity GetEntity(Schema s) => new(s, E.TryGetValue(s.GUID, out var f) ? f : null);
-    public void SetEntity(Entity x) { E[x.Schema.GUID] = x.F; Changed(); }
-    internal void Changed() => Document.Changes[1].Add(Id);
+	public long I;
+	public string Name;
+	public Dictionary<string, object> P = new();
+	public Dictionary<Guid, Dictionary<string, string>> E = new();
+	public long[] C = { };
+	[JsonIgnore] public Document Document;
+	[JsonIgnore] public ElementId Id => new(I);
+	public Parameter get_Parameter(BuiltInParameter p) => P.ContainsKey($"{p}") ? new(this, $"{p}") : null;
+	public Parameter get_Parameter(Guid g) => P.ContainsKey($"{g}") ? new(this, $"{g}") : null;
+	public Entity GetEntity(Schema s) => new(s, E.TryGetValue(s.GUID, out var f) ? f : null);
+	public void SetEntity(Entity x) { E[x.Schema.GUID] = x.F; Changed(); }
+	internal void Changed() => Document.Changes[1].Add(Id);
 }
 
 public class FamilyInstance : Element
 {
-    public long F;
-    public string T;
-    [JsonIgnore] public FamilySymbol Symbol => new() { Name = T, Family = Document.GetElement(new(F)) as Family };
-    [JsonIgnore] public MEPModel MEPModel => new() { ConnectorManager = new(this) };
+	public long F;
+	public string T;
+	[JsonIgnore] public FamilySymbol Symbol => new() { Name = T, Family = Document.GetElement(new(F)) as Family };
+	[JsonIgnore] public MEPModel MEPModel => new() { ConnectorManager = new(this) };
 }
 
 public class TextNote : Element
 {
-    public string Text;
-    public XYZ Coord;
-    public double Width;
-    public long V;
-    [JsonIgnore] public ElementId OwnerViewId => new(V);
-    public static TextNote Create(Document d, ElementId view, XYZ p, double width, string text, ElementId type) => (TextNote)d.Add(new TextNote { Text = text, Coord = p, Width = width, V = view.Value });
+	public string Text;
+	public XYZ Coord;
+	public double Width;
+	public long V;
+	[JsonIgnore] public ElementId OwnerViewId => new(V);
+	public static TextNote Create(Document d, ElementId view, XYZ p, double width, string text, ElementId type) => (TextNote)d.Add(new TextNote { Text = text, Coord = p, Width = width, V = view.Value });
 }
 
 public class ConnectorManager(Element e) { public List<Connector> Connectors = e.C.Select((_, i) => new Connector { Owner = e, Id = i }).ToList(); }
 
 public class Connector
 {
-    public Element Owner;
-    public int Id;
-    public List<Connector> AllRefs => Owner.Document.GetElement(new(Owner.C[Id])) is Element o ? new ConnectorManager(o).Connectors.FindAll(c => o.C[c.Id] == Owner.I) : new();
+	public Element Owner;
+	public int Id;
+	public List<Connector> AllRefs => Owner.Document.GetElement(new(Owner.C[Id])) is Element o ? new ConnectorManager(o).Connectors.FindAll(c => o.C[c.Id] == Owner.I) : new();
 }
 
 public class Transaction(Document d, string name) : IDisposable
 {
-    public void Start() { }
-    public void Commit() => d.Commit();
-    public void Dispose() { }
+	public void Start() { }
+	public void Commit() => d.Commit();
+	public void Dispose() { }
 }
 
 public class FilteredElementCollector(Document d) : List<Element>(d.Elements)
 {
-    public FilteredElementCollector OfClass(Type t) { RemoveAll(e => !t.IsInstanceOfType(e)); return this; }
+	public FilteredElementCollector OfClass(Type t) { RemoveAll(e => !t.IsInstanceOfType(e)); return this; }
 }
 
 public class Document
 {
-    static JsonSerializerSettings S = new() { TypeNameHandling = TypeNameHandling.Auto, SerializationBinder = new ShortNames() };
-    public string PathName;
-    public bool IsFamilyDocument;
-    public List<string> FT;
-    public List<Element> Elements = new();
-    internal HashSet<ElementId>[] Changes = { new(), new(), new() };
-    [JsonIgnore] public ProjectInfo ProjectInformation => Elements.OfType<ProjectInfo>().First();
-    [JsonIgnore] public View ActiveView => Elements.OfType<View>().First();
-    [JsonIgnore] public Family OwnerFamily => Elements.OfType<Family>().First();
-    [JsonIgnore] public FamilyManager FamilyManager => new() { Types = FT.Select(n => new FamilyType { Name = n }).ToList() };
-    public Element GetElement(ElementId id) => Elements.Find(e => e.Id == id);
-    public ElementId GetDefaultElementTypeId(ElementTypeGroup g) => ElementId.InvalidElementId;
-    public void Delete(ElementId id) { Elements.RemoveAll(e => e.Id == id); Changes[2].Add(id); }
-    public bool Close(bool save) => true;
-    public string Write() => JsonConvert.SerializeObject(this, S);
-    internal Element Copy(Element e) => JsonConvert.DeserializeObject<Element>(JsonConvert.SerializeObject(e, typeof(Element), S), S);
+	static JsonSerializerSettings S = new() { TypeNameHandling = TypeNameHandling.Auto, SerializationBinder = new ShortNames() };
+	public string PathName;
+	public bool IsFamilyDocument;
+	public List<string> FT;
+	public List<Element> Elements = new();
+	internal HashSet<ElementId>[] Changes = { new(), new(), new() };
+	[JsonIgnore] public ProjectInfo ProjectInformation => Elements.OfType<ProjectInfo>().First();
+	[JsonIgnore] public View ActiveView => Elements.OfType<View>().First();
+	[JsonIgnore] public Family OwnerFamily => Elements.OfType<Family>().First();
+	[JsonIgnore] public FamilyManager FamilyManager => new() { Types = FT.Select(n => new FamilyType { Name = n }).ToList() };
+	public Element GetElement(ElementId id) => Elements.Find(e => e.Id == id);
+	public ElementId GetDefaultElementTypeId(ElementTypeGroup g) => ElementId.InvalidElementId;
+	public void Delete(ElementId id) { Elements.RemoveAll(e => e.Id == id); Changes[2].Add(id); }
+	public bool Close(bool save) => true;
+	public string Write() => JsonConvert.SerializeObject(this, S);
+	internal Element Copy(Element e) => JsonConvert.DeserializeObject<Element>(JsonConvert.SerializeObject(e, typeof(Element), S), S);
 
-    internal Element Add(Element e)
-    {
-        e.I = Elements.Max(x => x.I) + 1;
-        e.Document = this;
-        Elements.Add(e);
-        Changes[0].Add(e.Id);
-        return e;
-    }
+	internal Element Add(Element e)
+	{
+		e.I = Elements.Max(x => x.I) + 1;
+		e.Document = this;
+		Elements.Add(e);
+		Changes[0].Add(e.Id);
+		return e;
+	}
 
-    public static Document Read(string json)
-    {
-        var d = JsonConvert.DeserializeObject<Document>(json, S);
-        d.Elements.ForEach(e => e.Document = d);
-        return d;
-    }
+	public static Document Read(string json)
+	{
+		var d = JsonConvert.DeserializeObject<Document>(json, S);
+		d.Elements.ForEach(e => e.Document = d);
+		return d;
+	}
 
-    public Document EditFamily(Family f)
-    {
-        var d = Read(JsonConvert.SerializeObject(f.D, S));
-        d.OwnerFamily.E = new(f.E);
-        return d;
-    }
+	public Document EditFamily(Family f)
+	{
+		var d = Read(JsonConvert.SerializeObject(f.D, S));
+		d.OwnerFamily.E = new(f.E);
+		return d;
+	}
 
-    public void LoadFamily(Document project, IFamilyLoadOptions o)
-    {
-        var f = project.Elements.OfType<Family>().First(x => x.Name == OwnerFamily.Name);
-        if (!o.OnFamilyFound(true, out bool overwrite) || !overwrite) return;
-        (f.D, f.E) = (this, OwnerFamily.E);
-        f.Changed();
-        project.Commit();
-    }
+	public void LoadFamily(Document project, IFamilyLoadOptions o)
+	{
+		var f = project.Elements.OfType<Family>().First(x => x.Name == OwnerFamily.Name);
+		if (!o.OnFamilyFound(true, out bool overwrite) || !overwrite) return;
+		(f.D, f.E) = (this, OwnerFamily.E);
+		f.Changed();
+		project.Commit();
+	}
 
-    internal void Commit()
-    {
-        Changes[1].ExceptWith(Changes[0].Concat(Changes[2]));
-        var e = new DocumentChangedEventArgs { D = this, S = Changes.Select(c => c.ToList()).ToArray() };
-        Array.ForEach(Changes, c => c.Clear());
-        Host.UI.ControlledApplication.DocumentChanged?.Invoke(Host.App.Application, e);
-    }
+	internal void Commit()
+	{
+		Changes[1].ExceptWith(Changes[0].Concat(Changes[2]));
+		var e = new DocumentChangedEventArgs { D = this, S = Changes.Select(c => c.ToList()).ToArray() };
+		Array.ForEach(Changes, c => c.Clear());
+		Host.UI.ControlledApplication.DocumentChanged?.Invoke(Host.App.Application, e);
+	}
 
-    class ShortNames : DefaultSerializationBinder
-    {
-        public override Type BindToType(string a, string n) => typeof(Element).Assembly.GetTypes().First(t => t.Name == n);
-        public override void BindToName(Type t, out string a, out string n) => (a, n) = (null, t.Name);
-    }
+	class ShortNames : DefaultSerializationBinder
+	{
+		public override Type BindToType(string a, string n) => typeof(Element).Assembly.GetTypes().First(t => t.Name == n);
+		public override void BindToName(Type t, out string a, out string n) => (a, n) = (null, t.Name);
+	}
 }

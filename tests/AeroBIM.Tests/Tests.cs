@@ -8,85 +8,80 @@ using ZallaNix.MCP;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 // Runs each case of cases.txt in the host. "> " a host command, or mcp BODY, file PATH [TEXT], cat PATH, show ID,
-// close; "| " a line of input; "? " the next dialog's answer: PATH=JSON or PATH+=JSON in its object, or a file name;
+// close, wait; "| " a line of input; "? " the next dialog's answer: PATH=JSON or PATH+=JSON in its object, or a file name;
 // "< " and "! " text that the output since the commands before holds, or doesn't.
 public class Tests
 {
-    static string Dir = AppDomain.CurrentDomain.BaseDirectory + "/../", Temp = "/tmp/aerobim-test/", Model = Dir + "examples/model.json";
-    static Dictionary<string, string[]> cases = File.ReadAllText(Dir + "tests/cases.txt").Split(new[] { "\n\n" }, 0).Select(c => c.Trim().Split('\n')).ToDictionary(c => c[0]);
-    public static IEnumerable<object[]> Names => cases.Keys.Select(k => new[] { k });
+	static string Dir = AppDomain.CurrentDomain.BaseDirectory + "/../", Temp = "/tmp/aerobim-test/", Model = Dir + "examples/model.json";
+	static Dictionary<string, string[]> cases = File.ReadAllText(Dir + "tests/cases.txt").Split(new[] { "\n\n" }, 0).Select(c => c.Trim().Split('\n')).ToDictionary(c => c[0]);
+	public static IEnumerable<object[]> Names => cases.Keys.Select(k => new[] { k });
 
-    static Tests()
-    {
-        if (Directory.Exists(Temp)) Directory.Delete(Temp, true);
-        File.WriteAllText(Directory.CreateDirectory(Temp).FullName + "family.json", $"{JObject.Parse(File.ReadAllText(Model))["Elements"][9]["D"]}");
-        File.WriteAllText(Temp + "xdg-open", $"#!/bin/sh\necho \"$1\" >> {Temp}opened");
-        System.Diagnostics.Process.Start("chmod", $"+x {Temp}xdg-open").WaitForExit();
-        Environment.SetEnvironmentVariable("PATH", Temp + ":" + Environment.GetEnvironmentVariable("PATH"));
-        Assert.Equal(Result.Succeeded, Host.Start(Dir + "bin/AeroBIM.addin"));
-    }
+	static Tests()
+	{
+		if (Directory.Exists(Temp)) Directory.Delete(Temp, true);
+		File.WriteAllText(Directory.CreateDirectory(Temp).FullName + "family.json", $"{JObject.Parse(File.ReadAllText(Model))["Elements"][9]["D"]}");
+		File.WriteAllText(Temp + "xdg-open", $"#!/bin/sh\necho \"$1\" >> {Temp}opened");
+		System.Diagnostics.Process.Start("chmod", $"+x {Temp}xdg-open").WaitForExit();
+		Environment.SetEnvironmentVariable("PATH", Temp + ":" + Environment.GetEnvironmentVariable("PATH"));
+		Assert.Equal(Result.Succeeded, Host.Start(Dir + "bin/AeroBIM.addin"));
+	}
 
-    [Theory, MemberData(nameof(Names))]
-    public void Run(string name)
-    {
-        var lines = cases[name].Select(l => l.Replace("$TEMP/", Temp).Replace("$MODEL", Model)).ToList();
-        var answers = new Queue<string>(lines.Where(l => l.StartsWith("?")).Select(l => l.Substring(1).Trim()));
-        var output = new StringWriter();
-        int from = 0, checks = 0;
-        Form last = null;
-        EventHandler answer = (s, e) =>
-        {
-            var f = Application.OpenForms.Cast<Form>().LastOrDefault();
-            if (f == null || f == last || answers.Count == 0) return;
-            var controls = All(last = f).ToList();
-            var o = controls.OfType<PropertyGrid>().FirstOrDefault()?.SelectedObject;
-            if (o == null) controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = answers.Dequeue();
-            else
-            {
-                var json = JObject.FromObject(o);
-                foreach (var set in answers.Dequeue().Split(new[] { "; " }, StringSplitOptions.RemoveEmptyEntries).Select(a => a.Split(new[] { '=' }, 2)))
-                {
-                    if (set[0].EndsWith("+")) ((JArray)json.SelectToken(set[0].TrimEnd('+'))).Add(JToken.Parse(set[1]));
-                    else json.SelectToken(set[0]).Replace(JToken.Parse(set[1]));
-                }
-                JsonConvert.PopulateObject($"{json}", o, new() { ObjectCreationHandling = ObjectCreationHandling.Replace });
-            }
-            ((Button)f.AcceptButton).PerformClick();
-        };
-        Application.Idle += answer;
-        Console.SetOut(output);
-        Console.SetIn(new StringReader(string.Join("\n", lines.Where(l => l.StartsWith("| ")).Select(l => l.Substring(2)))));
-        Assert.True(Main.bStartupComplete);
-        foreach (var l in lines)
-        {
-            var w = l.Split(new[] { ' ' }, 3);
-            string text = $"{output}".Substring(from), expected = l.Substring(Math.Min(2, l.Length)).Replace("\\n", "\n");
-            if (l[0] == '<') Assert.Contains(expected, text);
-            if (l[0] == '!') Assert.DoesNotContain(expected, text);
-            if (l[0] == '<' || l[0] == '!') checks++;
-            if (l[0] != '>') continue;
-            if (checks > 0) (from, checks) = ($"{output}".Length, 0);
-            if (w[1] == "mcp") Console.WriteLine(Mcp(l.Substring(6)));
-            else if (w[1] == "file") File.WriteAllText(Directory.CreateDirectory(Path.GetDirectoryName(w[2].Split(' ')[0])).FullName + "/" + Path.GetFileName(w[2].Split(' ')[0]), w[2].Substring(w[2].Split(' ')[0].Length).Trim());
-            else if (w[1] == "cat")
-            {
-                Thread.Sleep(300);
-                Console.WriteLine(File.ReadAllText(w[2]));
-            }
-            else if (w[1] == "show") Console.WriteLine(string.Join("|", Host.App.ActiveUIDocument.Document.GetElement(new(long.Parse(w[2]))).P.Values));
-            else if (w[1] == "close") Host.App.ActiveUIDocument = null;
-            else Host.Do(l.Substring(2));
-        }
-        Application.Idle -= answer;
-    }
+	[Theory, MemberData(nameof(Names))]
+	public void Run(string name)
+	{
+		var lines = cases[name].Select(l => l.Replace("$TEMP/", Temp).Replace("$MODEL", Model)).ToList();
+		var answers = new Queue<string>(lines.Where(l => l[0] == '?').Select(l => l.Substring(1).Trim()));
+		var output = new StringWriter();
+		int from = 0, checks = 0;
+		Form last = null;
+		EventHandler answer = (s, e) =>
+		{
+			var f = Application.OpenForms.Cast<Form>().LastOrDefault();
+			if (f == null || f == last || answers.Count == 0) return;
+			var controls = All(last = f).ToList();
+			var o = controls.OfType<PropertyGrid>().FirstOrDefault()?.SelectedObject;
+			var json = JObject.FromObject(o ?? new());
+			foreach (var set in answers.Peek().Split(new[] { "; " }, 0).Select(a => a.Split(new[] { '=' }, 2)).Where(a => o != null && a.Length > 1))
+			{
+				if (set[0].EndsWith("+")) ((JArray)json.SelectToken(set[0].TrimEnd('+'))).Add(JToken.Parse(set[1]));
+				else json.SelectToken(set[0]).Replace(JToken.Parse(set[1]));
+			}
+			if (o == null) controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = answers.Peek();
+			else JsonConvert.PopulateObject($"{json}", o, new() { ObjectCreationHandling = ObjectCreationHandling.Replace });
+			answers.Dequeue();
+			((Button)f.AcceptButton).PerformClick();
+		};
+		Application.Idle += answer;
+		Console.SetOut(output);
+		Console.SetIn(new StringReader(string.Join("\n", lines.Where(l => l[0] == '|').Select(l => l.Substring(2)))));
+		Assert.True(Main.bStartupComplete);
+		foreach (var l in lines.Skip(1))
+		{
+			string text = $"{output}".Substring(from), arg = (l + " ").Substring(2).Trim().Replace("\\n", "\n");
+			var w = (arg + "  ").Split(new[] { ' ' }, 3);
+			if (l[0] == '<') Assert.Contains(arg, text);
+			if (l[0] == '!') Assert.DoesNotContain(arg, text);
+			checks += l[0] == '<' || l[0] == '!' ? 1 : 0;
+			if (l[0] != '>') continue;
+			if (checks > 0) (from, checks) = ($"{output}".Length, 0);
+			if (w[0] == "mcp") Console.WriteLine(Mcp(arg.Substring(4)));
+			else if (w[0] == "file") File.WriteAllText(Directory.CreateDirectory(Path.GetDirectoryName(w[1])).FullName + "/" + Path.GetFileName(w[1]), w[2].Trim());
+			else if (w[0] == "cat") Console.WriteLine(File.ReadAllText(w[1]));
+			else if (w[0] == "wait") Thread.Sleep(500);
+			else if (w[0] == "show") Console.WriteLine(string.Join("|", Host.App.ActiveUIDocument.Document.GetElement(new(long.Parse(w[1]))).P.Values));
+			else if (w[0] == "close") Host.App.ActiveUIDocument = null;
+			else Host.Do(arg);
+		}
+		Application.Idle -= answer;
+	}
 
-    static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+	static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
 
-    // Posts to the MCP endpoint while running Revit's raised events here.
-    static string Mcp(string body)
-    {
-        var post = new HttpClient().PostAsync(McpServerHost.Url, new StringContent(body));
-        while (!post.IsCompleted) if (Host.Q.TryTake(out var run, 50)) run();
-        return $"{(int)post.Result.StatusCode} {post.Result.Content.ReadAsStringAsync().Result}";
-    }
+	// Posts to the MCP endpoint while running Revit's raised events here.
+	static string Mcp(string body)
+	{
+		var post = new HttpClient().PostAsync(McpServerHost.Url, new StringContent(body));
+		while (!post.IsCompleted) if (Host.Q.TryTake(out var run, 50)) run();
+		return $"{(int)post.Result.StatusCode} {post.Result.Content.ReadAsStringAsync().Result}";
+	}
 }

@@ -6,12 +6,12 @@ Console.WriteLine("OnStartup: " + Host.Start(args[0]));
 if (args.Length > 1) Host.Do("open " + args[1]);
 new Thread(() =>
 {
-    for (string l; !Host.Done && (l = Console.ReadLine()) != null;)
-    {
-        var done = new ManualResetEventSlim();
-        Host.Q.Add(() => { Host.Do(l); done.Set(); });
-        done.Wait();
-    }
-    Host.Q.Add(() => Host.Do("quit"));
+	for (string l; !Host.Done && (l = Console.ReadLine()) != null;)
+	{
+		var done = new ManualResetEventSlim();
+		Host.Q.Add(() => { Host.Do(l); done.Set(); });
+		done.Wait();
+	}
+	Host.Q.Add(() => Host.Do("quit"));
 }) { IsBackground = true }.Start();
 while (!Host.Done) Host.Q.Take()();

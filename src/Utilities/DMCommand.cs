@@ -48,15 +48,15 @@ public abstract class DMCommand : IExternalCommand
 
 public static class DMRibbon
 {
-	static List<(string tab, RibbonPanel panel)> panels = new();
+	static List<RibbonPanel> panels = new();
 	static HashSet<RibbonItem> familyItems = new(), helpItems = new();
 
 	public static void CreateTab(UIControlledApplication app, string sTab) => app.CreateRibbonTab(sTab);
 
 	public static RibbonPanel CreatePanel(UIControlledApplication app, string sTab, string sName)
 	{
-		panels.Add((sTab, app.CreateRibbonPanel(sTab, sName)));
-		return panels.Last().panel;
+		panels.Add(app.CreateRibbonPanel(sTab, sName));
+		return panels.Last();
 	}
 
 	public static T MarkFamily<T>(T item) where T : RibbonItem => item == null || familyItems.Add(item) ? item : item;
@@ -65,7 +65,7 @@ public static class DMRibbon
 
 	public static void ApplyVisibility(string sTab, string sSuffix, bool bFamily)
 	{
-		foreach (var (tab, p) in panels.Where(p => p.tab == sTab))
+		foreach (var p in panels)
 		{
 			foreach (var item in p.GetItems()) item.Visible = helpItems.Contains(item) || familyItems.Contains(item) == bFamily;
 			p.Visible = p.Name.EndsWith(sSuffix) && p.GetItems().Any(i => i.Visible);

@@ -8,7 +8,7 @@ using ZallaNix.MCP;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 // Runs each case of cases.txt in the host. "> " a host command, or mcp BODY, file PATH [TEXT], cat PATH, show ID,
-// close, wait; "| " a line of input; "? " the next dialog's answer: PATH=JSON or PATH+=JSON in its object, or a file name;
+// close; "| " a line of input; "? " the next dialog's answer: PATH=JSON or PATH+=JSON in its object, or a file name;
 // "< " and "! " text that the output since the commands before holds, or doesn't.
 public class Tests
 {
@@ -66,8 +66,11 @@ public class Tests
 			if (checks > 0) (from, checks) = ($"{output}".Length, 0);
 			if (w[0] == "mcp") Console.WriteLine(Mcp(arg.Substring(4)));
 			else if (w[0] == "file") File.WriteAllText(Directory.CreateDirectory(Path.GetDirectoryName(w[1])).FullName + "/" + Path.GetFileName(w[1]), w[2].Trim());
-			else if (w[0] == "cat") Console.WriteLine(File.ReadAllText(w[1]));
-			else if (w[0] == "wait") Thread.Sleep(500);
+			else if (w[0] == "cat")
+			{
+				Thread.Sleep(300);
+				Console.WriteLine(File.ReadAllText(w[1]));
+			}
 			else if (w[0] == "show") Console.WriteLine(string.Join("|", Host.App.ActiveUIDocument.Document.GetElement(new(long.Parse(w[1]))).P.Values));
 			else if (w[0] == "close") Host.App.ActiveUIDocument = null;
 			else Host.Do(arg);

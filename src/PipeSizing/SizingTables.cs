@@ -1,4 +1,3 @@
-using Autodesk.Revit.DB.Events;
 using Newtonsoft.Json.Linq;
 using System.Windows.Forms;
 
@@ -10,6 +9,8 @@ public class NoteMark
 	[System.ComponentModel.Browsable(false)] public string Copy { get; set; }
 }
 
+// Each open document's placed tables by their notes: notes deleted by hand leave their copy, marked notes added in one
+// change make copies of their own.
 public static class SizingTableDrawingsWatcher
 {
 	static Dictionary<Document, List<HashSet<ElementId>>> copies = new();
@@ -27,9 +28,7 @@ public static class SizingTableDrawingsWatcher
 	}
 
 	public static List<HashSet<ElementId>> Copies(Document doc) => copies.TryGetValue(doc, out var c) ? c : Read(doc);
-
 	static List<HashSet<ElementId>> Read(Document doc) => copies[doc] = Group(new FilteredElementCollector(doc).OfClass(typeof(TextNote))).ToList();
-
 	static IEnumerable<HashSet<ElementId>> Group(IEnumerable<Element> notes) => notes.OfType<TextNote>().Where(n => DMUtil.Get<NoteMark>(n) != null).GroupBy(n => DMUtil.Get<NoteMark>(n).Copy).Select(g => g.Select(n => n.Id).ToHashSet());
 }
 
@@ -49,6 +48,7 @@ public class cmd_PipeSizing_4_PlaceSizingTable : DMCommand
 		return DMUtil.Transact(doc, name, () => Draw(doc, doc.ActiveView.Id, table, settings.Options.RowHeight, topLeft));
 	}
 
+	// The title, then the headings and the table's rows, rowHeight apart.
 	public static void Draw(Document doc, ElementId viewId, SizingTable table, double rowHeight, XYZ topLeft)
 	{
 		var f = table.Format;
@@ -65,6 +65,7 @@ public class cmd_PipeSizing_4_PlaceSizingTable : DMCommand
 	}
 }
 
+// Redraws every placed copy of the selected note's table at its top-left, in its view.
 public class cmd_PipeSizing_5_FormatSizingTable : DMCommand
 {
 	public const string name = "Format Sizing Table";
@@ -95,10 +96,10 @@ public class cmd_Customization_4_Export : DMCommand
 
 	protected override Result Run(UIApplication uiApp, Document doc)
 	{
-		var dialog = new SaveFileDialog { Title = name, Filter = "AeroBIM customization|*.abimc" };
+		var dialog = new SaveFileDialog { Filter = "AeroBIM customization|*.abimc" };
 		if (dialog.ShowDialog() != DialogResult.OK) return Result.Cancelled;
 		File.WriteAllText(dialog.FileName, JsonConvert.SerializeObject(Settings.Load(doc)));
-		return Done($"Exported to {dialog.FileName}.");
+		return Done("Exported " + dialog.FileName);
 	}
 }
 
@@ -108,19 +109,16 @@ public class cmd_Customization_5_Import : DMCommand
 
 	protected override Result Run(UIApplication uiApp, Document doc)
 	{
-		var dialog = new OpenFileDialog { Title = name, Filter = "AeroBIM customization|*.abimc" };
+		var dialog = new OpenFileDialog { Filter = "AeroBIM customization|*.abimc" };
 		if (dialog.ShowDialog() != DialogResult.OK) return Result.Cancelled;
-		Settings settings = null;
 		try
 		{
 			var json = JObject.Parse(File.ReadAllText(dialog.FileName));
-			settings = json["SystemTypes"]?.Type == JTokenType.Array ? json.ToObject<Settings>() : null;
+			if (json["SystemTypes"] is JArray) return json.ToObject<Settings>().Save(doc, name);
 		}
 		catch (JsonException)
 		{
 		}
-		if (settings == null) return Done($"{dialog.FileName} is not an AeroBIM customization file.");
-		settings.Save(doc, name);
-		return Done($"Imported {dialog.FileName}.");
+		return Done(dialog.FileName + " is not an AeroBIM customization file.");
 	}
 }

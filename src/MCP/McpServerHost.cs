@@ -16,7 +16,7 @@ public static class McpServerHost
 		ServerInfo = new() { Name = "AeroBIM", Version = Version.NameOnly },
 		ToolCollection = new()
 		{
-			Tool("list_pipes", "The open model's pipes: id, system type, size in inches, sizing table, size lock.", () => InRevit(doc => new FilteredElementCollector(doc).OfClass(typeof(Pipe)).Select(p => new
+			Tool("list_pipes", "The open model's pipes: id, system type, size (in), sizing table and lock.", () => InRevit(doc => new FilteredElementCollector(doc).OfClass(typeof(Pipe)).Select(p => new
 			{
 				id = p.Id.Value,
 				systemType = p.get_Parameter(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM).AsValueString(),
@@ -24,7 +24,7 @@ public static class McpServerHost
 				data = DMUtil.Get<PipeData>(p) ?? new(),
 			}))),
 			Tool("get_settings", "The project's pipe-sizing settings.", () => InRevit(Settings.Load)),
-			Tool("calculate_pipe_sizes", "Sizes the run from its first pipe; gives each pipe's load, demand and size.", (long pipe_id) => InRevit(doc =>
+			Tool("calculate_pipe_sizes", "Sizes a run from its first pipe: each pipe's load, demand and size.", (long pipe_id) => InRevit(doc =>
 			{
 				var unsized = new List<long>();
 				var pipe = doc.GetElement(new(pipe_id)) as Pipe ?? throw new ArgumentException($"{pipe_id} is not a pipe.");

@@ -71,11 +71,9 @@ public class cmd_PipeSizing_3_FamilyEdit : DMCommand, IFamilyLoadOptions
 public class cmd_PipeSizing_6_Settings : DMCommand
 {
 	public const string name = "Settings";
-	protected override Result Run(UIApplication uiApp, Document doc) => Settings.Edit(doc, name, s => s);
-}
-
-public class cmd_Customization_2_ProjectOptions : DMCommand
-{
-	public const string name = "Project Options";
-	protected override Result Run(UIApplication uiApp, Document doc) => Settings.Edit(doc, name, s => s.Options);
+	protected override Result Run(UIApplication uiApp, Document doc)
+	{
+		var settings = Settings.Load(doc);
+		return DMUtil.Edit(settings, name) ? settings.Save(doc, name) : Result.Cancelled;
+	}
 }

@@ -3,15 +3,8 @@ namespace ZallaNix.PipeSizing;
 public class Settings
 {
 	public List<SystemType> SystemTypes { get; set; } = new();
-	public Options Options { get; set; } = new();
 
 	public static Settings Load(Document doc) => DMUtil.Get<Settings>(doc.ProjectInformation) ?? new();
-
-	public static Result Edit(Document doc, string sName, Func<Settings, object> part)
-	{
-		var settings = Load(doc);
-		return DMUtil.Edit(part(settings), sName) ? settings.Save(doc, sName) : Result.Cancelled;
-	}
 
 	public Result Save(Document doc, string sName) => DMUtil.Transact(doc, sName, () => DMUtil.Put(doc.ProjectInformation, this));
 }
@@ -29,23 +22,12 @@ public class SizingTable
 	public string Name { get; set; }
 	public string LoadCategory { get; set; }
 	public List<Row> Rows { get; set; } = new();
-	public Format Format { get; set; } = new();
-}
-
-public class Format
-{
-	public string Title { get; set; }
-	public string SizeHeading { get; set; } = "Size";
-	public string LoadHeading { get; set; } = "Max GPM";
-	public double SizeWidth { get; set; } = 1;
-	public double LoadWidth { get; set; } = 1;
 }
 
 public class Row { public double Size { get; set; } public double MaxLoad { get; set; } }
 public class LoadCategory { public string Name { get; set; } public string DemandCurve { get; set; } }
 public class DemandCurve { public string Name { get; set; } public List<CurvePoint> Points { get; set; } = new(); }
 public class CurvePoint { public double Load { get; set; } public double Flow { get; set; } }
-public class Options { public double RowHeight { get; set; } = 0.5; }
 public class PipeData { public string SizingTable { get; set; } public bool SizeLock { get; set; } }
 public class Load { public double FixtureUnits { get; set; } public double Flow { get; set; } }
 public class TypeLoads { public string Name { get; set; } public List<Load> Connectors { get; set; } }

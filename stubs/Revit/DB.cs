@@ -6,11 +6,10 @@ using Newtonsoft.Json.Serialization;
 namespace Autodesk.Revit.DB;
 
 public enum BuiltInParameter { RBS_PIPE_DIAMETER_PARAM, RBS_PIPING_SYSTEM_TYPE_PARAM }
-public enum ElementTypeGroup { TextNoteType }
 public class ElementSet { }
 public class CategorySet { }
 public record XYZ(double X, double Y, double Z);
-public record ElementId(long Value) { public static ElementId InvalidElementId = new(-1); }
+public record ElementId(long Value);
 public class ProjectInfo : Element { }
 public class View : Element { }
 public class ConnectorElement : Element { }
@@ -53,15 +52,7 @@ public class FamilyInstance : Element
 	[JsonIgnore] public MEPModel MEPModel => new() { ConnectorManager = new(this) };
 }
 
-public class TextNote : Element
-{
-	public string Text;
-	public XYZ Coord;
-	public double Width;
-	public long V;
-	[JsonIgnore] public ElementId OwnerViewId => new(V);
-	public static TextNote Create(Document d, ElementId view, XYZ p, double width, string text, ElementId type) => (TextNote)d.Add(new TextNote { Text = text, Coord = p, Width = width, V = view.Value });
-}
+public class TextNote : Element { public string Text; public XYZ Coord; }
 
 public class ConnectorManager(Element e) { public List<Connector> Connectors = e.C.Select((_, i) => new Connector { Owner = e, Id = i }).ToList(); }
 
@@ -97,7 +88,6 @@ public class Document
 	[JsonIgnore] public Family OwnerFamily => Elements.OfType<Family>().First();
 	[JsonIgnore] public FamilyManager FamilyManager => new() { Types = FT.Select(n => new FamilyType { Name = n }).ToList() };
 	public Element GetElement(ElementId id) => Elements.Find(e => e.Id == id);
-	public ElementId GetDefaultElementTypeId(ElementTypeGroup g) => ElementId.InvalidElementId;
 	public void Delete(ElementId id) { Elements.RemoveAll(e => e.Id == id); Changes[2].Add(id); }
 	public bool Close(bool save) => true;
 	public string Write() => JsonConvert.SerializeObject(this, S);

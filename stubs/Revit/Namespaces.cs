@@ -89,12 +89,5 @@ namespace Autodesk.Revit.UI.Selection
 		ICollection<ElementId> ids = new List<ElementId>();
 		public ICollection<ElementId> GetElementIds() => ids;
 		public void SetElementIds(ICollection<ElementId> i) => ids = i;
-
-		public XYZ PickPoint(string prompt)
-		{
-			Console.WriteLine(prompt);
-			var v = Console.ReadLine().Split(' ').Select(double.Parse).ToArray();
-			return new(v[0], v[1], 0);
-		}
 	}
 }

@@ -7,8 +7,8 @@ using ZallaNix.MCP;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-// Runs each case of cases.txt in the host. "> " a host command, or mcp BODY, file PATH [TEXT], cat PATH, show ID,
-// close; "| " a line of input; "? " the next dialog's answer: PATH=JSON or PATH+=JSON in its object, or a file name;
+// Runs each case of cases.txt in the host. "> " a host command, or mcp BODY, file PATH [TEXT], cat PATH, close;
+// "| " a line of input; "? " the next dialog's answer: PATH=JSON or PATH+=JSON in its object, or a file name;
 // "< " and "! " text that the output since the commands before holds, or doesn't.
 public class Tests
 {
@@ -71,7 +71,6 @@ public class Tests
 				Thread.Sleep(300);
 				Console.WriteLine(File.ReadAllText(w[1]));
 			}
-			else if (w[0] == "show") Console.WriteLine(string.Join("|", Host.App.ActiveUIDocument.Document.GetElement(new(long.Parse(w[1]))).P.Values));
 			else if (w[0] == "close") Host.App.ActiveUIDocument = null;
 			else Host.Do(arg);
 		}

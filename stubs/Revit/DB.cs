@@ -81,6 +81,7 @@ public class Document
 	public string PathName;
 	public bool IsFamilyDocument;
 	public List<string> FT;
+	public Dictionary<string, object> SP = new();
 	public List<Element> Elements = new();
 	internal HashSet<ElementId>[] Changes = { new(), new(), new() };
 	[JsonIgnore] public ProjectInfo ProjectInformation => Elements.OfType<ProjectInfo>().First();
@@ -102,10 +103,15 @@ public class Document
 		return e;
 	}
 
+	// Pipes have the shared parameters that SP binds to them, with these values unless they hold their own.
 	public static Document Read(string json)
 	{
 		var d = JsonConvert.DeserializeObject<Document>(json, S);
-		d.Elements.ForEach(e => e.Document = d);
+		foreach (var e in d.Elements)
+		{
+			e.Document = d;
+			foreach (var b in e is MEPCurve ? d.SP : new()) if (!e.P.ContainsKey(b.Key)) e.P[b.Key] = b.Value;
+		}
 		return d;
 	}
 

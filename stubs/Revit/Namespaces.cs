@@ -19,7 +19,6 @@ namespace Autodesk.Revit.ApplicationServices
 	public class ControlledApplication : Application
 	{
 		public EventHandler<DocumentChangedEventArgs> DocumentChanged;
-		public EventHandler<DocumentOpenedEventArgs> DocumentOpened;
 	}
 }
 
@@ -31,14 +30,11 @@ namespace Autodesk.Revit.DB.Events
 		public EventStatus Status;
 	}
 
-	public class DocumentOpenedEventArgs : RevitAPIPostEventArgs { public Document Document; }
-
 	public class DocumentChangedEventArgs : EventArgs
 	{
 		internal Document D;
 		internal List<ElementId>[] S;
 		public Document GetDocument() => D;
-		public ICollection<ElementId> GetAddedElementIds() => S[0];
 		public ICollection<ElementId> GetModifiedElementIds() => S[1];
 		public ICollection<ElementId> GetDeletedElementIds() => S[2];
 	}

@@ -124,7 +124,7 @@ public static class Host
 				break;
 			case "push": r = $"{arg}: {Push(arg)}"; break;
 			case "select": App.ActiveUIDocument.Selection.SetElementIds(ids); break;
-			case "list": r = string.Join("\n", doc.Elements.Select(e => $"{e.I} {e.GetType().Name} {e.Name}{(e as TextNote)?.Text} {(e as TextNote)?.Coord} {string.Join("|", e.P.Values)}")); break;
+			case "list": r = string.Join("\n", doc.Elements.Select(e => $"{e.I} {e.GetType().Name} {e.Name} {string.Join("|", e.P.Values)}")); break;
 			case "save": File.WriteAllText(r = arg == "" ? doc.PathName : arg, doc.Write()); break;
 			case "theme":
 				UIThemeManager.CurrentTheme = arg == "dark" ? UITheme.Dark : UITheme.Light;
@@ -133,7 +133,6 @@ public static class Host
 			case "open":
 				App.ActiveUIDocument = new(doc = Document.Read(File.ReadAllText(arg)));
 				doc.PathName = arg;
-				UI.ControlledApplication.DocumentOpened?.Invoke(App.Application, new() { Document = doc });
 				UI.ViewActivated?.Invoke(App, new());
 				break;
 			case "delete": ids.ForEach(doc.Delete); doc.Commit(); break;

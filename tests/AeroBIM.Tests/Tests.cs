@@ -8,7 +8,7 @@ using ZallaNix.MCP;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 // Runs each case of cases.txt in the host. "> " a host command, or mcp BODY, file PATH [TEXT], cat PATH, close;
-// "| " a line of input; "? " the next dialog's answer: PATH=JSON or PATH+=JSON in its object, or a file name;
+// "| " a line of input; "? " the next dialog's answer, PATH=JSON or PATH+=JSON in its object;
 // "< " and "! " text that the output since the commands before holds, or doesn't.
 public class Tests
 {
@@ -38,17 +38,14 @@ public class Tests
 		{
 			var f = Application.OpenForms.Cast<Form>().LastOrDefault();
 			if (f == null || f == last || answers.Count == 0) return;
-			var controls = All(last = f).ToList();
-			var o = controls.OfType<PropertyGrid>().FirstOrDefault()?.SelectedObject;
-			var json = JObject.FromObject(o ?? new());
-			foreach (var set in answers.Peek().Split(new[] { "; " }, 0).Select(a => a.Split(new[] { '=' }, 2)).Where(a => o != null && a.Length > 1))
+			var o = All(last = f).OfType<PropertyGrid>().First().SelectedObject;
+			var json = JObject.FromObject(o);
+			foreach (var set in answers.Dequeue().Split(new[] { "; " }, 0).Select(a => a.Split(new[] { '=' }, 2)).Where(a => a.Length > 1))
 			{
 				if (set[0].EndsWith("+")) ((JArray)json.SelectToken(set[0].TrimEnd('+'))).Add(JToken.Parse(set[1]));
 				else json.SelectToken(set[0]).Replace(JToken.Parse(set[1]));
 			}
-			if (o == null) controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = answers.Peek();
-			else JsonConvert.PopulateObject($"{json}", o, new() { ObjectCreationHandling = ObjectCreationHandling.Replace });
-			answers.Dequeue();
+			JsonConvert.PopulateObject($"{json}", o, new() { ObjectCreationHandling = ObjectCreationHandling.Replace });
 			((Button)f.AcceptButton).PerformClick();
 		};
 		Application.Idle += answer;

@@ -29,7 +29,6 @@ public class cmd_Z_04_Help_SendProject : cmd_Z_01_Help_Help
 
 public class LicenseKey { public string Key { get; set; } }
 
-// Only the license server's yes activates a key, which then stands in the registry.
 public class cmd_Z_05_Help_UL : DMCommand
 {
 	public const string name = "Update License";
@@ -38,24 +37,34 @@ public class cmd_Z_05_Help_UL : DMCommand
 	{
 		var key = new LicenseKey();
 		if (!DMUtil.Edit(key, name)) return Result.Cancelled;
-		if (string.IsNullOrWhiteSpace(key.Key)) return Done("No license key was entered.");
-		if (!License.Ask("activate", key.Key = key.Key.Trim(), out string sWhy)) return Done("The license could not be activated: " + sWhy);
-		DMUtil.RegPut("sLicenseKey", key.Key);
-		return Done("Your license is activated.");
+		return string.IsNullOrWhiteSpace(key.Key) ? Done("No license key was entered.") : Ask("activate", key.Key.Trim(), "sLicenseKey", key.Key.Trim());
+	}
+
+	// Only the license server's "yes" counts, and then the registry keeps the value; any other answer, or none, is why not.
+	protected static Result Ask(string sWhat, string sKey, string sRegName, string sValue)
+	{
+		try
+		{
+			string sAnswer = new WebClient().UploadString("https://license.dorlera.example/aerobim/" + sWhat.Replace(" ", ""), sKey).Trim();
+			if (sAnswer != "yes") return Done($"Could not {sWhat}: the license server answered {sAnswer}");
+			DMUtil.RegPut(sRegName, sValue);
+			return Done($"The license server agreed to {sWhat}.");
+		}
+		catch (WebException ex)
+		{
+			return Done($"Could not {sWhat}: the license server could not be reached ({ex.Message}).");
+		}
 	}
 }
 
-public class cmd_Z_06_Help_CheckInLicense : DMCommand
+public class cmd_Z_06_Help_CheckInLicense : cmd_Z_05_Help_UL
 {
-	public const string name = "Check In License";
+	public new const string name = "Check In License";
 
 	protected override Result Run(UIApplication uiApp, Document doc)
 	{
 		string sFloating = DMUtil.RegGetStr("sFloatingLicense");
-		if (sFloating == "") return Done("No floating license is checked out.");
-		if (!License.Ask("checkin", sFloating, out string sWhy)) return Done("The floating license could not be checked in: " + sWhy);
-		DMUtil.RegPut("sFloatingLicense", "");
-		return Done("The floating license is checked in.");
+		return sFloating == "" ? Done("No floating license is checked out.") : Ask("check in", sFloating, "sFloatingLicense", "");
 	}
 }
 
@@ -69,22 +78,4 @@ public class cmd_Z_09_Help_About : DMCommand
 {
 	public const string name = "About";
 	protected override Result Run(UIApplication uiApp, Document doc) => Done($"{Version.Name}\n{Version.Build}\nRelease Date: {Main.releaseDate:yyyy-MM-dd}\nRevit Version: {uiApp.Application.VersionNumber}\nLicense: {(DMUtil.RegGetStr("sLicenseKey") == "" ? "not " : "")}activated");
-}
-
-public static class License
-{
-	// Only the answer "yes" counts; any other answer, or none, is why not.
-	public static bool Ask(string sWhat, string sKey, out string sWhy)
-	{
-		try
-		{
-			sWhy = new WebClient().UploadString("https://license.dorlera.example/aerobim/" + sWhat, sKey).Trim();
-			return sWhy == "yes";
-		}
-		catch (WebException ex)
-		{
-			sWhy = $"the license server could not be reached ({ex.Message}).";
-			return false;
-		}
-	}
 }

@@ -16,15 +16,15 @@ public static class McpServerHost
 		ServerInfo = new() { Name = "AeroBIM", Version = Version.NameOnly },
 		ToolCollection = new()
 		{
-			Tool("list_pipes", "The open model's pipes: id, system type, size (in), sizing table and lock.", () => InRevit(doc => new FilteredElementCollector(doc).OfClass(typeof(Pipe)).Select(p => new
+			Tool("list_pipes", "The pipes: id, system type, size (in), sizing table, size lock.", () => InRevit(doc => new FilteredElementCollector(doc).OfClass(typeof(Pipe)).Select(p => new
 			{
 				id = p.Id.Value,
 				systemType = p.get_Parameter(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM).AsValueString(),
 				size = p.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).AsDouble() * 12,
 				data = DMUtil.Get<PipeData>(p) ?? new(),
 			}))),
-			Tool("get_settings", "The project's pipe-sizing settings.", () => InRevit(Settings.Load)),
-			Tool("calculate_pipe_sizes", "Sizes a run from its first pipe: each pipe's load, demand and size.", (long pipe_id) => InRevit(doc =>
+			Tool("get_settings", "The pipe-sizing settings.", () => InRevit(Settings.Load)),
+			Tool("calculate_pipe_sizes", "Sizes the run from its first pipe.", (long pipe_id) => InRevit(doc =>
 			{
 				var unsized = new List<long>();
 				var pipe = doc.GetElement(new(pipe_id)) as Pipe ?? throw new ArgumentException($"{pipe_id} is not a pipe.");

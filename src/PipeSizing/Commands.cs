@@ -71,9 +71,5 @@ public class cmd_PipeSizing_3_FamilyEdit : DMCommand, IFamilyLoadOptions
 public class cmd_PipeSizing_6_Settings : DMCommand
 {
 	public const string name = "Settings";
-	protected override Result Run(UIApplication uiApp, Document doc)
-	{
-		var settings = Settings.Load(doc);
-		return DMUtil.Edit(settings, name) ? settings.Save(doc, name) : Result.Cancelled;
-	}
+	protected override Result Run(UIApplication uiApp, Document doc) => Settings.Load(doc) is var s && DMUtil.Edit(s, name) ? s.Save(doc, name) : Result.Cancelled;
 }

@@ -30,16 +30,14 @@ public static class ConnectorLoadsTracker
 	}
 }
 
-public class PipeResult { public long Id; public double FixtureUnits, Flow, Demand, Size; }
-
 public static class Sizing
 {
-	public static List<PipeResult> Calculate(Document doc, Pipe first, List<long> unsized)
+	public static List<object> Calculate(Document doc, Pipe first, List<long> unsized)
 	{
 		var pipeLoads = new Dictionary<Pipe, Load>();
 		Walk(first, null, new(), pipeLoads);
 		var settings = Settings.Load(doc);
-		var results = new List<PipeResult>();
+		var results = new List<object>();
 		DMUtil.Transact(doc, cmd_PipeSizing_1_Calculate.name, () =>
 		{
 			foreach (var pl in pipeLoads)
@@ -78,7 +76,7 @@ public static class Sizing
 		return pts[i - 1].Flow + (fixtureUnits - pts[i - 1].Load) * (pts[i].Flow - pts[i - 1].Flow) / (pts[i].Load - pts[i - 1].Load);
 	}
 
-	static PipeResult Size(Pipe p, Load load, Settings settings)
+	static object Size(Pipe p, Load load, Settings settings)
 	{
 		var st = settings.SystemTypes.Find(x => x.Name == p.get_Parameter(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM).AsValueString());
 		var data = DMUtil.Get<PipeData>(p) ?? new();
@@ -93,6 +91,6 @@ public static class Sizing
 		p.get_Parameter(DMP.ABIM_FlowStep1Label).Set($"{load.FixtureUnits:0.##} FU" + (load.Flow > 0 ? $" + {load.Flow:0.##} GPM" : ""));
 		p.get_Parameter(DMP.ABIM_FlowStep2Label).Set($"{demand:0.##} GPM");
 		p.get_Parameter(DMP.ABIM_FlowLabel).Set($"{size:0.##}\" {demand:0.##} GPM");
-		return new() { Id = p.Id.Value, FixtureUnits = load.FixtureUnits, Flow = load.Flow, Demand = demand, Size = size };
+		return new { Id = p.Id.Value, load.FixtureUnits, load.Flow, Demand = demand, Size = size };
 	}
 }

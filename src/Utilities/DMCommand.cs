@@ -11,7 +11,7 @@ public abstract class DMCommand : IExternalCommand
 		var uiApp = commandData.Application;
 		if (!Main.bStartupComplete)
 		{
-			DMUtil.MessageBoxWarning("AeroBIM did not start, so its commands can't run. Restart Revit.");
+			DMUtil.MessageBoxWarning("AeroBIM did not start. Restart Revit.");
 			return Result.Failed;
 		}
 		try
@@ -31,17 +31,9 @@ public abstract class DMCommand : IExternalCommand
 
 	protected static List<Element> Selected(UIApplication uiApp) => uiApp.ActiveUIDocument.Selection.GetElementIds().Select(uiApp.ActiveUIDocument.Document.GetElement).ToList();
 
-	protected static Result Done(string sMessage)
-	{
-		DMUtil.MessageBox(sMessage);
-		return Result.Succeeded;
-	}
+	protected static Result Done(string sMessage) { DMUtil.MessageBox(sMessage); return Result.Succeeded; }
 
-	public static void HandleException(string sWhere, Application app, Exception ex)
-	{
-		LogHandledException(sWhere, ex);
-		DMUtil.MessageBoxWarning($"{sWhere} failed: {ex.Message}");
-	}
+	public static void HandleException(string sWhere, Application app, Exception ex) { LogHandledException(sWhere, ex); DMUtil.MessageBoxWarning($"{sWhere} failed: {ex.Message}"); }
 
 	public static void LogHandledException(string sWhere, Exception ex) => File.AppendAllText(Path.GetTempPath() + "AeroBIM.log", $"{DateTime.Now:s} {sWhere}: {ex}\n");
 }
@@ -80,11 +72,7 @@ public static class DMAnalytics
 	public static void Init(ControlledApplication app) => Note($"session Revit {app.VersionNumber} AeroBIM {Version.Build}");
 	public static void Note(string s) => notes += $"{DateTime.Now:s} {s}\n";
 
-	public static void Flush()
-	{
-		File.AppendAllText(Path.GetTempPath() + "AeroBIM-analytics.log", notes);
-		notes = "";
-	}
+	public static void Flush() { File.AppendAllText(Path.GetTempPath() + "AeroBIM-analytics.log", notes); notes = ""; }
 }
 
 public static class ComObjectCleanup
@@ -100,11 +88,7 @@ public class DMExternalEventHandlerSingleton : IExternalEventHandler
 
 	public static DMExternalEventHandlerSingleton Instance()
 	{
-		if (instance == null)
-		{
-			instance = new();
-			instance.externalEvent = ExternalEvent.Create(instance);
-		}
+		if (instance == null) (instance = new()).externalEvent = ExternalEvent.Create(instance);
 		return instance;
 	}
 

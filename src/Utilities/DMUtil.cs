@@ -35,7 +35,7 @@ public static class DMUtil
 
 	public static bool Edit(object o, string sTitle)
 	{
-		var form = new Form { Text = "AeroBIM - " + sTitle, Width = 480, Height = 560 };
+		var form = new Form { Text = "AeroBIM - " + sTitle, Height = 500 };
 		var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Dock = DockStyle.Bottom };
 		var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Dock = DockStyle.Bottom };
 		form.Controls.AddRange(new Control[] { new PropertyGrid { SelectedObject = o, Dock = DockStyle.Fill }, ok, cancel });

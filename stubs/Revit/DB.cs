@@ -8,10 +8,8 @@ namespace Autodesk.Revit.DB;
 public enum BuiltInParameter { RBS_PIPE_DIAMETER_PARAM, RBS_PIPING_SYSTEM_TYPE_PARAM }
 public class ElementSet { }
 public class CategorySet { }
-public record XYZ(double X, double Y, double Z);
 public record ElementId(long Value);
 public class ProjectInfo : Element { }
-public class View : Element { }
 public class ConnectorElement : Element { }
 public class Family : Element { public Document D; }
 public class FamilySymbol : Element { public Family Family; }
@@ -41,7 +39,7 @@ public class Element
 	public Parameter get_Parameter(Guid g) => P.ContainsKey($"{g}") ? new(this, $"{g}") : null;
 	public Entity GetEntity(Schema s) => new(s, E.TryGetValue(s.GUID, out var f) ? f : null);
 	public void SetEntity(Entity x) { E[x.Schema.GUID] = x.F; Changed(); }
-	internal void Changed() => Document.Changes[1].Add(Id);
+	internal void Changed() => Document.Changes[0].Add(Id);
 }
 
 public class FamilyInstance : Element
@@ -51,8 +49,6 @@ public class FamilyInstance : Element
 	[JsonIgnore] public FamilySymbol Symbol => new() { Name = T, Family = Document.GetElement(new(F)) as Family };
 	[JsonIgnore] public MEPModel MEPModel => new() { ConnectorManager = new(this) };
 }
-
-public class TextNote : Element { public string Text; public XYZ Coord; }
 
 public class ConnectorManager(Element e) { public List<Connector> Connectors = e.C.Select((_, i) => new Connector { Owner = e, Id = i }).ToList(); }
 
@@ -83,27 +79,16 @@ public class Document
 	public List<string> FT;
 	public Dictionary<string, object> SP = new();
 	public List<Element> Elements = new();
-	internal HashSet<ElementId>[] Changes = { new(), new(), new() };
+	internal HashSet<ElementId>[] Changes = { new(), new() };
 	[JsonIgnore] public ProjectInfo ProjectInformation => Elements.OfType<ProjectInfo>().First();
-	[JsonIgnore] public View ActiveView => Elements.OfType<View>().First();
 	[JsonIgnore] public Family OwnerFamily => Elements.OfType<Family>().First();
 	[JsonIgnore] public FamilyManager FamilyManager => new() { Types = FT.Select(n => new FamilyType { Name = n }).ToList() };
 	public Element GetElement(ElementId id) => Elements.Find(e => e.Id == id);
-	public void Delete(ElementId id) { Elements.RemoveAll(e => e.Id == id); Changes[2].Add(id); }
+	public void Delete(ElementId id) { Elements.RemoveAll(e => e.Id == id); Changes[1].Add(id); }
 	public bool Close(bool save) => true;
 	public string Write() => JsonConvert.SerializeObject(this, S);
-	internal Element Copy(Element e) => JsonConvert.DeserializeObject<Element>(JsonConvert.SerializeObject(e, typeof(Element), S), S);
 
-	internal Element Add(Element e)
-	{
-		e.I = Elements.Max(x => x.I) + 1;
-		e.Document = this;
-		Elements.Add(e);
-		Changes[0].Add(e.Id);
-		return e;
-	}
-
-	// Pipes have the shared parameters that SP binds to them, with these values unless they hold their own.
+	// SP: the shared parameters bound to pipes, with their values where a pipe holds none.
 	public static Document Read(string json)
 	{
 		var d = JsonConvert.DeserializeObject<Document>(json, S);
@@ -133,7 +118,7 @@ public class Document
 
 	internal void Commit()
 	{
-		Changes[1].ExceptWith(Changes[0].Concat(Changes[2]));
+		Changes[0].ExceptWith(Changes[1]);
 		var e = new DocumentChangedEventArgs { D = this, S = Changes.Select(c => c.ToList()).ToArray() };
 		Array.ForEach(Changes, c => c.Clear());
 		Host.UI.ControlledApplication.DocumentChanged?.Invoke(Host.App.Application, e);

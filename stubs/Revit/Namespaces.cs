@@ -26,7 +26,7 @@ namespace Autodesk.Revit.DB.Events
 {
 	public class RevitAPIPostEventArgs : EventArgs
 	{
-		public enum EventStatus { Succeeded, Failed, Cancelled }
+		public enum EventStatus { Succeeded, Failed }
 		public EventStatus Status;
 	}
 
@@ -35,8 +35,8 @@ namespace Autodesk.Revit.DB.Events
 		internal Document D;
 		internal List<ElementId>[] S;
 		public Document GetDocument() => D;
-		public ICollection<ElementId> GetModifiedElementIds() => S[1];
-		public ICollection<ElementId> GetDeletedElementIds() => S[2];
+		public ICollection<ElementId> GetModifiedElementIds() => S[0];
+		public ICollection<ElementId> GetDeletedElementIds() => S[1];
 	}
 }
 

@@ -116,11 +116,11 @@ public static class Host
 		var w = line.Trim().Split(' ');
 		string arg = line.Trim().Substring(w[0].Length).Trim(), r = arg;
 		var doc = App.ActiveUIDocument?.Document;
-		var ids = w.Skip(w[0] == "copy" ? 3 : 1).Select(s => new ElementId(long.TryParse(s, out long i) ? i : 0)).ToList();
+		var ids = w.Skip(1).Select(s => new ElementId(long.TryParse(s, out long i) ? i : 0)).ToList();
 		switch (w[0])
 		{
 			case "ribbon":
-				r = string.Join("\n", UI.Panels.Where(p => p.Visible).Select(p => p.Name + ": " + string.Join(", ", p.GetItems().Where(i => i.Visible).Select(i => i is PulldownButton d ? $"{i.Name} [{string.Join(", ", d.Items.Select(b => b.Name))}]" : i.Name))));
+				r = string.Join("\n", UI.Panels.Where(p => p.Visible).Select(p => p.Name + ": " + string.Join(", ", p.GetItems().Where(i => i.Visible).Select(i => i.Name))));
 				break;
 			case "push": r = $"{arg}: {Push(arg)}"; break;
 			case "select": App.ActiveUIDocument.Selection.SetElementIds(ids); break;
@@ -136,14 +136,6 @@ public static class Host
 				UI.ViewActivated?.Invoke(App, new());
 				break;
 			case "delete": ids.ForEach(doc.Delete); doc.Commit(); break;
-			case "copy":
-				foreach (var c in ids.Select(i => doc.Copy(doc.GetElement(i))))
-				{
-					if (c is TextNote n) n.Coord = new(n.Coord.X + double.Parse(w[1]), n.Coord.Y + double.Parse(w[2]), 0);
-					r += $" new {doc.Add(c).I}";
-				}
-				doc.Commit();
-				break;
 			case "quit": r = $"OnShutdown {addin.OnShutdown(UI)}"; Done = true; break;
 			default: r = "unknown command"; break;
 		}

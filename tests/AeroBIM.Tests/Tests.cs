@@ -19,7 +19,7 @@ public class Tests
 	static Tests()
 	{
 		if (Directory.Exists(Temp)) Directory.Delete(Temp, true);
-		File.WriteAllText(Directory.CreateDirectory(Temp).FullName + "family.json", $"{JObject.Parse(File.ReadAllText(Model))["Elements"][9]["D"]}");
+		File.WriteAllText(Directory.CreateDirectory(Temp).FullName + "family.json", $"{JObject.Parse(File.ReadAllText(Model))["Elements"][8]["D"]}");
 		File.WriteAllText(Temp + "xdg-open", $"#!/bin/sh\necho \"$1\" >> {Temp}opened");
 		System.Diagnostics.Process.Start("chmod", $"+x {Temp}xdg-open").WaitForExit();
 		Environment.SetEnvironmentVariable("PATH", Temp + ":" + Environment.GetEnvironmentVariable("PATH"));

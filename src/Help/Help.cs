@@ -40,7 +40,7 @@ public class cmd_Z_05_Help_UL : DMCommand
 		return string.IsNullOrWhiteSpace(key.Key) ? Done("No license key was entered.") : Ask("activate", key.Key.Trim(), "sLicenseKey", key.Key.Trim());
 	}
 
-	// Only the license server's "yes" counts, and then the registry keeps the value; any other answer, or none, is why not.
+	// Only the license server's "yes" counts; then the registry keeps the value.
 	protected static Result Ask(string sWhat, string sKey, string sRegName, string sValue)
 	{
 		try

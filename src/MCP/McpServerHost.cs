@@ -35,8 +35,7 @@ public static class McpServerHost
 
 	public static void Start()
 	{
-		listener = new();
-		listener.Prefixes.Add(Url + "/");
+		(listener = new()).Prefixes.Add(Url + "/");
 		listener.Start();
 		Task.Run(Listen);
 	}

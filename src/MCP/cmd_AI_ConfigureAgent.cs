@@ -14,19 +14,10 @@ public class cmd_AI_ConfigureAgent : DMCommand
 		td.AddCommandLink(TaskDialogCommandLinkId.CommandLink2, "Claude Code");
 		td.AddCommandLink(TaskDialogCommandLinkId.CommandLink3, "Codex");
 		var tdr = td.Show();
-		string sHome = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), sFile = Path.Combine(sHome, ".codex", "config.toml");
-		if (tdr == TaskDialogResult.CommandLink1)
-		{
-			sFile = AddToJson(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Claude", "claude_desktop_config.json"), new() { ["command"] = "npx", ["args"] = new JArray("-y", "mcp-remote", McpServerHost.Url) });
-		}
-		else if (tdr == TaskDialogResult.CommandLink2)
-		{
-			sFile = AddToJson(Path.Combine(sHome, ".claude.json"), new() { ["type"] = "http", ["url"] = McpServerHost.Url });
-		}
-		else if (tdr != TaskDialogResult.CommandLink3)
-		{
-			return Result.Cancelled;
-		}
+		string sHome = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "/", sFile = sHome + ".codex/config.toml";
+		if (tdr == TaskDialogResult.CommandLink1) sFile = AddToJson(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "/Claude/claude_desktop_config.json", new() { ["command"] = "npx", ["args"] = new JArray("-y", "mcp-remote", McpServerHost.Url) });
+		else if (tdr == TaskDialogResult.CommandLink2) sFile = AddToJson(sHome + ".claude.json", new() { ["type"] = "http", ["url"] = McpServerHost.Url });
+		else if (tdr != TaskDialogResult.CommandLink3) return Result.Cancelled;
 		else if (!File.Exists(sFile) || !File.ReadAllText(sFile).Contains("[mcp_servers.aerobim]"))
 		{
 			Directory.CreateDirectory(Path.GetDirectoryName(sFile));

@@ -1,6 +1,6 @@
 namespace ZallaNix.PipeSizing;
 
-// Sizing tables and customization are not built yet: there was no room for them under the project's size ceiling.
+// Sizing tables and customization are not built yet, for want of room under the size ceiling.
 public static class SizingTableDrawingsWatcher
 {
 	public static void Register(UIControlledApplication app) { }

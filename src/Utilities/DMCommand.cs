@@ -45,11 +45,7 @@ public static class DMRibbon
 
 	public static void CreateTab(UIControlledApplication app, string sTab) => app.CreateRibbonTab(sTab);
 
-	public static RibbonPanel CreatePanel(UIControlledApplication app, string sTab, string sName)
-	{
-		panels.Add(app.CreateRibbonPanel(sTab, sName));
-		return panels.Last();
-	}
+	public static RibbonPanel CreatePanel(UIControlledApplication app, string sTab, string sName) { panels.Add(app.CreateRibbonPanel(sTab, sName)); return panels.Last(); }
 
 	public static T MarkFamily<T>(T item) where T : RibbonItem => item == null || familyItems.Add(item) ? item : item;
 

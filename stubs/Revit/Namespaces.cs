@@ -15,20 +15,12 @@ namespace Autodesk.Revit.Attributes
 namespace Autodesk.Revit.ApplicationServices
 {
 	public class Application { public string VersionNumber = "2025"; }
-
-	public class ControlledApplication : Application
-	{
-		public EventHandler<DocumentChangedEventArgs> DocumentChanged;
-	}
+	public class ControlledApplication : Application { public EventHandler<DocumentChangedEventArgs> DocumentChanged; }
 }
 
 namespace Autodesk.Revit.DB.Events
 {
-	public class RevitAPIPostEventArgs : EventArgs
-	{
-		public enum EventStatus { Succeeded, Failed }
-		public EventStatus Status;
-	}
+	public class RevitAPIPostEventArgs : EventArgs { public enum EventStatus { Succeeded, Failed } public EventStatus Status; }
 
 	public class DocumentChangedEventArgs : EventArgs
 	{

@@ -7,9 +7,8 @@ using ZallaNix.MCP;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-// Runs each case of cases.txt in the host. "> " a host command, or mcp BODY, file PATH [TEXT], cat PATH, close;
-// "| " a line of input; "? " the next dialog's answer, PATH=JSON or PATH+=JSON in its object;
-// "< " and "! " text that the output since the commands before holds, or doesn't.
+// Runs cases.txt in the host: "> " a host command, or mcp BODY, file PATH [TEXT], cat PATH, close; "| " input;
+// "? " the next dialog's answer, PATH=JSON or PATH+=JSON; "< " or "! " text the output since holds, or doesn't.
 public class Tests
 {
 	static string Dir = AppDomain.CurrentDomain.BaseDirectory + "/../", Temp = "/tmp/aerobim-test/", Model = Dir + "examples/model.json";
@@ -76,7 +75,7 @@ public class Tests
 
 	static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
 
-	// Posts to the MCP endpoint while running Revit's raised events here.
+	// Posts to the endpoint, running Revit's raised events meanwhile.
 	static string Mcp(string body)
 	{
 		var post = new HttpClient().PostAsync(McpServerHost.Url, new StringContent(body));

@@ -64,7 +64,7 @@ public class Tests
 			else if (w[0] == "file") File.WriteAllText(Directory.CreateDirectory(Path.GetDirectoryName(w[1])).FullName + "/" + Path.GetFileName(w[1]), w[2].Trim());
 			else if (w[0] == "cat")
 			{
-				Thread.Sleep(300);
+				Thread.Sleep(1000);
 				Console.WriteLine(File.ReadAllText(w[1]));
 			}
 			else if (w[0] == "close") Host.App.ActiveUIDocument = null;

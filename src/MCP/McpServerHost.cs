@@ -65,20 +65,19 @@ public static class McpServerHost
 		catch (System.Text.Json.JsonException)
 		{
 		}
-		var transport = new StreamableHttpServerTransport { Stateless = true };
-		await using var server = McpServer.Create(transport, options);
-		_ = server.RunAsync();
-		response.ContentType = "text/event-stream";
 		if (message == null)
 		{
 			(response.StatusCode, response.ContentType) = (400, "application/json");
 			var body = System.Text.Encoding.UTF8.GetBytes("{\"jsonrpc\":\"2.0\",\"id\":null,\"error\":{\"code\":-32700,\"message\":\"Parse error\"}}");
 			response.OutputStream.Write(body, 0, body.Length);
+			response.Close();
+			return;
 		}
-		else if (!await transport.HandlePostRequestAsync(message, response.OutputStream, default))
-		{
-			response.StatusCode = 202;
-		}
+		var transport = new StreamableHttpServerTransport { Stateless = true };
+		await using var server = McpServer.Create(transport, options);
+		_ = server.RunAsync();
+		response.ContentType = "text/event-stream";
+		if (!await transport.HandlePostRequestAsync(message, response.OutputStream, default)) response.StatusCode = 202;
 		response.Close();
 	}
 }

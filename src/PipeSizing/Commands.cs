@@ -22,8 +22,9 @@ public class cmd_PipeSizing_2_ElementEdit : DMCommand
 
 	protected override Result Run(UIApplication uiApp, Document doc)
 	{
-		var targets = Selected(uiApp).OfType<Pipe>().ToList<Element>();
-		var fixture = Selected(uiApp).OfType<FamilyInstance>().FirstOrDefault();
+		var selected = Selected(uiApp);
+		var targets = selected.OfType<Pipe>().ToList<Element>();
+		var fixture = selected.OfType<FamilyInstance>().FirstOrDefault();
 		object edit = targets.Count > 0 ? DMUtil.Get<PipeData>(targets[0]) ?? new() : null;
 		if (edit == null && fixture != null)
 		{

@@ -1,5 +1,3 @@
-using System.Net;
-
 namespace ZallaNix;
 
 public class cmd_Z_01_Help_Help : DMCommand

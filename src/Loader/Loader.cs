@@ -11,8 +11,7 @@ public abstract class DMLoaderCommand : IExternalCommand
 	public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
 	{
 		var addin = Assembly.LoadFrom(Path.Combine(Path.GetDirectoryName(GetType().Assembly.Location), "..", "AeroBIM.dll"));
-		var command = (IExternalCommand)Activator.CreateInstance(addin.GetTypes().First(t => t.Name == GetType().Name));
-		return command.Execute(commandData, ref message, elements);
+		return ((IExternalCommand)Activator.CreateInstance(addin.GetTypes().First(t => t.Name == GetType().Name))).Execute(commandData, ref message, elements);
 	}
 }
 

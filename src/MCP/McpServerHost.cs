@@ -1,9 +1,6 @@
-using Autodesk.Revit.DB.Plumbing;
 using ModelContextProtocol;
 using ModelContextProtocol.Protocol;
 using ModelContextProtocol.Server;
-using System.Net;
-using System.Threading.Tasks;
 
 namespace ZallaNix.MCP;
 
@@ -37,7 +34,14 @@ public static class McpServerHost
 	{
 		(listener = new()).Prefixes.Add(Url + "/");
 		listener.Start();
-		Task.Run(Listen);
+		Task.Run(async () =>
+		{
+			while (listener.IsListening)
+			{
+				var context = await listener.GetContextAsync();
+				_ = Task.Run(() => Handle(context.Request, context.Response));
+			}
+		});
 	}
 
 	public static void Stop() => listener.Close();
@@ -46,38 +50,24 @@ public static class McpServerHost
 
 	static string InRevit(Func<Document, object> f) => JsonConvert.SerializeObject(DMExternalEventHandlerSingleton.Instance().Run(uiApp => f(uiApp.ActiveUIDocument?.Document ?? throw new InvalidOperationException("No model is open."))));
 
-	static async Task Listen()
-	{
-		while (listener.IsListening)
-		{
-			var context = await listener.GetContextAsync();
-			_ = Task.Run(() => Handle(context.Request, context.Response));
-		}
-	}
-
 	static async Task Handle(HttpListenerRequest request, HttpListenerResponse response)
 	{
 		JsonRpcMessage message = null;
-		try
-		{
-			message = System.Text.Json.JsonSerializer.Deserialize<JsonRpcMessage>(request.InputStream, McpJsonUtilities.DefaultOptions);
-		}
-		catch (System.Text.Json.JsonException)
-		{
-		}
+		try { message = System.Text.Json.JsonSerializer.Deserialize<JsonRpcMessage>(request.InputStream, McpJsonUtilities.DefaultOptions); } catch (System.Text.Json.JsonException) { }
 		if (message == null)
 		{
-			(response.StatusCode, response.ContentType) = (400, "application/json");
 			var body = System.Text.Encoding.UTF8.GetBytes("{\"jsonrpc\":\"2.0\",\"id\":null,\"error\":{\"code\":-32700,\"message\":\"Parse error\"}}");
+			(response.StatusCode, response.ContentType) = (400, "application/json");
 			response.OutputStream.Write(body, 0, body.Length);
-			response.Close();
-			return;
 		}
-		var transport = new StreamableHttpServerTransport { Stateless = true };
-		await using var server = McpServer.Create(transport, options);
-		_ = server.RunAsync();
-		response.ContentType = "text/event-stream";
-		if (!await transport.HandlePostRequestAsync(message, response.OutputStream, default)) response.StatusCode = 202;
+		else
+		{
+			var transport = new StreamableHttpServerTransport { Stateless = true };
+			await using var server = McpServer.Create(transport, options);
+			_ = server.RunAsync();
+			response.ContentType = "text/event-stream";
+			if (!await transport.HandlePostRequestAsync(message, response.OutputStream, default)) response.StatusCode = 202;
+		}
 		response.Close();
 	}
 }

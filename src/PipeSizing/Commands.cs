@@ -1,5 +1,3 @@
-using Autodesk.Revit.DB.Plumbing;
-
 namespace ZallaNix.PipeSizing;
 
 public class cmd_PipeSizing_1_Calculate : DMCommand

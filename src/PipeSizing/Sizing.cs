@@ -1,6 +1,3 @@
-using Autodesk.Revit.DB.Events;
-using Autodesk.Revit.DB.Plumbing;
-
 namespace ZallaNix.PipeSizing;
 
 public static class ConnectorLoadsTracker

@@ -1,6 +1,7 @@
+using System.Windows.Forms;
+
 namespace ZallaNix.PipeSizing;
 
-// Sizing tables and customization are not built yet, for want of room under the size ceiling.
 public static class SizingTableDrawingsWatcher
 {
 	public static void Register(UIControlledApplication app) { }
@@ -22,12 +23,29 @@ public class cmd_Customization_2_ProjectOptions : cmd_PipeSizing_4_PlaceSizingTa
 	public new const string name = "Project Options";
 }
 
-public class cmd_Customization_4_Export : cmd_PipeSizing_4_PlaceSizingTable
+public class cmd_Customization_4_Export : DMCommand
 {
-	public new const string name = "Export Customization";
+	public const string name = "Export Customization", sFilter = "AeroBIM customization|*.abimc";
+
+	protected override Result Run(UIApplication uiApp, Document doc)
+	{
+		var dlg = new SaveFileDialog { Filter = sFilter };
+		if (dlg.ShowDialog() != DialogResult.OK) return Result.Cancelled;
+		File.WriteAllText(dlg.FileName, JsonConvert.SerializeObject(Settings.Load(doc)));
+		return Result.Succeeded;
+	}
 }
 
-public class cmd_Customization_5_Import : cmd_PipeSizing_4_PlaceSizingTable
+public class cmd_Customization_5_Import : DMCommand
 {
-	public new const string name = "Import Customization";
+	public const string name = "Import Customization";
+
+	protected override Result Run(UIApplication uiApp, Document doc)
+	{
+		var dlg = new OpenFileDialog { Filter = cmd_Customization_4_Export.sFilter };
+		if (dlg.ShowDialog() != DialogResult.OK) return Result.Cancelled;
+		Settings settings = null;
+		try { settings = JsonConvert.DeserializeObject<Settings>(File.ReadAllText(dlg.FileName), new JsonSerializerSettings { MissingMemberHandling = MissingMemberHandling.Error }); } catch (JsonException) { }
+		return settings == null ? Done($"{dlg.FileName} is not an AeroBIM customization file.") : settings.Save(doc, name);
+	}
 }

@@ -1,6 +1,5 @@
 using Autodesk.Revit.ApplicationServices;
 using System.Collections.Concurrent;
-using System.Threading.Tasks;
 
 namespace ZallaNix.Utilities;
 
@@ -9,11 +8,7 @@ public abstract class DMCommand : IExternalCommand
 	public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
 	{
 		var uiApp = commandData.Application;
-		if (!Main.bStartupComplete)
-		{
-			DMUtil.MessageBoxWarning("AeroBIM did not start. Restart Revit.");
-			return Result.Failed;
-		}
+		if (!Main.bStartupComplete) { DMUtil.MessageBoxWarning("AeroBIM did not start. Restart Revit."); return Result.Failed; }
 		try
 		{
 			Version.Check(false, uiApp.Application);

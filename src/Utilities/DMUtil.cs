@@ -1,7 +1,6 @@
 using Autodesk.Revit.DB.ExtensibleStorage;
 using Microsoft.Win32;
 using System.Diagnostics;
-using System.Net;
 using System.Windows.Forms;
 
 namespace ZallaNix.Utilities;
@@ -22,15 +21,7 @@ public static class DMUtil
 
 	public static string DownloadFile(string sUrl, string sPath)
 	{
-		try
-		{
-			new WebClient().DownloadFile(sUrl, sPath = sPath == "" ? Path.GetTempFileName() : sPath);
-			return sPath;
-		}
-		catch (WebException)
-		{
-			return "";
-		}
+		try { new WebClient().DownloadFile(sUrl, sPath = sPath == "" ? Path.GetTempFileName() : sPath); return sPath; } catch (WebException) { return ""; }
 	}
 
 	public static bool Edit(object o, string sTitle)

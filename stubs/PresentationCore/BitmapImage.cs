@@ -1,4 +1,4 @@
-// Stand-in for WPF's PresentationCore, which doesn't run under Mono: ImageSource and BitmapImage(Uri) only.
+// Stand-in for WPF's PresentationCore, which Mono lacks: ImageSource and BitmapImage(Uri).
 
 namespace System.Windows.Media
 {

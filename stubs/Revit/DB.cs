@@ -1,4 +1,4 @@
-// Stand-in for Revit's API (RevitAPI.dll): the members AeroBIM calls, with plain behaviour; a model is a Document as JSON.
+// Stand-in for Revit's API (RevitAPI.dll): the members AeroBIM calls; a model is a Document as JSON.
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using Newtonsoft.Json.Serialization;

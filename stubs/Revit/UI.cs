@@ -43,13 +43,7 @@ public class RibbonPanel
 	public bool Visible = true;
 	List<RibbonItem> items = new();
 	public IList<RibbonItem> GetItems() => items;
-
-	public RibbonItem AddItem(RibbonItemData d)
-	{
-		items.Add(d is PushButtonData p ? new PushButton { Data = p } : new PulldownButton());
-		items.Last().Name = d.Name;
-		return items.Last();
-	}
+	public RibbonItem AddItem(RibbonItemData d) { items.Add(d is PushButtonData p ? new PushButton { Data = p } : new PulldownButton()); items.Last().Name = d.Name; return items.Last(); }
 }
 
 public class UIControlledApplication
@@ -119,17 +113,12 @@ public static class Host
 		var ids = w.Skip(1).Select(s => new ElementId(long.TryParse(s, out long i) ? i : 0)).ToList();
 		switch (w[0])
 		{
-			case "ribbon":
-				r = string.Join("\n", UI.Panels.Where(p => p.Visible).Select(p => p.Name + ": " + string.Join(", ", p.GetItems().Where(i => i.Visible).Select(i => i.Name))));
-				break;
+			case "ribbon": r = string.Join("\n", UI.Panels.Where(p => p.Visible).Select(p => p.Name + ": " + string.Join(", ", p.GetItems().Where(i => i.Visible).Select(i => i.Name)))); break;
 			case "push": r = $"{arg}: {Push(arg)}"; break;
 			case "select": App.ActiveUIDocument.Selection.SetElementIds(ids); break;
 			case "list": r = string.Join("\n", doc.Elements.Select(e => $"{e.I} {e.GetType().Name} {e.Name} {string.Join("|", e.P.Values)}")); break;
 			case "save": File.WriteAllText(r = arg == "" ? doc.PathName : arg, doc.Write()); break;
-			case "theme":
-				UIThemeManager.CurrentTheme = arg == "dark" ? UITheme.Dark : UITheme.Light;
-				UI.ThemeChanged?.Invoke(App, new());
-				break;
+			case "theme": UIThemeManager.CurrentTheme = arg == "dark" ? UITheme.Dark : UITheme.Light; UI.ThemeChanged?.Invoke(App, new()); break;
 			case "open":
 				App.ActiveUIDocument = new(doc = Document.Read(File.ReadAllText(arg)));
 				doc.PathName = arg;

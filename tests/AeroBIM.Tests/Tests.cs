@@ -2,13 +2,10 @@ using Newtonsoft.Json.Linq;
 using System.Net.Http;
 using System.Threading;
 using System.Windows.Forms;
-using ZallaNix;
 using ZallaNix.MCP;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
-// Runs cases.txt in the host: "> " a host command, or mcp BODY, file PATH [TEXT], cat PATH, close; "| " input;
-// "? " the next dialog's answer, PATH=JSON or PATH+=JSON; "< " or "! " text the output since holds, or doesn't.
+// Runs cases.txt in the host: "> " a host command, or mcp BODY, file PATH TEXT, cat PATH, close; "| " input; "? " a
+// dialog's answer, JSON members to merge or a file name; "< " or "! " text the output since holds, or doesn't.
 public class Tests
 {
 	static string Dir = AppDomain.CurrentDomain.BaseDirectory + "/../", Temp = "/tmp/aerobim-test/", Model = Dir + "examples/model.json";
@@ -19,54 +16,48 @@ public class Tests
 	{
 		if (Directory.Exists(Temp)) Directory.Delete(Temp, true);
 		File.WriteAllText(Directory.CreateDirectory(Temp).FullName + "family.json", $"{JObject.Parse(File.ReadAllText(Model))["Elements"][8]["D"]}");
-		File.WriteAllText(Temp + "xdg-open", $"#!/bin/sh\necho \"$1\" >> {Temp}opened");
-		System.Diagnostics.Process.Start("chmod", $"+x {Temp}xdg-open").WaitForExit();
-		Environment.SetEnvironmentVariable("PATH", Temp + ":" + Environment.GetEnvironmentVariable("PATH"));
+		Environment.SetEnvironmentVariable("PATH", Dir + "tests:" + Environment.GetEnvironmentVariable("PATH"));
 		Assert.Equal(Result.Succeeded, Host.Start(Dir + "bin/AeroBIM.addin"));
 	}
 
 	[Theory, MemberData(nameof(Names))]
 	public void Run(string name)
 	{
-		var lines = cases[name].Select(l => l.Replace("$TEMP/", Temp).Replace("$MODEL", Model)).ToList();
+		var lines = cases[name].Skip(1).Select(l => l.Replace("$TEMP/", Temp).Replace("$MODEL", Model)).ToList();
 		var answers = new Queue<string>(lines.Where(l => l[0] == '?').Select(l => l.Substring(1).Trim()));
 		var output = new StringWriter();
-		int from = 0, checks = 0;
+		int from = 0;
+		char prev = ' ';
 		Form last = null;
 		EventHandler answer = (s, e) =>
 		{
 			var f = Application.OpenForms.Cast<Form>().LastOrDefault();
 			if (f == null || f == last || answers.Count == 0) return;
-			var o = All(last = f).OfType<PropertyGrid>().First().SelectedObject;
-			var json = JObject.FromObject(o);
-			foreach (var set in answers.Dequeue().Split(new[] { "; " }, 0).Select(a => a.Split(new[] { '=' }, 2)).Where(a => a.Length > 1))
+			var o = All(last = f).OfType<PropertyGrid>().FirstOrDefault()?.SelectedObject;
+			if (o == null) All(f).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = answers.Dequeue();
+			else
 			{
-				if (set[0].EndsWith("+")) ((JArray)json.SelectToken(set[0].TrimEnd('+'))).Add(JToken.Parse(set[1]));
-				else json.SelectToken(set[0]).Replace(JToken.Parse(set[1]));
+				var json = JObject.FromObject(o);
+				json.Merge(JObject.Parse("{" + answers.Dequeue() + "}"), new() { MergeArrayHandling = MergeArrayHandling.Merge });
+				JsonConvert.PopulateObject($"{json}", o, new() { ObjectCreationHandling = ObjectCreationHandling.Replace });
 			}
-			JsonConvert.PopulateObject($"{json}", o, new() { ObjectCreationHandling = ObjectCreationHandling.Replace });
 			((Button)f.AcceptButton).PerformClick();
 		};
 		Application.Idle += answer;
 		Console.SetOut(output);
 		Console.SetIn(new StringReader(string.Join("\n", lines.Where(l => l[0] == '|').Select(l => l.Substring(2)))));
-		Assert.True(Main.bStartupComplete);
-		foreach (var l in lines.Skip(1))
+		foreach (var l in lines)
 		{
-			string text = $"{output}".Substring(from), arg = (l + " ").Substring(2).Trim().Replace("\\n", "\n");
+			string arg = (l + " ").Substring(2).Trim().Replace("\\n", "\n");
 			var w = (arg + "  ").Split(new[] { ' ' }, 3);
-			if (l[0] == '<') Assert.Contains(arg, text);
-			if (l[0] == '!') Assert.DoesNotContain(arg, text);
-			checks += l[0] == '<' || l[0] == '!' ? 1 : 0;
+			if (l[0] == '<') Assert.Contains(arg, $"{output}".Substring(from));
+			if (l[0] == '!') Assert.DoesNotContain(arg, $"{output}".Substring(from));
+			if (l[0] == '>' && "<!".IndexOf(prev) >= 0) from = $"{output}".Length;
+			prev = l[0];
 			if (l[0] != '>') continue;
-			if (checks > 0) (from, checks) = ($"{output}".Length, 0);
 			if (w[0] == "mcp") Console.WriteLine(Mcp(arg.Substring(4)));
 			else if (w[0] == "file") File.WriteAllText(Directory.CreateDirectory(Path.GetDirectoryName(w[1])).FullName + "/" + Path.GetFileName(w[1]), w[2].Trim());
-			else if (w[0] == "cat")
-			{
-				Thread.Sleep(1000);
-				Console.WriteLine(File.ReadAllText(w[1]));
-			}
+			else if (w[0] == "cat") { Thread.Sleep(1000); Console.WriteLine(File.ReadAllText(w[1])); }
 			else if (w[0] == "close") Host.App.ActiveUIDocument = null;
 			else Host.Do(arg);
 		}
@@ -75,7 +66,7 @@ public class Tests
 
 	static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
 
-	// Posts to the endpoint, running Revit's raised events meanwhile.
+	// Posts to the endpoint, running raised events meanwhile.
 	static string Mcp(string body)
 	{
 		var post = new HttpClient().PostAsync(McpServerHost.Url, new StringContent(body));

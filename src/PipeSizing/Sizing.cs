@@ -51,7 +51,7 @@ public static class Sizing
 		var sum = new Load();
 		var fi = e as FamilyInstance;
 		if (!seen.Add(e.Id)) return sum;
-		if (fi != null && ConnectorLoadsTracker.Get(fi)?.Count > 0) return ConnectorLoadsTracker.Get(fi)[from.Id];
+		if (fi != null && ConnectorLoadsTracker.Get(fi) is { Count: > 0 } fixture) return fixture[from.Id];
 		foreach (Connector c in (fi?.MEPModel.ConnectorManager ?? ((MEPCurve)e).ConnectorManager).Connectors)
 		{
 			foreach (Connector r in c.Id == from?.Id ? new() : c.AllRefs)

@@ -42,9 +42,9 @@ public static class DMRibbon
 
 	public static RibbonPanel CreatePanel(UIControlledApplication app, string sTab, string sName) { panels.Add(app.CreateRibbonPanel(sTab, sName)); return panels.Last(); }
 
-	public static T MarkFamily<T>(T item) where T : RibbonItem => item == null || familyItems.Add(item) ? item : item;
+	public static T MarkFamily<T>(T item) where T : RibbonItem { familyItems.Add(item); return item; }
 
-	public static T MarkHelp<T>(T item) where T : RibbonItem => helpItems.Add(item) ? item : item;
+	public static T MarkHelp<T>(T item) where T : RibbonItem { helpItems.Add(item); return item; }
 
 	public static void ApplyVisibility(string sTab, string sSuffix, bool bFamily)
 	{

@@ -58,9 +58,10 @@ public static class DMUtil
 
 	static Schema GetSchema()
 	{
+		if (Schema.Lookup(schemaId) is Schema schema) return schema;
 		var builder = new SchemaBuilder(schemaId);
 		builder.SetSchemaName("AeroBIM");
 		builder.AddSimpleField("Json", typeof(string));
-		return Schema.Lookup(schemaId) ?? builder.Finish();
+		return builder.Finish();
 	}
 }

@@ -56,7 +56,7 @@ public class Tests
 			prev = l[0];
 			if (l[0] != '>') continue;
 			if (w[0] == "mcp") Console.WriteLine(Mcp(arg.Substring(4)));
-			else if (w[0] == "file") File.WriteAllText(Directory.CreateDirectory(Path.GetDirectoryName(w[1])).FullName + "/" + Path.GetFileName(w[1]), w[2].Trim());
+			else if (w[0] == "file") { Directory.CreateDirectory(Path.GetDirectoryName(w[1])); File.WriteAllText(w[1], w[2].Trim()); }
 			else if (w[0] == "cat") { Thread.Sleep(1000); Console.WriteLine(File.ReadAllText(w[1])); }
 			else if (w[0] == "close") Host.App.ActiveUIDocument = null;
 			else Host.Do(arg);

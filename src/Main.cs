@@ -448,7 +448,7 @@ namespace ZallaNix
                     TaskDialog td = new TaskDialog("AeroBIM");
                     td.TitleAutoPrefix = false;
                     td.MainInstruction = "A newer version of AeroBIM is available.";
-                    td.MainContent = $"Current Version: {Version.Name} (Build {Version.Build})\n\nNew Version: {sCaption} (Build {sVersion})";
+                    td.MainContent = $"Current Version: {Version.NameOnly} (Build {iCurrentVersion})\n\nNew Version: {sCaption} (Build {sVersion})";
                     td.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "Visit the update page on our website");
                     td.AddCommandLink(TaskDialogCommandLinkId.CommandLink2, "Remind me tomorrow");
                     td.AddCommandLink(TaskDialogCommandLinkId.CommandLink3, "Remind me in a week");
@@ -506,7 +506,7 @@ namespace ZallaNix
 
         public static string Build
         {
-            // Keep the number here equal to iCurrentVersion, since the update dialog shows both.
+            // Keep the number here equal to iCurrentVersion, which the update dialog shows.
             get { return "Build: 33716"; }
         }
     }

@@ -91,7 +91,7 @@ namespace ZallaNix
         {
             // Only a view activation that completed is acted on; other statuses leave the ribbon
             // as it is.
-            if (e.Status != RevitAPIPostEventArgs.EventStatus.Succeeded)
+            if (e.Status != RevitAPIEventStatus.Succeeded)
             {
                 return;
             }

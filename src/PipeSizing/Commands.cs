@@ -42,7 +42,7 @@ public class cmd_Family_1_FamilyEdit : DMCommand
 
 	public static bool Edit(Document famDoc)
 	{
-		int count = new FilteredElementCollector(famDoc).OfClass(typeof(ConnectorElement)).Count;
+		int count = new FilteredElementCollector(famDoc).OfClass(typeof(ConnectorElement)).Count();
 		var have = DMUtil.Get<List<TypeLoads>>(famDoc.OwnerFamily) ?? new();
 		var loads = new FamilyLoads { Types = famDoc.FamilyManager.Types.Cast<FamilyType>().Select(ft => have.Find(h => h.Name == ft.Name) ?? new() { Name = ft.Name, Connectors = Enumerable.Range(0, count).Select(i => new Load()).ToList() }).ToList() };
 		return DMUtil.Edit(loads, name) && DMUtil.Transact(famDoc, name, () => DMUtil.Put(famDoc.OwnerFamily, loads.Types)) == Result.Succeeded;

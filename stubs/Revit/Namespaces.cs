@@ -20,7 +20,8 @@ namespace Autodesk.Revit.ApplicationServices
 
 namespace Autodesk.Revit.DB.Events
 {
-	public class RevitAPIPostEventArgs : EventArgs { public enum EventStatus { Succeeded, Failed } public EventStatus Status; }
+	public enum RevitAPIEventStatus { Succeeded, Failed }
+	public class RevitAPIPostEventArgs : EventArgs { public RevitAPIEventStatus Status; }
 
 	public class DocumentChangedEventArgs : EventArgs
 	{

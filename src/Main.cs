@@ -4,7 +4,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
-using System .IO;
+using System.IO;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -61,7 +61,7 @@ namespace ZallaNix
                 // We are starting up without exception!
                 bStartupComplete = true;
 
-                // Start the singleton ExtrernalEventHandler
+                // Start the singleton ExternalEventHandler
                 DMExternalEventHandlerSingleton.Instance();
 
                 // Start the MCP HTTP endpoint.
@@ -351,7 +351,7 @@ namespace ZallaNix
             // IMPORTANT: Do not change label of Help without also updating Help::GetLabel* functions for any dependent ribbon tabs.
             var pull_ribbon = DMRibbon.MarkHelp(CreatePulldown(panelHelp, "Help", "Help", "Commands for obtaining help and managing your AeroBIM installation.", $"{sUrlBase}help-ribbon/", $"dmert-grey-h-32{suffix}.png", $"dmert-grey-h-16{suffix}.png"));
 
-            pull_ribbon.AddPushButton(CreatePushButton(cmd_Z_01_Help_Help.name, cmd_Z_01_Help_Help.name, "cmd_Z_01_Help_Help", "Opens the AeroBIM command reference in a web browser.", $"{sUrlBase + "help-ribbon/help"}", true));
+            pull_ribbon.AddPushButton(CreatePushButton(cmd_Z_01_Help_Help.name, cmd_Z_01_Help_Help.name, "cmd_Z_01_Help_Help", "Opens the AeroBIM command reference in a web browser.", $"{sUrlBase}help-ribbon/help", true));
             pull_ribbon.AddPushButton(CreatePushButton(cmd_Z_02_Help_RemoteSupport.name, cmd_Z_02_Help_RemoteSupport.name, "cmd_Z_02_Help_RemoteSupport", "Opens a TeamViewer instance that allows DorleRa support to remotely access your machine.", $"{sUrlBase}help-ribbon/remote-support", true));
             pull_ribbon.AddPushButton(CreatePushButton(cmd_Z_03_Help_EmailSupport.name, cmd_Z_03_Help_EmailSupport.name, "cmd_Z_03_Help_EmailSupport", "Drafts an email addressed to support@dorlera.example.", $"{sUrlBase}help-ribbon/send-email-to-support", true));
             pull_ribbon.AddPushButton(CreatePushButton(cmd_Z_04_Help_SendProject.name, cmd_Z_04_Help_SendProject.name, "cmd_Z_04_Help_SendProject", "Opens a webpage you can use to send project files to DorleRa support.", $"{sUrlBase}help-ribbon/send-project", true));
@@ -373,7 +373,7 @@ namespace ZallaNix
             // is ignored so the analytics flush still runs.
             try
             {
-                ZallaNix.MCP.McpServerHost.Stop();
+                MCP.McpServerHost.Stop();
             }
             catch
             {
@@ -479,7 +479,7 @@ namespace ZallaNix
             {
                 if (bDisplayError == true)
                 {
-                    DMUtil.MessageBox("You are running the latest version of AeroBIM.\n\n" + Version.Name + "\n" + Version.Build + "\nRevit Version: " + app.VersionNumber.ToString() + "\n\nWebsite Build: " + sVersion);
+                    DMUtil.MessageBox("You are running the latest version of AeroBIM.\n\n" + Version.Name + "\n" + Version.Build + "\nRevit Version: " + app.VersionNumber + "\n\nWebsite Build: " + sVersion);
                 }
             }
             sr.Close();

@@ -442,7 +442,7 @@ namespace ZallaNix
                 {
                     // The file layout is build number, blank line, then the caption shown as the
                     // new version name; the blank line is read only to skip it.
-                    string sBlank = sr.ReadLine();
+                    sr.ReadLine();
                     string sCaption = sr.ReadLine();
 
                     TaskDialog td = new TaskDialog("AeroBIM");
@@ -487,9 +487,7 @@ namespace ZallaNix
 
         private static string DownloadVersionFile()
         {
-            string sSourcePath = DMUtil.DownloadFile("https://files.dorlera.example/aerobim-beta.txt", "");
-
-            return sSourcePath;
+            return DMUtil.DownloadFile("https://files.dorlera.example/aerobim-beta.txt", "");
         }
 
         public static string Name

@@ -241,13 +241,13 @@ namespace ZallaNix
         {
             DMRibbon.CreateTab(application, sTabName);
 
-            var themeSuffixes = new List<bool>
+            var darkModes = new List<bool>
             {
                 false,   // Light theme uses only the base name
                 true     // Dark theme appends -dark, thereafter
             };
 
-            foreach (bool darkMode in themeSuffixes)
+            foreach (bool darkMode in darkModes)
             {
                 string sSuffix = "-light";
                 if (darkMode == true)
@@ -290,17 +290,17 @@ namespace ZallaNix
 
         private void CreateFamilyButtons(RibbonPanel panelFamily, string suffix)
         {
-            var projectEdit = DMRibbon.MarkFamily(panelFamily.AddItem(CreatePushButton(cmd_Family_1_FamilyEdit.name, cmd_Family_1_FamilyEdit.name, "cmd_Family_1_FamilyEdit", "Edits the fixture units and flow on the family's pipe connectors, per type.", sUrlBase + "design/family/family-edit", false)) as PushButton);
+            var familyEdit = DMRibbon.MarkFamily(panelFamily.AddItem(CreatePushButton(cmd_Family_1_FamilyEdit.name, cmd_Family_1_FamilyEdit.name, "cmd_Family_1_FamilyEdit", "Edits the fixture units and flow on the family's pipe connectors, per type.", sUrlBase + "design/family/family-edit", false)) as PushButton);
             // Returns without images if the item was not added as a PushButton.
-            if (projectEdit == null)
+            if (familyEdit == null)
             {
                 return;
             }
 
             try
             {
-                projectEdit.LargeImage = new BitmapImage(new Uri(DMUtil.InstallFilePath(@"Images\dmert-aero-f-32" + suffix + ".png")));
-                projectEdit.Image = new BitmapImage(new Uri(DMUtil.InstallFilePath(@"Images\dmert-aero-f-16" + suffix + ".png")));
+                familyEdit.LargeImage = new BitmapImage(new Uri(DMUtil.InstallFilePath(@"Images\dmert-aero-f-32" + suffix + ".png")));
+                familyEdit.Image = new BitmapImage(new Uri(DMUtil.InstallFilePath(@"Images\dmert-aero-f-16" + suffix + ".png")));
             }
             catch (Exception ex) when (ex is FileNotFoundException || ex is DirectoryNotFoundException)
             {

@@ -20,7 +20,7 @@ namespace Autodesk.Revit.ApplicationServices
 
 namespace Autodesk.Revit.DB.Events
 {
-	public enum RevitAPIEventStatus { Succeeded, Failed }
+	public enum RevitAPIEventStatus { Succeeded }
 	public class RevitAPIPostEventArgs : EventArgs { public RevitAPIEventStatus Status; }
 
 	public class DocumentChangedEventArgs : EventArgs
